@@ -12,7 +12,8 @@ namespace RhinoPropertySync.Licensing
     internal sealed class KeygenClient
     {
         private const string AccountId = "00000000-0000-0000-0000-000000000000";
-        private static readonly string BaseUrl = $"https://api.keygen.sh/v1/accounts/{AccountId}";
+        // FACET_LICENSE_URL points the client at another server (a local one for runs and tests).
+        private static readonly string BaseUrl = Environment.GetEnvironmentVariable("FACET_LICENSE_URL") ?? $"https://api.keygen.sh/v1/accounts/{AccountId}";
 
         private static readonly HttpClient Http = CreateClient();
 
