@@ -85,7 +85,7 @@ namespace RhinoPropertySync
             var titleLabel = new Label
             {
                 Text = "Facade Properties",
-                Font = new Font(FontFamilies.Sans, 10.5f, FontStyle.Normal)
+                Font = new Font(FontFamilies.Sans, 10.5f, FontStyle.None)
             };
             var header = new TableLayout { Spacing = new Size(8, 0) };
             header.Rows.Add(new TableRow(
@@ -177,7 +177,7 @@ namespace RhinoPropertySync
             var label = new Label
             {
                 Text = "?",
-                Font = new Font(FontFamilies.Sans, 7.5f, FontStyle.Normal),
+                Font = new Font(FontFamilies.Sans, 7.5f, FontStyle.None),
                 TextColor = Color.FromArgb(236, 236, 236),
                 TextAlignment = TextAlignment.Center,
                 VerticalAlignment = VerticalAlignment.Center,

@@ -268,8 +268,7 @@ namespace RhinoPropertySync
 
                     // Each curve gets its own sub-branch, the input path plus the curve's index,
                     // so points from different curves never share a list.
-                    GH_Path resultPath = new GH_Path(path);
-                    resultPath.AppendElement(cIdx);     // nested per-curve sub-branches
+                    GH_Path resultPath = new GH_Path(path).AppendElement(cIdx);     // nested per-curve sub-branches
 
                     double length = c.GetLength();
                     double curPos = 0.0;

@@ -97,10 +97,10 @@ namespace RhinoPropertySync
                 "survive as the trimmed panel. One branch serves every surface; " +
                 "multi-branch matched by first path index.",
                 GH_ParamAccess.tree);
-            pManager.get_Param(0).Optional = true;
-            pManager.get_Param(2).Optional = true;
-            pManager.get_Param(3).Optional = true;
-            pManager.get_Param(4).Optional = true;
+            pManager[0].Optional = true;
+            pManager[2].Optional = true;
+            pManager[3].Optional = true;
+            pManager[4].Optional = true;
         }
 
         protected override void RegisterOutputParams(GH_OutputParamManager pManager)

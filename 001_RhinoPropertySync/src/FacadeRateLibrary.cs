@@ -213,6 +213,17 @@ namespace RhinoPropertySync
             return 9;
         }
 
+        /// <summary>Orders item indices by their names' place in the shipped library, the designed order of
+        /// variants (plain, then Low Carbon, then Recycled; Finished before Base); names not shipped come last.</summary>
+        internal static IComparer<int> OrderKeyComparer(Func<int, string> nameOf)
+        {
+            var rank = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
+            if (ShippedRoot["materials"] is JObject mats)
+                foreach (var p in mats.Properties()) rank[p.Name] = rank.Count;
+            int Key(int i) => rank.TryGetValue(nameOf(i)?.Trim() ?? "", out var r) ? r : int.MaxValue;
+            return Comparer<int>.Create((a, b) => Key(a).CompareTo(Key(b)));
+        }
+
         /// <summary>Nominal thickness for a material from the library. Null if unknown - the caller keeps the
         /// row's own thickness.</summary>
         public static double? ThicknessOf(string materialName)

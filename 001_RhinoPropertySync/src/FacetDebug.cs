@@ -189,7 +189,7 @@ namespace RhinoPropertySync
     /// <summary>
     /// DIAG. Open the Facet Debug window. Pair with FacetCanvasDiag.
     /// </summary>
-    public class FacetDebugCommand : Command
+    public class FacetDebugCommand : Rhino.Commands.Command
     {
         public override string EnglishName => "FacetDebug";
 

@@ -31,6 +31,11 @@ namespace RhinoPropertySync
             SurfaceOutline
         }
 
+        private sealed class hz
+        {
+            public MainDockablePanel beb;
+        }
+
         private sealed class ToggleClosure
         {
             public Grasshopper.Kernel.Special.GH_BooleanToggle toggle; public MainDockablePanel.hz scope;
@@ -488,7 +493,7 @@ namespace RhinoPropertySync
         public override string EnglishName => "FacetRestoreToolbar";
         protected override RhinoResult RunCommand(RhinoDoc doc, RunMode mode)
         {
-            return FacetToolbar.Restore(showFeedback: true) ? RhinoResult.Success : RhinoResult.Failure;
+            return FacetToolbar.Restore(report: true) ? RhinoResult.Success : RhinoResult.Failure;
         }
     }
 }

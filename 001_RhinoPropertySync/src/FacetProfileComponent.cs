@@ -1871,11 +1871,11 @@ namespace RhinoPropertySync
                 // mirror toggle: two facing triangles with a dashed axis
                 MirrorRect = new Rectangle(bounds.Left + (bounds.Width - 34) / 2, bounds.Top + 12, 34, 28);
                 bool mirrorOn = Owner != null && Owner.MirrorOn;
-                Color fill = mirrorOn
+                Color toggleFill = mirrorOn
                     ? (MirrorHover ? Color.FromArgb(60, 60, 60) : Color.FromArgb(84, 84, 84))
                     : (MirrorHover ? Color.White : Color.FromArgb(235, 235, 235));
                 Color glyph = mirrorOn ? Color.White : Color.FromArgb(70, 70, 70);
-                e.Display.DrawRoundedRectangle(new PointF(MirrorRect.X + MirrorRect.Width / 2f, MirrorRect.Y + MirrorRect.Height / 2f), MirrorRect.Width, MirrorRect.Height, 6f, fill, 1f, Color.FromArgb(150, 150, 150));
+                e.Display.DrawRoundedRectangle(new PointF(MirrorRect.X + MirrorRect.Width / 2f, MirrorRect.Y + MirrorRect.Height / 2f), MirrorRect.Width, MirrorRect.Height, 6f, toggleFill, 1f, Color.FromArgb(150, 150, 150));
                 float cx = MirrorRect.X + MirrorRect.Width / 2f;
                 float cy = MirrorRect.Y + MirrorRect.Height / 2f;
                 e.Display.Draw2dLine(new PointF(cx - 10f, cy - 6f), new PointF(cx - 3f, cy), glyph, 2f);

@@ -7,7 +7,6 @@ using Eto.Drawing;
 using Eto.Forms;
 using Newtonsoft.Json.Linq;
 using Rhino.UI;
-using RhinoPropertySync.Branding;
 using RhinoPropertySync.Licensing;
 
 namespace RhinoPropertySync
@@ -192,7 +191,7 @@ namespace RhinoPropertySync
             });
             p.AddRow(Hint("Reopens the Facet toolbar if it was closed or is missing. Your own button edits are kept."));
 
-            p.AddRow(null, true);
+            p.Add(null, true);
             return p;
         }
 
@@ -236,7 +235,7 @@ namespace RhinoPropertySync
             p.AddRow(labelsOccluded);
             p.AddRow(Hint("On: a label only shows when its surface is visible from the camera. Off: labels always draw on top."));
 
-            p.AddRow(null, true);
+            p.Add(null, true);
             return p;
         }
 
@@ -251,7 +250,7 @@ namespace RhinoPropertySync
             if (_ratesRoot == null)
             {
                 p.AddRow(Hint("rates.json could not be read - fix or reset the material library to edit the goal ranges."));
-                p.AddRow(null, true);
+                p.Add(null, true);
                 return p;
             }
 
@@ -284,7 +283,7 @@ namespace RhinoPropertySync
                 Word("outside yellow")));                     // glazing's red is whatever's left
 
             p.AddRow(Hint("Glazing is a target range: green inside the green band, yellow inside the wider yellow band, red outside it. Stored with the material library (rates.json), so an exported library shares office goals. Saved when this window closes."));
-            p.AddRow(null, true);
+            p.Add(null, true);
             return p;
         }
 
@@ -333,7 +332,7 @@ namespace RhinoPropertySync
                 Items = { _billingButton, enterKey },
             });
 
-            p.AddRow(null, true);
+            p.Add(null, true);
 
             RefreshLicensePane();   // populate from the license server
             return p;

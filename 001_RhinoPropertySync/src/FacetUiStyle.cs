@@ -325,7 +325,7 @@ namespace RhinoPropertySync
         }
 
         /// <summary>Pins content to the top edge of its cell, with slack falling below.</summary>
-        public static Control PinToTop(Control content)
+        public static Control PinToTop(this Control content)
         {
             // A single expanding spacer below pushes all slack under the content.
             return new StackLayout

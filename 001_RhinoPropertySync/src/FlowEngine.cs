@@ -272,7 +272,7 @@ namespace RhinoPropertySync
                 dst = new[] { 0.0, Lt };
                 return;
             }
-            if (fit == FlowFitMode.Fit)
+            if (fit == FlowFitMode.RigidStart)
             {
                 src = new[] { 0.0, Ls };
                 dst = new[] { 0.0, Ls };

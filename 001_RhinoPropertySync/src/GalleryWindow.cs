@@ -441,6 +441,18 @@ namespace RhinoPropertySync
             }
         }
 
+        // A script opened from the gallery ends the gallery session; Closed saves the bounds.
+        public void CloseAfterLaunch()
+        {
+            try
+            {
+                Close();
+            }
+            catch
+            {
+            }
+        }
+
         private void OnDocumentLoading(object sender, Eto.Forms.WebViewLoadingEventArgs e)
         {
             Uri uri = e.Uri;

@@ -10,7 +10,6 @@ using Grasshopper.Kernel.Types;
 using Rhino;
 using Rhino.Geometry;
 using RhinoPropertySync.Licensing;
-using Facet.Solar.Core;
 
 namespace RhinoPropertySync
 {

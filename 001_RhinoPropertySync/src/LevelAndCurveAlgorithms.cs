@@ -207,7 +207,7 @@ namespace RhinoPropertySync
                     Curve crv = curvesInPath[j]; if (crv == null) continue;
                     // Each curve gets its own output branch: the source path plus the curve's
                     // index within it.
-                    GH_Path currPath = new GH_Path(branchPath); currPath.AppendElement(j);
+                    GH_Path currPath = new GH_Path(branchPath).AppendElement(j);
                     // A non-planar curve falls back to a plane through its start, end and
                     // mid-domain point. Chord distances are then measured in that plane.
                     Plane plane; if (!crv.TryGetPlane(out plane, 0.001)) Plane.FitPlaneToPoints(new[] { crv.PointAtStart, crv.PointAtEnd, crv.PointAt(crv.Domain.Mid) }, out plane);

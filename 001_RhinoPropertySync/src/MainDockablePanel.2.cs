@@ -271,6 +271,18 @@ namespace RhinoPropertySync
             // Main or into another panel's Other.
             var claimedIds = new HashSet<Guid>(controlClaims.Values.SelectMany(l => l).Select(o => o.InstanceGuid));
 
+            // The section helpers read the lists this build receives.
+            var scope = new SectionClosure
+            {
+                descriptionPanels = descriptionPanels, previewGroups = previewGroups, previewMemberIds = previewMemberIds,
+                claimedIds = claimedIds, controlClaims = controlClaims, toggleClaims = toggleClaims, resolvedPaths = resolvedPaths
+            };
+            string FindSectionDescription(string[] path) => scope.FindDescription(path);
+            List<GH_Group> FindPreviewGroupsForSection(string[] path) => scope.FindPreviewGroups(path);
+            bool IsActiveStatusGroup(GH_Group group) => scope.IsRenderable(group);
+            string[] PrimaryPathOf(GH_Group group) => scope.PathOf(group);
+            bool IsSectionRenderable(IGH_DocumentObject member) => scope.IsNotPreviewMember(member);
+
             var mainMembers = allValidObjects.Where(o => !claimedIds.Contains(o.InstanceGuid)).ToList();
             if (mainMembers.Count > 0)
                 sections.Add(new PanelSection
@@ -457,6 +469,39 @@ namespace RhinoPropertySync
 
             foreach (var group in sectionGroups) Resolve(group, 0);
             return resolved;
+        }
+
+        /// <summary>
+        /// True when the active path is a strictly longer child of the path; the prefix compare
+        /// ignores case. A group with an active child puts its own controls under "Main".
+        /// </summary>
+        private static bool IsCompanionPath(string[] activePath, string[] path)
+        {
+            if (activePath.Length <= path.Length) return false;
+            for (int i = 0; i < path.Length; i++)
+                if (!string.Equals(activePath[i], path[i], StringComparison.OrdinalIgnoreCase))
+                    return false;
+            return true;
+        }
+
+        /// <summary>
+        /// Orders section groups by the canvas centre of their top-level section, parents before
+        /// the groups nested in them, so a section's sub-sections stay together.
+        /// </summary>
+        private static List<GH_Group> OrderSectionGroups(List<GH_Group> groups)
+        {
+            var rects = new Dictionary<GH_Group, System.Drawing.RectangleF>();
+            foreach (var group in groups)
+            {
+                try
+                {
+                    var b = group.Attributes.Bounds;
+                    if (b.Width > 0f && b.Height > 0f) rects[group] = b;
+                }
+                catch { }
+            }
+            var chain = new SectionChainClosure { chains = new Dictionary<GH_Group, KeyValuePair<GH_Group, int>>(), rects = rects, groups = groups };
+            return groups.OrderBy(chain.ChainCenter).ThenBy(chain.ChainDepth).ToList();
         }
 
         /// <summary>

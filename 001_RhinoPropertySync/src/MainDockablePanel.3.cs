@@ -100,7 +100,7 @@ namespace RhinoPropertySync
         float cx = card.Width / 2f;
         // The element glyph: a four-square grid or a dashed rounded square,
         // in copper.
-        if (glyph == HeroGlyph.NewFacadeGlyph)
+        if (glyph == HeroGlyph.GalleryGrid)
         {
           // Four-square glyph, the top-left cell filled.
           float grid = cx - 40.5f;

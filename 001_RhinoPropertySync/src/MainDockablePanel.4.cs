@@ -23,14 +23,14 @@ namespace RhinoPropertySync
             bool isEnabled = GH_Document.EnableSolutions;
             
             var recomputeButton = FacetUiStyle.SmallIconButton("▶", RecomputeNow,
-                false, "Recompute now", commitPending: CommitPendingField);
+                false, "Recompute now", onBeforeClick: CommitPendingField);
                     
             var lockButton = FacetUiStyle.SmallIconButton(isEnabled ? "🔓" : "🔒", ToggleSolverLock,
                 !isEnabled, isEnabled ? "Lock solver (pause automatic recompute)" : "Unlock solver",
-                commitPending: CommitPendingField);
+                onBeforeClick: CommitPendingField);
                     
             var openCanvasButton = FacetUiStyle.SmallIconButton("⧉", OpenCanvasInGrasshopper,
-                false, "Open canvas in Grasshopper", commitPending: CommitPendingField);
+                false, "Open canvas in Grasshopper", onBeforeClick: CommitPendingField);
 
             var bakeButton = new RoundedButton
             {
@@ -415,12 +415,12 @@ namespace RhinoPropertySync
                 rail.AddRow(FacetUiStyle.SubsystemHeaderRow(
                     block.Key, isCollapsed,
                     () => ToggleBlockCollapsed(blockKey),
-                    onPanelClick: CommitPendingField,
-                    showBulb: toggleables.Count > 0, bulbOff: allOff,
+                    onBeforeClick: CommitPendingField,
+                    showBulb: toggleables.Count > 0, isOff: allOff,
                     onBulbClick: toggleables.Count > 0 ? () => OnHeaderBulb(toggleables) : (Action)null,
-                    rowWidth: 190,
-                    isSelected: mainSection != null && mainSection.Key == _selectedSectionKey,
-                    onLabelClick: mainSection != null ? () => SelectSection(mainSection.Key) : (Action)null));
+                    width: 190,
+                    selected: mainSection != null && mainSection.Key == _selectedSectionKey,
+                    onSelect: mainSection != null ? () => SelectSection(mainSection.Key) : (Action)null));
 
                 // A collapsed block keeps its header but adds no child rows. The state is kept by
                 // block key in _collapsedBlocks.
@@ -481,12 +481,12 @@ namespace RhinoPropertySync
                         Content = FacetUiStyle.SubsystemHeaderRow(
                             entry.subName, subCollapsed,
                             () => ToggleBlockCollapsed(subKey),
-                            onPanelClick: CommitPendingField,
-                            showBulb: subToggleables.Count > 0, bulbOff: subAllOff,
+                            onBeforeClick: CommitPendingField,
+                            showBulb: subToggleables.Count > 0, isOff: subAllOff,
                             onBulbClick: subToggleables.Count > 0 ? () => OnHeaderBulb(subToggleables) : (Action)null,
-                            rowWidth: 178,
-                            isSelected: subMain != null && subMain.Key == _selectedSectionKey,
-                            onLabelClick: subMain != null ? () => SelectSection(subMain.Key) : (Action)null)
+                            width: 178,
+                            selected: subMain != null && subMain.Key == _selectedSectionKey,
+                            onSelect: subMain != null ? () => SelectSection(subMain.Key) : (Action)null)
                     });
                     if (subCollapsed) continue;
 
@@ -538,7 +538,7 @@ namespace RhinoPropertySync
                 section.CanToggle, section.State,
                 section.CanToggle ? () => OnElementBulb(section, blockToggleables) : (Action)null,
                 190, indent,
-                idle: section.IsIdle);
+                muted: section.IsIdle);
         }
 
         // Apply the item's lock / hidden states to its GH objects, recording an undo only when a state actually changes.

@@ -115,22 +115,9 @@ namespace RhinoPropertySync
                 // Reordering the items would invert the mapping.
                 dropLocation.SelectedIndex = zoneComponent.FromBottom ? 1 : 0;
 
-                // The handler never writes FromBottom; it only schedules a new solution. It is
-                // skipped while the document is already in the Process step, so a change made
-                // mid-solve triggers no recompute.
-                dropLocation.SelectedIndexChanged += (s, e) =>
-                {
-                    GH_Document doc = zoneComponent.OnPingDocument();
-                    if (doc != null && doc.SolutionState != GH_ProcessStep.Process)
-                    {
-                        // NewSolution is marshalled onto Rhino's UI thread rather than called
-                        // inside the Eto event.
-                        RhinoApp.InvokeOnUiThread((Action)(() =>
-                        {
-                            doc.NewSolution(true, GH_SolutionMode.CommandLine);
-                        }));
-                    }
-                };
+                // SetFromBottom records the undo step and expires the component, so the choice is
+                // kept and re-solved; an unchanged choice (a refresh) does nothing.
+                dropLocation.SelectedIndexChanged += (s, e) => zoneComponent.SetFromBottom(dropLocation.SelectedIndex == 1);
 
                 _controlMap[zoneComponent.InstanceGuid] = dropLocation;
                 AddControlRow(body, name, dropLocation);
@@ -304,6 +291,46 @@ namespace RhinoPropertySync
         }
 
         /// <summary>
+        /// Runs a control's write to its Grasshopper object and recomputes it. Writes that arrive
+        /// while the panel refreshes its own controls are ignored, so a refresh never feeds back
+        /// into the canvas; the flag is reset after the expire, or every later edit is ignored.
+        /// </summary>
+        private void ComputeGuard(IGH_DocumentObject target, Action write)
+        {
+            if (_isUpdatingValues) return;
+            _isUpdatingValues = true;
+            try
+            {
+                write();
+                target.ExpireSolution(true);
+            }
+            finally
+            {
+                _isUpdatingValues = false;
+            }
+        }
+
+        /// <summary>
+        /// Commits a values panel. The text box path reads the typed text from the panel's control
+        /// in _controlMap; the number-list editor has already written UserText, so only the
+        /// recompute is left for it.
+        /// </summary>
+        private void CommitPanel(GH_Panel panel)
+        {
+            if (_controlMap.TryGetValue(panel.InstanceGuid, out var control) && control is TextBox box)
+            {
+                // Unchanged text returns early so that no empty undo step or recompute is recorded
+                // on each focus loss.
+                if (box.Text == panel.UserText) return;
+                panel.RecordUndoEvent("Facet Values Change");
+                panel.UserText = box.Text;
+            }
+            _isUpdatingValues = true;
+            panel.ExpireSolution(true);
+            _isUpdatingValues = false;
+        }
+
+        /// <summary>
         /// Compact material picker: a picker field showing the bound value list's
         /// current item name that opens a grouped popup menu when clicked. Returns the
         /// drawable shell - add it wherever a dropdown would go.
@@ -389,7 +416,7 @@ namespace RhinoPropertySync
                             // cladding, reseed siblings that have no selection, then trigger a
                             // recompute last so that it sees all the changes.
                             SetValueListSelection(valueList, idx, siblings, preserveSelectionOnMismatch: true);
-                            AlignCladdingToMaterial();
+                            FacetValueListHelper.ReapplyMaterial(valueList);
                             ReseedMissingSiblingSelections(siblings);
                             FcBridge.TriggerAnswerOnly(_cachedDocId);
                         }
@@ -415,7 +442,7 @@ namespace RhinoPropertySync
                             OnClick = () =>
                             {
                                 SetValueListSelection(valueList, captured, siblings, preserveSelectionOnMismatch: true);
-                                AlignCladdingToMaterial();
+                                FacetValueListHelper.ReapplyMaterial(valueList);
                                 ReseedMissingSiblingSelections(siblings);
                                 FcBridge.TriggerAnswerOnly(_cachedDocId);
                             }

@@ -182,6 +182,47 @@ namespace RhinoPropertySync
             FacetValueListHelper.ReapplyMaterial(valueList);
         }
 
+        /// <summary>
+        /// Selects one item of a material list and gives its siblings the same name. Siblings
+        /// receive the chosen name rather than the index, since their item order may differ; a
+        /// sibling without that name keeps its selection, or is cleared when it is not preserved.
+        /// The list itself is expired without solving: the caller recomputes once at the end.
+        /// </summary>
+        private void SetValueListSelection(GH_ValueList valueList, int index, IReadOnlyList<GH_ValueList> siblings, bool preserveSelectionOnMismatch)
+        {
+            _isUpdatingValues = true;
+            var selectedName = valueList.ListItems[index].Name;
+            // Every item is deselected first so the list holds exactly one selection.
+            valueList.ListItems.ForEach(item => item.Selected = false);
+            valueList.ListItems[index].Selected = true;
+            valueList.ExpireSolution(false);
+            foreach (var sync in siblings ?? Array.Empty<GH_ValueList>())
+            {
+                if (!preserveSelectionOnMismatch && sync.ListItems.FindIndex(it => string.Equals(it.Name, selectedName, StringComparison.OrdinalIgnoreCase)) < 0)
+                {
+                    sync.ListItems.ForEach(item => item.Selected = false);
+                    sync.ExpireSolution(false);
+                }
+                SetMaterialByName(sync, selectedName);
+            }
+            _isUpdatingValues = false;
+        }
+
+        /// <summary>
+        /// A sibling list left with no selection is seeded with its first item, the item the
+        /// panel already reads for it (see SelectedMaterialName).
+        /// </summary>
+        private void ReseedMissingSiblingSelections(IReadOnlyList<GH_ValueList> siblings)
+        {
+            foreach (var sync in siblings ?? Array.Empty<GH_ValueList>())
+            {
+                if (sync.ListItems.Count == 0 || sync.ListItems.Any(item => item.Selected)) continue;
+                sync.ListItems[0].Selected = true;
+                sync.ExpireSolution(false);
+                FacetValueListHelper.ReapplyMaterial(sync);
+            }
+        }
+
         private Drawable ColorSwatchControl(GH_ColourSwatch colorSwatch, IReadOnlyList<GH_ColourSwatch> siblings = null)
         {
             // The variable is declared before assignment so the click lambda can capture the
@@ -197,6 +238,42 @@ namespace RhinoPropertySync
             _controlMap[colorSwatch.InstanceGuid] = swatch;
 
             return swatch;
+        }
+
+        /// <summary>
+        /// Opens the colour dialog for a swatch control. The control's Tag follows the dialog live
+        /// as a preview; on cancel it is restored, so the canvas only changes on OK. The chosen
+        /// colour goes to the swatch and to every sibling that does not already hold it.
+        /// </summary>
+        private void ShowColorPicker(GH_ColourSwatch colorSwatch, Drawable swatch, IReadOnlyList<GH_ColourSwatch> siblings)
+        {
+            var origin = (Color)swatch.Tag;
+            var dialog = new ColorDialog { Color = origin };
+            dialog.ColorChanged += (s, e) => { swatch.Tag = dialog.Color; swatch.Invalidate(); };
+            if (dialog.ShowDialog(this) == DialogResult.Ok)
+            {
+                swatch.Tag = dialog.Color;
+                if (!_isUpdatingValues)
+                {
+                    _isUpdatingValues = true;
+                    // Eto and System.Drawing colours are converted through packed ARGB, so alpha
+                    // is carried across unchanged.
+                    var color = System.Drawing.Color.FromArgb(dialog.Color.ToArgb());
+                    colorSwatch.RecordUndoEvent("Panel Layer Color Change");
+                    colorSwatch.SwatchColour = color;
+                    colorSwatch.ExpireSolution(true);
+                    foreach (var sync in siblings ?? Array.Empty<GH_ColourSwatch>())
+                    {
+                        if (sync.SwatchColour.ToArgb() == color.ToArgb()) continue;
+                        sync.RecordUndoEvent("Panel Layer Color Change");
+                        sync.SwatchColour = color;
+                        sync.ExpireSolution(true);
+                    }
+                    _isUpdatingValues = false;
+                }
+            }
+            else { swatch.Tag = origin; }
+            swatch.Invalidate();
         }
 
         #endregion

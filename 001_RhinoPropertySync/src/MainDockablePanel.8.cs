@@ -216,6 +216,38 @@ namespace RhinoPropertySync
         }
 
         /// <summary>
+        /// The seed input's colour: the first colour in its volatile data, or gray when it holds
+        /// none.
+        /// </summary>
+        private static Color GetBaseColor(IGH_Param seedInput)
+        {
+            foreach (var item in seedInput.VolatileData.AllData(true))
+                if (item is Grasshopper.Kernel.Types.GH_Colour col)
+                    return Color.FromArgb(col.Value.ToArgb());
+            return Colors.Gray;
+        }
+
+        /// <summary>
+        /// Picks a new seed colour and writes it as the input's only persistent value. A confirmed
+        /// pick on an input that is not a Param_Colour is treated like a cancel.
+        /// </summary>
+        private void SetPaletteButtonColor(IGH_Param seedInput, Control button)
+        {
+            var dialog = new ColorDialog { Color = GetBaseColor(seedInput) };
+            if (dialog.ShowDialog(this) == DialogResult.Ok && seedInput is Param_Colour p)
+            {
+                p.RecordUndoEvent("Panel Palette Seed");
+                p.PersistentData.Clear();
+                p.PersistentData.Append(new Grasshopper.Kernel.Types.GH_Colour(System.Drawing.Color.FromArgb(dialog.Color.ToArgb())));
+                p.ExpireSolution(true);
+            }
+            button.Invalidate();
+        }
+
+        // The seed input's link key: its instance id, which names the input across rebuilds.
+        private static string LinkCandidateKey(IGH_Param param) => param.InstanceGuid.ToString();
+
+        /// <summary>
         /// The colour-set rows: the base colour with a single/multiple toggle, then - with more than
         /// one colour - the count, a Color Set's style (with its hue, saturation and brightness
         /// variation for the custom style), and the resulting colours.
@@ -230,7 +262,7 @@ namespace RhinoPropertySync
             // readable label.
             if (string.IsNullOrEmpty(pname) || pname.Equals("Color", StringComparison.OrdinalIgnoreCase) || pname.Equals("Color Set", StringComparison.OrdinalIgnoreCase)) pname = "Colour";
 
-            var modeToggle = FacetUiStyle.PreviewIconButton(expanded ? FacetUiStyle.DrawSingleBucketIcon : FacetUiStyle.DrawPaletteIcon, () => SetPaletteCount(palette, expanded ? 1 : 3), tooltip: expanded ? "Use Single Color" : "Apply Multiple Colors", commitField: CommitPendingField);
+            var modeToggle = FacetUiStyle.PreviewIconButton(expanded ? FacetUiStyle.DrawSingleBucketIcon : FacetUiStyle.DrawPaletteIcon, () => SetPaletteCount(palette, expanded ? 1 : 3), tooltip: expanded ? "Use Single Color" : "Apply Multiple Colors", onBeforeClick: CommitPendingField);
 
             var baseRow = new TableLayout { Spacing = new Size(6, 0) };
             baseRow.Rows.Add(new TableRow(
@@ -419,7 +451,7 @@ namespace RhinoPropertySync
                 gradient.GradientEnabled ? FacetUiStyle.DrawNumberIcon : FacetUiStyle.DrawGradientIcon,
                 () => { gradient.SetGradientEnabled(!gradient.GradientEnabled); RenderShell(); },
                 tooltip: gradient.GradientEnabled ? "Back to a single uniform value (gradient off)" : "Drive this value with a gradient",
-                commitField: CommitPendingField);
+                onBeforeClick: CommitPendingField);
 
             if (!gradient.GradientEnabled)
             {
@@ -459,22 +491,22 @@ namespace RhinoPropertySync
                 // Long names are cut to 15 characters plus an ellipsis. A 20-character name
                 // therefore shows as 16 characters.
                 if (leaf.Length > 18) leaf = leaf.Substring(0, 15) + "…";
-                var browse = FacetUiStyle.ActionButton("…", leaf, () => BrowseGradientImage(gradient), (gradient.HasImage ? gradient.ImageName + " - click to choose another image. " : "Choose a black-and-white gradient image. ") + "The dialog opens in the Facet template folder; drop your own images there to extend it.", commitField: CommitPendingField, wide: true);
+                var browse = FacetUiStyle.ActionButton("…", leaf, () => BrowseGradientImage(gradient), (gradient.HasImage ? gradient.ImageName + " - click to choose another image. " : "Choose a black-and-white gradient image. ") + "The dialog opens in the Facet template folder; drop your own images there to extend it.", onBeforeClick: CommitPendingField);
                 AddControlRow(body, "Image", new StackLayout { Orientation = Orientation.Horizontal, Items = { browse } });
                 var mapping = new DropDown();
                 mapping.Items.Add("Stretch (span the surface)");
                 mapping.Items.Add("Repeat (tile by Image Size)");
                 // The same rule applies here: item order must match ImageMapping's values.
                 mapping.SelectedIndex = (int)gradient.Mapping;
-                mapping.SelectedIndexChanged += (s, e) => { gradient.SetMapping((ApplyGradientComponent.ImageMapping)mapping.SelectedIndex); RenderShell(); };
+                mapping.SelectedIndexChanged += (s, e) => { gradient.SetImageMapping((ApplyGradientComponent.ImageMapping)mapping.SelectedIndex); RenderShell(); };
                 AddControlRow(body, "Mapping", mapping);
                 if (imageSizeSlider != null)
                     AddControlRow(body, "Image Size", AppendUnitSuffix(SliderField(imageSizeSlider)));
             }
 
             var preview = gradient.PreviewOn
-                ? FacetUiStyle.ActionButton("✓", "Apply", () => { gradient.SetPreview(false); RenderShell(); }, "Apply the gradient and close the editor - the script recomputes now", commitField: CommitPendingField, wide: true, tint: Color.FromArgb(30, 110, 60, 255))
-                : FacetUiStyle.ActionButton("✎", "Edit Gradient", () => { gradient.SetPreview(true); RenderShell(); }, "Open the gradient editor: influence shows as live colored dots while the script waits. In the attractor modes the attractors highlight and stay editable, everything else locks, and any geometry you draw becomes an attractor.", commitField: CommitPendingField, wide: true);
+                ? FacetUiStyle.ActionButton("✓", "Apply", () => { gradient.TogglePreview(); RenderShell(); }, "Apply the gradient and close the editor - the script recomputes now", onBeforeClick: CommitPendingField, accent: Color.FromArgb(30, 110, 60, 255))
+                : FacetUiStyle.ActionButton("✎", "Edit Gradient", () => { gradient.TogglePreview(); RenderShell(); }, "Open the gradient editor: influence shows as live colored dots while the script waits. In the attractor modes the attractors highlight and stay editable, everything else locks, and any geometry you draw becomes an attractor.", onBeforeClick: CommitPendingField);
             AddControlRow(body, "", new StackLayout { Orientation = Orientation.Horizontal, Items = { preview } });
         }
 

@@ -16,7 +16,6 @@ using Color = Eto.Drawing.Color;
 
 namespace RhinoPropertySync
 {
-    [Guid("A3F68C22-2E6D-4D3E-94A1-2F1626A89B0C")]
     public partial class MainDockablePanel : Panel, IPanel
     {
         private static readonly string[] LinkedUserTextKeys = new[] { "FlipDirection", "FloorStack", "Header Height", "Parapet/Sill Height", "Spacing" };

@@ -31,6 +31,7 @@ namespace RhinoPropertySync
                 if (_lastSignature != emptySig)
                 {
                     _currentGhDoc = null;
+                    _cachedDocId = Guid.Empty;
                     _currentBakeButton = null;
                     _awaitingSurface = false;
                     _creatingFacade = false;
@@ -219,6 +220,7 @@ namespace RhinoPropertySync
             // These fields are updated on every pass, rebuild or not, so they always point at the
             // current document.
             _currentGhDoc = activeDoc;
+            _cachedDocId = activeDoc.RuntimeID;
             _currentBakeButton = bakeButton;
             _awaitingSurface = awaitingSurface;
 

@@ -24,6 +24,8 @@ namespace RhinoPropertySync
         private Action _pendingFieldCommit;
         private Button _focusSink;
         private GH_Document _currentGhDoc;
+        // The runtime id of _currentGhDoc, which the recompute after a material pick solves.
+        private Guid _cachedDocId;
         private GH_ButtonObject _currentBakeButton;
         private string _selectedSectionKey;
         private bool _awaitingSurface;

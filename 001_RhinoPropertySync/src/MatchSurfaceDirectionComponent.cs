@@ -6,7 +6,6 @@ using Rhino;
 using Rhino.Geometry;
 using Rhino.Geometry.Intersect;
 using RhinoPropertySync.Licensing;
-using Facet.Solar.Core;
 
 namespace RhinoPropertySync
 {

@@ -19,7 +19,7 @@ namespace RhinoPropertySync
         protected override Result RunCommand(RhinoDoc doc, RunMode mode)
         {
             // License gate (fail closed for inbound runs).
-            if (!LicenseManager.Instance.EnsureAuthorized(blockingWindow: true))
+            if (!LicenseManager.Instance.EnsureAuthorized(liveSession: true))
             {
                 RhinoApp.WriteLine("Facet license required.");
                 return Result.Failure;

@@ -94,9 +94,9 @@ namespace RhinoPropertySync
             // Vertical cutters overshoot the panel top and bottom by this much so a post cut fully
             // crosses the brep. The floor of 0.001 keeps the overshoot usable when tol is tiny.
             var cTol = System.Math.Max(tol0 * 10, 0.001);
-            if (scheme == PanelOpeningComponent.SplitScheme.Cages)
+            if (scheme == PanelOpeningComponent.SplitScheme.Ring)
             {
-                // CAGES — ONE glazed pane cut out by one joined frame of sill, head and posts;
+                // RING — ONE glazed pane cut out by one joined frame of sill, head and posts;
                 // everything outside it is wall.
                 var cutters = new List<Curve>();
                 if (hasBottom) cutters.Add(AtLevel(z0, hasLeft ? sL : 0, hasRight ? sR : planLength, ref a));

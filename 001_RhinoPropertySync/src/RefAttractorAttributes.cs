@@ -2,6 +2,7 @@ using System.Drawing;
 using Grasshopper;
 using Grasshopper.GUI;
 using Grasshopper.GUI.Canvas;
+using Grasshopper.Kernel;
 using Grasshopper.Kernel.Attributes;
 
 namespace RhinoPropertySync;

@@ -260,6 +260,30 @@ namespace RhinoPropertySync
         {
             ToggleShade();
         }
+
+        // The window's own title bar: logo, title, then shade / minimize / close buttons.
+        // Double-clicking the bar shades the window too.
+        private Control BuildTitleBar()
+        {
+            var icon = LoadTitleBarIcon();
+            Control logo = icon != null ? new ImageView { Image = icon, Size = new Size(20, 20) } : FacetUiStyle.LogoIcon(20);
+            var buttonSize = new Size(40, TitleBarHeight);
+            var bar = new TableLayout
+            {
+                BackgroundColor = FacetUiStyle.TitleBarColor,
+                Height = TitleBarHeight,
+                Padding = new Padding(10, 0, 0, 0),
+                Spacing = new Size(8, 0),
+            };
+            bar.Rows.Add(new TableRow(
+                new TableCell(FacetUiStyle.CenterVertically(logo)),
+                new TableCell(new Label { Text = Title, VerticalAlignment = VerticalAlignment.Center, TextColor = Color.FromArgb(64, 64, 64) }, true),
+                new TableCell(FacetUiStyle.TitleBarButton("▴", buttonSize, ToggleShade)),
+                new TableCell(FacetUiStyle.TitleBarButton("–", buttonSize, TitleBtn_Minimize)),
+                new TableCell(FacetUiStyle.TitleBarButton("✕", buttonSize, Close, isCloseButton: true))));
+            bar.MouseDoubleClick += TitleBtn_Shade;
+            return bar;
+        }
         #endregion
 
     }

@@ -159,8 +159,8 @@ namespace RhinoPropertySync
                             // own entry in every output tree rather than being merged.
                             soupSurfIdx = analysisSurfaces.Count;
                             analysisSurfaces.Add(new AnalysisSurface(
-                                $"{path}[{paths.Count}]",
-                                SurfaceRole.Occluder,
+                                $"{path}[{i}]",
+                                SurfaceRole.Opaque,
                                 SolarMeshUtil.MeshToSoup(combined, unitsToMeters),
                                 SolarMeshUtil.OutwardNormal(combined)));
                             meshes.Add(combined);

@@ -7,7 +7,6 @@ using Grasshopper.Kernel.Types;
 using Rhino;
 using Rhino.Display;
 using Rhino.Geometry;
-using Facet.Solar.Core;
 using RhinoPropertySync.Licensing;
 
 /// <summary>

@@ -1,6 +1,7 @@
 namespace RhinoPropertySync;
 
 using System;
+using Grasshopper;
 using Grasshopper.Kernel;
 using Grasshopper.Kernel.Data;
 using Grasshopper.Kernel.Types;

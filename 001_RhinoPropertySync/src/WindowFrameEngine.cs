@@ -161,6 +161,7 @@ namespace RhinoPropertySync
             }
 
             var frameBands = new List<Brep>();
+            var glassPieces = new List<Brep>();
             foreach (Brep piece in pieces)
             {
                 if (piece == null) continue;
@@ -177,10 +178,13 @@ namespace RhinoPropertySync
                     if (region.inward && c != PointContainment.Inside) { inGlass = false; break; }
                     if (!region.inward && c == PointContainment.Inside) { inGlass = false; break; }
                 }
-                if (inGlass) glassOut.Add(piece);
+                if (inGlass) glassPieces.Add(piece);
                 else frameBands.Add(piece);
             }
+            // The pieces become glass only once the part is framed; a failed part is passed
+            // through whole by BuildAll.
             if (frameBands.Count == 0) { note = "Split produced no frame band."; return false; }
+            glassOut.AddRange(glassPieces);
 
             // 5. Each band is thickened by depth, centered on the surface.
             Brep[] bandJoin = Brep.JoinBreps(frameBands, Math.Max(tol * 10, 1e-6)) ?? frameBands.ToArray();

@@ -4,14 +4,12 @@ using System.Globalization;
 using Facet.Solar;
 using Facet.Solar.Analysis;
 using Facet.Solar.Geometry;
-using Facet.Solar.Materials;
 using Grasshopper.Kernel;
 using Grasshopper.Kernel.Special;
 using Grasshopper.Kernel.Types;
 using Rhino;
 using Rhino.DocObjects;
 using Rhino.Geometry;
-using RhinoPropertySync.FacadeOptimizer;
 
 namespace RhinoPropertySync.Solar;
 
