@@ -261,7 +261,7 @@ namespace RhinoPropertySync
 
         /// <summary>
         /// Builds a piecewise-linear map from source s to target arc length as matching knot
-        /// arrays. Stretch scales 0..Ls onto 0..Lt; Fit keeps unit scale; otherwise occupied spans
+        /// arrays. Stretch scales 0..Ls onto 0..Lt; RigidStart keeps unit scale; otherwise occupied spans
         /// keep unit scale and only the gaps stretch or shrink.
         /// </summary>
         internal static void BuildMapping(FlowFitMode fit, List<Interval> occupied, double Ls, double Lt, out double[] src, out double[] dst)

@@ -71,7 +71,7 @@ namespace GH_IO.Serialization
     }
 
     // One stored value: its type tag and its invariant text.
-    public sealed class GH_Item
+    internal sealed class GH_Item
     {
         public GH_Item(string name, int index, string type, string text)
         {

@@ -63,7 +63,7 @@ namespace Rhino.Geometry
                 var loops = piece.Select(r => (Curve)new PolylineCurve(r.Concat(new[] { r[0] }).Select(q => plane.PointAt(q.X, q.Y)))).ToList();
                 var b = new Brep { _joinTolerance = _joinTolerance };
                 if (!AddPlanarRegion(b, loops, tol)) return new Brep[0];
-                result.Add(CopyUserStringsTo(b));
+                result.Add(b);
             }
             return result.ToArray();
         }
@@ -360,7 +360,6 @@ namespace Rhino.Geometry
         public double AngleToleranceRadians { get; set; } = RhinoMath.DefaultAngleTolerance;
         public bool ClosedSweep { get; set; }
         public bool GlobalShapeBlending { get; set; }
-        public bool MiterlessCorners { get; set; }
 
         public Brep[] PerformSweep(Curve rail, Curve crossSection)
         {

@@ -62,7 +62,6 @@ namespace Rhino.Geometry
 
         public bool IsSolid => _faces.Count > 0 && _edges.Count > 0 && _edges.All(e => e.Valence == EdgeAdjacency.Interior);
 
-        public bool IsManifold => _edges.All(e => e.Valence != EdgeAdjacency.NonManifold);
 
         public bool IsSurface => _faces.Count == 1;
 
@@ -249,7 +248,7 @@ namespace Rhino.Geometry
         {
             var copy = new Brep { _joinTolerance = _joinTolerance };
             foreach (BrepFace f in _faces) copy.CopyFace(f);
-            return CopyUserStringsTo(copy);
+            return copy;
         }
 
         public Brep DuplicateBrep() => (Brep)Duplicate();
@@ -620,7 +619,7 @@ namespace Rhino.Geometry
         internal static Brep ExtrudeCurve(Curve profile, Vector3d path, bool cap)
         {
             if (profile == null || path.IsTiny()) return null;
-            Curve p = profile.DuplicateCurve();
+            Curve p = Simplified(profile);
             if (p.IsClosed && p.ClosedCurveOrientation(path) == CurveOrientation.Clockwise) p.Reverse();
             double size = Math.Max(p.GetBoundingBox(false).Diagonal.Length, path.Length);
             var b = new Brep { _joinTolerance = size * 1e-9 };
@@ -658,8 +657,16 @@ namespace Rhino.Geometry
         }
 
         // A planar region (outer loop, then holes) pushed along a vector into a closed solid facing outward.
+        // Straight runs through collinear points become single edges, so each makes one side face.
+        private static Curve Simplified(Curve c)
+        {
+            if (c.TryGetPolyline(out Polyline run) && run.MergeColinearSegments(RhinoMath.SqrtEpsilon, true) > 0) return new PolylineCurve(run);
+            return c.DuplicateCurve();
+        }
+
         internal static Brep ExtrudeLoops(IList<Curve> loops, Vector3d path)
         {
+            loops = loops.Select(Simplified).ToList();
             Brep outer = ExtrudeCurve(loops[0], path, true);
             if (outer == null || loops.Count == 1) return outer;
             var b = new Brep { _joinTolerance = outer._joinTolerance };
@@ -910,11 +917,6 @@ namespace Rhino.Geometry
                 foreach (BrepFace f in b._faces) all.CopyFace(f);
             return all;
         }
-
-        // Solid unions and differences are modelling the stand-in does not do: they fail as the host does.
-        public static Brep[] CreateBooleanUnion(IEnumerable<Brep> breps, double tolerance) => null;
-
-        public static Brep[] CreateBooleanDifference(IEnumerable<Brep> firstSet, IEnumerable<Brep> secondSet, double tolerance) => null;
     }
 
     public class BrepFace : Surface
@@ -944,8 +946,6 @@ namespace Rhino.Geometry
             SurfaceIndex = surfaceIndex;
             return true;
         }
-
-        public bool ShrinkFace() => true;
 
         public override bool IsValid => UnderlyingSurface().IsValid;
         public override Interval Domain(int direction) => UnderlyingSurface().Domain(direction);
@@ -1171,10 +1171,6 @@ namespace Rhino.Geometry
 
         public int VertexIndex { get; }
 
-        public int[] EdgeIndices()
-        {
-            return _brep._edges.Where(e => e.StartVertex == this || e.EndVertex == this).Select(e => e.EdgeIndex).ToArray();
-        }
     }
 
     public class BrepLoop

@@ -31,8 +31,6 @@ namespace Rhino.Collections
             for (int i = 0; i < Count; i++) this[i] = xform * this[i];
         }
 
-        public int ClosestIndex(Point3d testPoint) => ClosestIndexInList(this, testPoint);
-
         public static int ClosestIndexInList(IList<Point3d> list, Point3d testPoint)
         {
             int best = -1;
@@ -45,11 +43,5 @@ namespace Rhino.Collections
             return best;
         }
 
-        public static Point3d ClosestPointInList(IEnumerable<Point3d> list, Point3d testPoint)
-        {
-            var l = list.ToList();
-            int i = ClosestIndexInList(l, testPoint);
-            return i < 0 ? Point3d.Unset : l[i];
-        }
     }
 }

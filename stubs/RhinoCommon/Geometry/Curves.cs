@@ -52,7 +52,7 @@ namespace Rhino.Geometry
         Both = 3
     }
 
-    public abstract class Curve : GeometryBase
+    public abstract partial class Curve : GeometryBase
     {
         private static readonly double[] GaussX = { -0.9061798459386640, -0.5384693101056831, 0.0, 0.5384693101056831, 0.9061798459386640 };
         private static readonly double[] GaussW = { 0.2369268850561891, 0.4786286704993665, 0.5688888888888889, 0.4786286704993665, 0.2369268850561891 };
@@ -63,7 +63,6 @@ namespace Rhino.Geometry
 
         public abstract Point3d PointAt(double t);
 
-        public virtual int Dimension => 3;
 
         // Parameters where the curve may kink or change piece (knots, vertices, segment joints), ends included.
         internal virtual double[] SpanBreaks()
@@ -150,13 +149,6 @@ namespace Rhino.Geometry
             return plane.IsValid;
         }
 
-        public bool PerpendicularFrameAt(double t, out Plane plane)
-        {
-            Vector3d z = TangentAt(t);
-            plane = new Plane(PointAt(t), z);
-            return plane.IsValid;
-        }
-
         public virtual bool IsClosed
         {
             get
@@ -168,9 +160,6 @@ namespace Rhino.Geometry
             }
         }
 
-        public virtual bool IsPeriodic => false;
-
-        public bool IsClosable(double tolerance) => !IsClosed && PointAtStart.DistanceTo(PointAtEnd) <= tolerance;
 
         // Points that characterise the curve's shape (control points, vertices, samples).
         internal virtual IEnumerable<Point3d> ShapePoints() => SampleParameters().Select(PointAt);
@@ -187,8 +176,6 @@ namespace Rhino.Geometry
                 if (line.DistanceTo(PointAt(t), true) > tolerance) return false;
             return true;
         }
-
-        public virtual bool IsPolyline() => TryGetPolyline(out _);
 
         public virtual bool TryGetPolyline(out Polyline polyline)
         {
@@ -458,14 +445,6 @@ namespace Rhino.Geometry
 
         public bool NormalizedLengthParameter(double s, out double t, double fractionalTolerance) => NormalizedLengthParameter(s, out t);
 
-        public double[] NormalizedLengthParameters(double[] s, double absoluteTolerance)
-        {
-            var r = new double[s.Length];
-            for (int i = 0; i < s.Length; i++)
-                if (!NormalizedLengthParameter(s[i], out r[i])) return null;
-            return r;
-        }
-
         // Parameter at an arc length from the start: the span holding it, then bisection inside it.
         internal virtual bool SolveLength(double length, out double t)
         {
@@ -718,7 +697,13 @@ namespace Rhino.Geometry
         {
             if (!IsInPlane(plane, Math.Max(tolerance, RhinoMath.SqrtEpsilon) * 10)) return null;
             if (distance == 0) return new[] { DuplicateCurve() };
-            if (TryGetPolyline(out Polyline pl)) return OffsetPolyline(pl, plane, distance);
+            if (TryGetPolyline(out Polyline pl))
+            {
+                // Short and collinear pieces carry no direction worth offsetting.
+                pl.DeleteShortSegments(Math.Max(tolerance, RhinoMath.ZeroTolerance));
+                pl.MergeColinearSegments(RhinoMath.SqrtEpsilon, true);
+                return OffsetPolyline(pl, plane, distance);
+            }
             if (this is ArcCurve ac)
             {
                 Arc a = ac.Arc;
@@ -861,16 +846,34 @@ namespace Rhino.Geometry
             return NurbsCurve.Interpolate(points, degree);
         }
 
-        // Region booleans of curves are modelling the stand-in does not do: they fail as the host does.
-        public static Curve[] CreateBooleanUnion(IEnumerable<Curve> curves, double tolerance) => new Curve[0];
-
-        public static Curve[] CreateBooleanIntersection(Curve curveA, Curve curveB, double tolerance) => new Curve[0];
-
-        public static Curve[] CreateBooleanDifference(Curve curveA, Curve curveB, double tolerance) => new Curve[0];
-
+        // Two straight curves only: an arc of the radius tangent to both, the lines cut back to it. Other curves
+        // give nothing, as a failed host fillet does.
         public static Curve[] CreateFilletCurves(Curve curve0, Point3d point0, Curve curve1, Point3d point1, double radius, bool join, bool trim, bool arcExtension, double tolerance, double angleTolerance)
         {
-            return new Curve[0];
+            double tol = Math.Max(tolerance, RhinoMath.ZeroTolerance);
+            if (curve0 == null || curve1 == null || radius <= 0 || !curve0.IsLinear(tol) || !curve1.IsLinear(tol)) return new Curve[0];
+            var l0 = new Line(curve0.PointAtStart, curve0.PointAtEnd);
+            var l1 = new Line(curve1.PointAtStart, curve1.PointAtEnd);
+            if (!Intersect.Intersection.LineLine(l0, l1, out double a, out double b, 0, false)) return new Curve[0];
+            Point3d corner = l0.PointAt(a);
+            if (corner.DistanceTo(l1.PointAt(b)) > tol) return new Curve[0];
+            // Each line keeps the part on the side of its pick point.
+            Point3d far0 = (point0 - corner) * (l0.From - corner) >= (point0 - corner) * (l0.To - corner) ? l0.From : l0.To;
+            Point3d far1 = (point1 - corner) * (l1.From - corner) >= (point1 - corner) * (l1.To - corner) ? l1.From : l1.To;
+            Vector3d u0 = far0 - corner, u1 = far1 - corner;
+            if (!u0.Unitize() || !u1.Unitize()) return new Curve[0];
+            double half = 0.5 * Vector3d.VectorAngle(u0, u1);
+            if (half <= angleTolerance * 0.5 || Math.PI / 2 - half <= 1e-12) return new Curve[0];
+            double d = radius / Math.Tan(half);
+            if (d > corner.DistanceTo(far0) + tol || d > corner.DistanceTo(far1) + tol) return new Curve[0];
+            Point3d t0 = corner + u0 * d, t1 = corner + u1 * d;
+            var arc = new ArcCurve(new Arc(t0, -u0, t1));
+            if (!trim) return new Curve[] { arc };
+            var pieces = new List<Curve>();
+            if (far0.DistanceTo(t0) > tol) pieces.Add(new LineCurve(far0, t0));
+            pieces.Add(arc);
+            if (t1.DistanceTo(far1) > tol) pieces.Add(new LineCurve(t1, far1));
+            return join ? JoinCurves(pieces, tol) : pieces.ToArray();
         }
 
         internal virtual bool MorphControlPoints(SpaceMorph morph) => false;
@@ -913,7 +916,7 @@ namespace Rhino.Geometry
         // A cubic through samples of the curve, kept only when it stays within the tolerance.
         public Curve Fit(int degree, double fitTolerance, double angleTolerance)
         {
-            var ts = SampleParameters(Math.Max(4, SamplesPerSpan));
+            var ts = SampleParameters(Math.Max(32, SamplesPerSpan));
             Curve fit = NurbsCurve.Interpolate(ts.Select(PointAt), degree);
             if (fit == null) return null;
             double tol = fitTolerance > 0 ? fitTolerance : RhinoMath.SqrtEpsilon;
@@ -1054,7 +1057,7 @@ namespace Rhino.Geometry
             return true;
         }
 
-        public override GeometryBase Duplicate() => CopyUserStringsTo(new LineCurve(_line, _domain.T0, _domain.T1));
+        public override GeometryBase Duplicate() => new LineCurve(_line, _domain.T0, _domain.T1);
     }
 
     public class PolylineCurve : Curve
@@ -1281,7 +1284,7 @@ namespace Rhino.Geometry
             return true;
         }
 
-        public override GeometryBase Duplicate() => CopyUserStringsTo(new PolylineCurve(_points, _params));
+        public override GeometryBase Duplicate() => new PolylineCurve(_points, _params);
     }
 
     public class ArcCurve : Curve
@@ -1301,7 +1304,6 @@ namespace Rhino.Geometry
 
         public Arc Arc => _arc;
         public double Radius => _arc.Radius;
-        public double AngleRadians => _arc.Angle;
         public bool IsCompleteCircle => _arc.IsCircle;
 
         public override Interval Domain
@@ -1402,7 +1404,7 @@ namespace Rhino.Geometry
             return nc;
         }
 
-        public override GeometryBase Duplicate() => CopyUserStringsTo(new ArcCurve(_arc, _domain.T0, _domain.T1));
+        public override GeometryBase Duplicate() => new ArcCurve(_arc, _domain.T0, _domain.T1);
     }
 
     // A chain of curves joined end to start; its domain runs through the segments in order.
@@ -1412,8 +1414,6 @@ namespace Rhino.Geometry
         private readonly List<double> _breaks = new List<double> { 0.0 };
 
         public int SegmentCount => _segments.Count;
-
-        public Curve SegmentCurve(int index) => _segments[index];
 
         public bool Append(Curve curve) => AppendSegment(curve);
 
@@ -1621,7 +1621,7 @@ namespace Rhino.Geometry
             var pc = new PolyCurve();
             foreach (Curve s in _segments) pc.AppendSegment(s.DuplicateCurve());
             pc.Domain = Domain;
-            return CopyUserStringsTo(pc);
+            return pc;
         }
     }
 }

@@ -2,7 +2,6 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using System.Collections.Specialized;
 using System.Linq;
 using Rhino.DocObjects;
 
@@ -10,11 +9,8 @@ namespace Rhino.Geometry
 {
     public abstract class GeometryBase : IDisposable
     {
-        private NameValueCollection _userStrings = new NameValueCollection();
-
         public virtual ObjectType ObjectType => (ObjectType)0;
         public virtual bool IsValid => true;
-        public bool IsDocumentControlled => false;
         public bool Disposed { get; private set; }
         public virtual bool HasBrepForm => false;
 
@@ -52,36 +48,6 @@ namespace Rhino.Geometry
 
         public abstract GeometryBase Duplicate();
 
-        public GeometryBase DuplicateShallow() => Duplicate();
-
-        internal T CopyUserStringsTo<T>(T other) where T : GeometryBase
-        {
-            other._userStrings = new NameValueCollection(_userStrings);
-            return other;
-        }
-
-        public bool SetUserString(string key, string value)
-        {
-            if (key == null) return false;
-            if (value == null) _userStrings.Remove(key);
-            else _userStrings[key] = value;
-            return true;
-        }
-
-        public string GetUserString(string key) => key == null ? null : _userStrings[key];
-
-        public NameValueCollection GetUserStrings() => new NameValueCollection(_userStrings);
-
-        public int UserStringCount => _userStrings.Count;
-
-        public bool DeleteUserString(string key) => SetUserString(key, null);
-
-        public void DeleteAllUserStrings() => _userStrings.Clear();
-
-        public bool MakeDeformable() => true;
-
-        public bool IsDeformable => true;
-
         public void Dispose()
         {
             Disposed = true;
@@ -117,7 +83,6 @@ namespace Rhino.Geometry
 
         public static ComponentIndex Unset => new ComponentIndex(ComponentIndexType.InvalidType, -1);
 
-        public bool IsUnset() => ComponentIndexType == ComponentIndexType.InvalidType && Index == -1;
     }
 
     public class Point : GeometryBase
@@ -142,7 +107,7 @@ namespace Rhino.Geometry
             yield return Location;
         }
 
-        public override GeometryBase Duplicate() => CopyUserStringsTo(new Point(Location));
+        public override GeometryBase Duplicate() => new Point(Location);
     }
 
     public class PointCloudItem
@@ -202,7 +167,7 @@ namespace Rhino.Geometry
 
         internal override IEnumerable<Point3d> BoundingPoints() => _items.Select(i => i.Location);
 
-        public override GeometryBase Duplicate() => CopyUserStringsTo(new PointCloud(GetPoints()));
+        public override GeometryBase Duplicate() => new PointCloud(GetPoints());
 
         public IEnumerator<PointCloudItem> GetEnumerator() => _items.GetEnumerator();
 

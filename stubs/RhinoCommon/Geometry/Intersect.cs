@@ -9,7 +9,6 @@ namespace Rhino.Geometry.Intersect
     public class IntersectionEvent
     {
         public bool IsPoint { get; internal set; }
-        public bool IsOverlap => !IsPoint;
         public Point3d PointA { get; internal set; }
         public Point3d PointA2 { get; internal set; }
         public Point3d PointB { get; internal set; }
@@ -185,8 +184,12 @@ namespace Rhino.Geometry.Intersect
                 while (j + 1 < ts.Count && d[j + 1] <= tol) j++;
                 if (j > i)
                 {
-                    double t0 = i > 0 ? Boundary(curve, brep, ts[i - 1], ts[i], tol) : ts[i];
-                    double t1 = j + 1 < ts.Count ? Boundary(curve, brep, ts[j + 1], ts[j], tol) : ts[j];
+                    // The ends are found at the distance the curve keeps along the overlap, not at the tolerance.
+                    double along = 0;
+                    for (int k = i; k <= j; k++) along = Math.Max(along, d[k]);
+                    double edgeTol = Math.Min(tol, Math.Max(1e-9, 2 * along));
+                    double t0 = i > 0 ? Boundary(curve, brep, ts[i - 1], ts[i], edgeTol) : ts[i];
+                    double t1 = j + 1 < ts.Count ? Boundary(curve, brep, ts[j + 1], ts[j], edgeTol) : ts[j];
                     Curve piece = curve.Trim(t0, t1);
                     if (piece != null && piece.GetLength() > tol) overlaps.Add(piece);
                 }

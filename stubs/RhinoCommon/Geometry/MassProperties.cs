@@ -14,7 +14,6 @@ namespace Rhino.Geometry
 
         public double Area { get; }
         public Point3d Centroid { get; }
-        public double AreaError => 0.0;
 
         public void Dispose() { }
 
@@ -92,7 +91,6 @@ namespace Rhino.Geometry
 
         public double Volume { get; }
         public Point3d Centroid { get; }
-        public double VolumeError => 0.0;
 
         public void Dispose() { }
 

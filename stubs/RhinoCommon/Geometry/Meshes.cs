@@ -41,7 +41,6 @@ namespace Rhino.Geometry
         public static MeshingParameters Default => new MeshingParameters { GridMinCount = 8 };
         public static MeshingParameters FastRenderMesh => new MeshingParameters { GridMinCount = 4 };
         public static MeshingParameters QualityRenderMesh => new MeshingParameters { GridMinCount = 16 };
-        public static MeshingParameters Minimal => new MeshingParameters { GridMinCount = 2 };
 
         public int GridMinCount { get; set; } = 8;
         public int GridMaxCount { get; set; }
@@ -53,7 +52,6 @@ namespace Rhino.Geometry
         public bool RefineGrid { get; set; } = true;
         public double GridAngle { get; set; }
         public double GridAspectRatio { get; set; }
-        public double RefineAngle { get; set; }
         public double RelativeTolerance { get; set; }
         public double GridAmplification { get; set; } = 1.0;
         public bool ComputeCurvature { get; set; }
@@ -223,7 +221,6 @@ namespace Rhino.Geometry
             return groups.Values.ToArray();
         }
 
-        public int DisjointMeshCount => SplitDisjointPieces().Length;
 
         public void Flip(bool vertexNormals, bool faceNormals, bool faceOrientation)
         {
@@ -237,14 +234,6 @@ namespace Rhino.Geometry
                 for (int i = 0; i < _normals.Count; i++) _normals[i] = new Vector3f(-_normals[i].X, -_normals[i].Y, -_normals[i].Z);
             if (faceNormals)
                 for (int i = 0; i < _faceNormals.Count; i++) _faceNormals[i] = new Vector3f(-_faceNormals[i].X, -_faceNormals[i].Y, -_faceNormals[i].Z);
-        }
-
-        public bool UnifyNormals() => true;
-
-        public void RebuildNormals()
-        {
-            _faceNormals.Clear();
-            Normals.ComputeNormals();
         }
 
         // Triangles of the mesh (quads split A-B-C, A-C-D).
@@ -340,7 +329,7 @@ namespace Rhino.Geometry
             m._normals.AddRange(_normals);
             m._faceNormals.AddRange(_faceNormals);
             m._colors.AddRange(_colors);
-            return CopyUserStringsTo(m);
+            return m;
         }
 
         // ---- meshing ----
@@ -420,12 +409,6 @@ namespace Rhino.Geometry
         {
             if (boundary == null || !boundary.IsClosed || !boundary.TryGetPlane(out Plane plane, Math.Max(tolerance, RhinoMath.SqrtEpsilon))) return null;
             return TriangulatePlanar(new List<Curve> { boundary }, plane, parameters ?? MeshingParameters.Default);
-        }
-
-        public static Mesh CreateFromClosedPolyline(Polyline polyline)
-        {
-            if (polyline == null || !polyline.IsClosed) return null;
-            return CreateFromPlanarBoundary(new PolylineCurve(polyline), MeshingParameters.Default, RhinoMath.SqrtEpsilon);
         }
 
         public static Mesh CreateFromSubD(SubD subd, int displayDensity) => null;
@@ -596,11 +579,6 @@ namespace Rhino.Geometry.Collections
             return _mesh._vertices.Count - 1;
         }
 
-        public void AddVertices(IEnumerable<Point3d> vertices)
-        {
-            foreach (Point3d p in vertices) Add(p);
-        }
-
         public bool SetVertex(int index, Point3d vertex)
         {
             _mesh._vertices[index] = vertex;
@@ -609,13 +587,7 @@ namespace Rhino.Geometry.Collections
 
         public bool SetVertex(int index, double x, double y, double z) => SetVertex(index, new Point3d(x, y, z));
 
-        public Point3d[] ToPoint3dArray() => _mesh._vertices.ToArray();
-
-        public Point3f[] ToPoint3fArray() => _mesh._vertices.Select(p => (Point3f)p).ToArray();
-
         public void Clear() => _mesh._vertices.Clear();
-
-        public bool CombineIdentical(bool ignoreNormals, bool ignoreAdditional) => true;
 
         public IEnumerator<Point3f> GetEnumerator() => _mesh._vertices.Select(p => (Point3f)p).GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
@@ -631,7 +603,6 @@ namespace Rhino.Geometry.Collections
         }
 
         public int Count => _mesh._faces.Count;
-        public int QuadCount => _mesh._faces.Count(f => f.IsQuad);
         public int TriangleCount => _mesh._faces.Count(f => f.IsTriangle);
 
         public MeshFace this[int index]
@@ -648,28 +619,6 @@ namespace Rhino.Geometry.Collections
         {
             _mesh._faces.Add(face);
             return _mesh._faces.Count - 1;
-        }
-
-        public MeshFace GetFace(int index) => _mesh._faces[index];
-
-        public Point3d GetFaceCenter(int faceIndex)
-        {
-            MeshFace f = _mesh._faces[faceIndex];
-            var v = _mesh._vertices;
-            return f.IsQuad ? (v[f.A] + v[f.B] + v[f.C] + v[f.D]) / 4.0 : (v[f.A] + v[f.B] + v[f.C]) / 3.0;
-        }
-
-        public bool ConvertQuadsToTriangles()
-        {
-            var faces = _mesh._faces.ToList();
-            _mesh._faces.Clear();
-            foreach (MeshFace f in faces)
-            {
-                _mesh._faces.Add(new MeshFace(f.A, f.B, f.C));
-                if (f.IsQuad) _mesh._faces.Add(new MeshFace(f.A, f.C, f.D));
-            }
-            _mesh._faceNormals.Clear();
-            return true;
         }
 
         public void Clear() => _mesh._faces.Clear();
@@ -705,12 +654,6 @@ namespace Rhino.Geometry.Collections
         {
             _mesh._normals.Add(normal);
             return _mesh._normals.Count - 1;
-        }
-
-        public bool SetNormal(int index, Vector3d normal)
-        {
-            _mesh._normals[index] = (Vector3f)normal;
-            return true;
         }
 
         // Area-weighted average of the faces around each vertex.
@@ -787,19 +730,6 @@ namespace Rhino.Geometry.Collections
         }
 
         public int Add(int red, int green, int blue) => Add(Color.FromArgb(red, green, blue));
-
-        public bool SetColor(int index, Color color)
-        {
-            _mesh._colors[index] = color;
-            return true;
-        }
-
-        public bool CreateMonotoneMesh(Color baseColor)
-        {
-            _mesh._colors.Clear();
-            foreach (Point3d _ in _mesh._vertices) _mesh._colors.Add(baseColor);
-            return true;
-        }
 
         public void Clear() => _mesh._colors.Clear();
 

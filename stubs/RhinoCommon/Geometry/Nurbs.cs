@@ -202,7 +202,6 @@ namespace Rhino.Geometry
         }
 
         public int Degree => _degree;
-        public int Order => _degree + 1;
         public bool IsRational => _cps.Any(p => Math.Abs(p.W - 1.0) > 1e-12);
         public int SpanCount => _knots.Distinct().Count() - 1;
         public NurbsCurvePointList Points => new NurbsCurvePointList(this);
@@ -334,7 +333,7 @@ namespace Rhino.Geometry
             return true;
         }
 
-        public override GeometryBase Duplicate() => CopyUserStringsTo(new NurbsCurve(_degree, (double[])_knots.Clone(), (Point4d[])_cps.Clone()));
+        public override GeometryBase Duplicate() => new NurbsCurve(_degree, (double[])_knots.Clone(), (Point4d[])_cps.Clone());
 
         public static NurbsCurve Create(bool periodic, int degree, IEnumerable<Point3d> points)
         {
@@ -357,8 +356,6 @@ namespace Rhino.Geometry
             var rk = Enumerable.Range(0, cps.Length).Select(i => (double)i).ToArray();
             return new NurbsCurve(1, cps, rk);
         }
-
-        public static NurbsCurve CreateFromCircle(Circle circle) => CreateFromArc(new Arc(circle, 2 * Math.PI));
 
         // Rational quadratic pieces of at most a quarter turn each.
         public static NurbsCurve CreateFromArc(Arc arc)
@@ -556,8 +553,6 @@ namespace Rhino.Geometry
         public NurbsSurfacePointList Points => new NurbsSurfacePointList(this);
         public NurbsSurfaceKnotList KnotsU => new NurbsSurfaceKnotList(this, 0);
         public NurbsSurfaceKnotList KnotsV => new NurbsSurfaceKnotList(this, 1);
-        public int OrderU => _degreeU + 1;
-        public int OrderV => _degreeV + 1;
         public bool IsRational => _cps.Cast<Point4d>().Any(p => Math.Abs(p.W - 1.0) > 1e-12);
 
         public override int Degree(int direction) => direction == 0 ? _degreeU : _degreeV;
@@ -690,7 +685,7 @@ namespace Rhino.Geometry
 
         public override GeometryBase Duplicate()
         {
-            return CopyUserStringsTo(new NurbsSurface(_degreeU, _degreeV, (double[])_knotsU.Clone(), (double[])_knotsV.Clone(), (Point4d[,])_cps.Clone()));
+            return new NurbsSurface(_degreeU, _degreeV, (double[])_knotsU.Clone(), (double[])_knotsV.Clone(), (Point4d[,])_cps.Clone());
         }
     }
 }
@@ -738,8 +733,6 @@ namespace Rhino.Geometry.Collections
             return true;
         }
 
-        public Polyline ControlPolygon() => new Polyline(_curve._cps.Select(p => p.Euclidean));
-
         public IEnumerator<ControlPoint> GetEnumerator()
         {
             for (int i = 0; i < Count; i++) yield return this[i];
@@ -765,8 +758,6 @@ namespace Rhino.Geometry.Collections
             get { return _curve._knots[index + 1]; }
             set { _curve._knots[index + 1] = value; }
         }
-
-        public int KnotMultiplicity(int index) => NurbsMath.Multiplicity(_curve._knots, this[index]) - (index == 0 || index == Count - 1 ? 1 : 0);
 
         public bool InsertKnot(double value) => InsertKnot(value, 1);
 

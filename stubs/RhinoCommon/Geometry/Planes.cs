@@ -62,13 +62,8 @@ namespace Rhino.Geometry
         public Vector3d YAxis { get { return _y; } set { _y = value; } }
         public Vector3d ZAxis { get { return _z; } set { _z = value; } }
         public Vector3d Normal => _z;
-        public double OriginX => Origin.X;
-        public double OriginY => Origin.Y;
-        public double OriginZ => Origin.Z;
 
         public static Plane WorldXY => new Plane(Point3d.Origin, Vector3d.XAxis, Vector3d.YAxis);
-        public static Plane WorldYZ => new Plane(Point3d.Origin, Vector3d.YAxis, Vector3d.ZAxis);
-        public static Plane WorldZX => new Plane(Point3d.Origin, Vector3d.ZAxis, Vector3d.XAxis);
 
         public static Plane Unset
         {
@@ -116,13 +111,6 @@ namespace Rhino.Geometry
         }
 
         public double DistanceTo(Point3d testPoint) => (testPoint - Origin) * _z;
-
-        public double ValueAt(Point3d p) => DistanceTo(p);
-
-        public double[] GetPlaneEquation()
-        {
-            return new[] { _z.X, _z.Y, _z.Z, -(_z * (Vector3d)Origin) };
-        }
 
         public void Flip()
         {
@@ -266,7 +254,6 @@ namespace Rhino.Geometry
             }
         }
 
-        public bool IsIdentity => this == Identity;
 
         public static Transform Translation(Vector3d motion) => Translation(motion.X, motion.Y, motion.Z);
 
@@ -360,15 +347,6 @@ namespace Rhino.Geometry
             return p;
         }
 
-        public static Transform Shear(Plane plane, Vector3d x, Vector3d y, Vector3d z)
-        {
-            var s = Identity;
-            s.M00 = x.X; s.M10 = x.Y; s.M20 = x.Z;
-            s.M01 = y.X; s.M11 = y.Y; s.M21 = y.Z;
-            s.M02 = z.X; s.M12 = z.Y; s.M22 = z.Z;
-            return FromLocal(plane) * s * ToLocal(plane);
-        }
-
         // Plane coordinates to world.
         private static Transform FromLocal(Plane plane)
         {
@@ -422,23 +400,6 @@ namespace Rhino.Geometry
             for (int i = 0; i < 4; i++)
                 for (int j = 0; j < 4; j++) inverseTransform[i, j] = a[i, 4 + j];
             return true;
-        }
-
-        public Transform Transpose()
-        {
-            var t = new Transform();
-            for (int i = 0; i < 4; i++)
-                for (int j = 0; j < 4; j++) t[i, j] = this[j, i];
-            return t;
-        }
-
-        public double Determinant
-        {
-            get
-            {
-                double a = M00 * (M11 * M22 - M12 * M21) - M01 * (M10 * M22 - M12 * M20) + M02 * (M10 * M21 - M11 * M20);
-                return a;
-            }
         }
 
         public static Transform Multiply(Transform a, Transform b) => a * b;

@@ -158,7 +158,6 @@ namespace Rhino.Geometry
         public double SquareLength => X * X + Y * Y + Z * Z;
         public bool IsValid => RhinoMath.IsValidDouble(X) && RhinoMath.IsValidDouble(Y) && RhinoMath.IsValidDouble(Z);
         public bool IsZero => X == 0 && Y == 0 && Z == 0;
-        public bool IsUnitVector => IsValid && Math.Abs(Length - 1.0) <= RhinoMath.SqrtEpsilon;
 
         public double this[int index]
         {
@@ -218,10 +217,10 @@ namespace Rhino.Geometry
         {
             double la = Length, lb = other.Length;
             if (la <= 0 || lb <= 0) return 0;
-            double c = (this * other) / (la * lb), cosTol = Math.Cos(angleTolerance);
-            if (c >= cosTol) return 1;
-            if (c <= -cosTol) return -1;
-            return 0;
+            // The cross product keeps small angles accurate.
+            double sin = CrossProduct(this, other).Length / (la * lb);
+            if (sin > Math.Sin(Math.Min(angleTolerance, Math.PI / 2))) return 0;
+            return this * other >= 0 ? 1 : -1;
         }
 
         public bool IsPerpendicularTo(Vector3d other) => IsPerpendicularTo(other, RhinoMath.DefaultAngleTolerance);
@@ -247,7 +246,6 @@ namespace Rhino.Geometry
         public static Vector3d Multiply(Vector3d a, double t) => a * t;
         public static Vector3d Add(Vector3d a, Vector3d b) => a + b;
         public static Vector3d Subtract(Vector3d a, Vector3d b) => a - b;
-        public static Vector3d Negate(Vector3d a) => -a;
 
         public static double VectorAngle(Vector3d a, Vector3d b)
         {
@@ -360,8 +358,6 @@ namespace Rhino.Geometry
         public double Length => T1 - T0;
         public bool IsValid => RhinoMath.IsValidDouble(T0) && RhinoMath.IsValidDouble(T1);
         public bool IsIncreasing => IsValid && T0 < T1;
-        public bool IsDecreasing => IsValid && T0 > T1;
-        public bool IsSingleton => IsValid && T0 == T1;
 
         public double ParameterAt(double normalizedParameter) => T0 + normalizedParameter * (T1 - T0);
 
@@ -375,8 +371,6 @@ namespace Rhino.Geometry
 
         public bool IncludesParameter(double t, bool strict) => strict ? t > Min && t < Max : IncludesParameter(t);
 
-        public bool IncludesInterval(Interval interval) => IncludesParameter(interval.T0) && IncludesParameter(interval.T1);
-
         public void Swap()
         {
             double t = T0; T0 = T1; T1 = t;
@@ -387,11 +381,6 @@ namespace Rhino.Geometry
             double t = T0; T0 = -T1; T1 = -t;
         }
 
-        public void MakeIncreasing()
-        {
-            if (T0 > T1) Swap();
-        }
-
         public void Grow(double value)
         {
             if (!IsValid) { T0 = value; T1 = value; return; }
@@ -400,19 +389,6 @@ namespace Rhino.Geometry
         }
 
         public bool EpsilonEquals(Interval other, double epsilon) => Math.Abs(T0 - other.T0) <= epsilon && Math.Abs(T1 - other.T1) <= epsilon;
-
-        public static Interval FromIntersection(Interval a, Interval b)
-        {
-            double lo = Math.Max(a.Min, b.Min), hi = Math.Min(a.Max, b.Max);
-            return lo <= hi ? new Interval(lo, hi) : Unset;
-        }
-
-        public static Interval FromUnion(Interval a, Interval b)
-        {
-            if (!a.IsValid) return b;
-            if (!b.IsValid) return a;
-            return new Interval(Math.Min(a.Min, b.Min), Math.Max(a.Max, b.Max));
-        }
 
         public static bool operator ==(Interval a, Interval b) => a.T0 == b.T0 && a.T1 == b.T1;
         public static bool operator !=(Interval a, Interval b) => !(a == b);
@@ -541,18 +517,6 @@ namespace Rhino.Geometry
             {
                 new Point3d(a.X, a.Y, a.Z), new Point3d(b.X, a.Y, a.Z), new Point3d(b.X, b.Y, a.Z), new Point3d(a.X, b.Y, a.Z),
                 new Point3d(a.X, a.Y, b.Z), new Point3d(b.X, a.Y, b.Z), new Point3d(b.X, b.Y, b.Z), new Point3d(a.X, b.Y, b.Z),
-            };
-        }
-
-        public Line[] GetEdges()
-        {
-            Point3d[] c = GetCorners();
-            if (c == null) return null;
-            return new[]
-            {
-                new Line(c[0], c[1]), new Line(c[1], c[2]), new Line(c[2], c[3]), new Line(c[3], c[0]),
-                new Line(c[4], c[5]), new Line(c[5], c[6]), new Line(c[6], c[7]), new Line(c[7], c[4]),
-                new Line(c[0], c[4]), new Line(c[1], c[5]), new Line(c[2], c[6]), new Line(c[3], c[7]),
             };
         }
 

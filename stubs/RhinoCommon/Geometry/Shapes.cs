@@ -27,12 +27,6 @@ namespace Rhino.Geometry
 
         public Point3d From { get; set; }
         public Point3d To { get; set; }
-        public double FromX => From.X;
-        public double FromY => From.Y;
-        public double FromZ => From.Z;
-        public double ToX => To.X;
-        public double ToY => To.Y;
-        public double ToZ => To.Z;
 
         public static Line Unset => new Line(Point3d.Unset, Point3d.Unset);
 
@@ -134,17 +128,7 @@ namespace Rhino.Geometry
             }
         }
 
-        public bool IsClosedWithinTolerance(double tolerance) => Count >= 4 && this[0].DistanceTo(this[Count - 1]) <= tolerance;
-
         public Line SegmentAt(int index) => new Line(this[index], this[index + 1]);
-
-        public Line[] GetSegments()
-        {
-            if (Count < 2) return null;
-            var lines = new Line[Count - 1];
-            for (int i = 0; i < lines.Length; i++) lines[i] = SegmentAt(i);
-            return lines;
-        }
 
         public Point3d PointAt(double t)
         {
@@ -179,15 +163,6 @@ namespace Rhino.Geometry
         }
 
         public Point3d ClosestPoint(Point3d testPoint) => PointAt(ClosestParameter(testPoint));
-
-        public Point3d CenterPoint()
-        {
-            if (Count == 0) return Point3d.Unset;
-            int n = IsClosed ? Count - 1 : Count;
-            Point3d c = Point3d.Origin;
-            for (int i = 0; i < n; i++) c += this[i];
-            return c / n;
-        }
 
         public Polyline Duplicate() => new Polyline(this);
 
@@ -233,31 +208,10 @@ namespace Rhino.Geometry
             return removed;
         }
 
-        public int ReduceSegments(double tolerance)
-        {
-            int removed = 0;
-            for (int i = Count - 2; i >= 1; i--)
-            {
-                if (new Line(this[i - 1], this[i + 1]).DistanceTo(this[i], true) <= tolerance)
-                {
-                    RemoveAt(i);
-                    removed++;
-                }
-            }
-            return removed;
-        }
-
         public NurbsCurve ToNurbsCurve() => Count >= 2 ? NurbsCurve.CreateFromPolyline(this) : null;
 
         public PolylineCurve ToPolylineCurve() => Count >= 2 ? new PolylineCurve(this) : null;
 
-        public static Polyline CreateInscribedPolygon(Circle circle, int sideCount)
-        {
-            var pl = new Polyline();
-            if (sideCount < 3) return pl;
-            for (int i = 0; i <= sideCount; i++) pl.Add(circle.PointAt(2.0 * Math.PI * (i % sideCount) / sideCount));
-            return pl;
-        }
     }
 
     public struct Circle
@@ -420,13 +374,11 @@ namespace Rhino.Geometry
         public double StartAngle => AngleDomain.T0;
         public double EndAngle => AngleDomain.T1;
         public double Angle => AngleDomain.Length;
-        public double AngleDegrees => RhinoMath.ToDegrees(Angle);
         public double Diameter => 2 * Radius;
         public double Length => Math.Abs(Angle * Radius);
         public bool IsValid => Plane.IsValid && Radius > 0 && Angle > 0 && Angle <= 2 * Math.PI + RhinoMath.ZeroTolerance;
         public bool IsCircle => Math.Abs(Math.Abs(Angle) - 2 * Math.PI) <= RhinoMath.ZeroTolerance;
         public Point3d StartPoint => PointAt(StartAngle);
-        public Point3d MidPoint => PointAt(AngleDomain.Mid);
         public Point3d EndPoint => PointAt(EndAngle);
         public BoundingBox BoundingBox => GetBoundingBox();
 

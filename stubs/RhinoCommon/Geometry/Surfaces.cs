@@ -186,8 +186,6 @@ namespace Rhino.Geometry
             return new Extrusion(profile.DuplicateCurve(), direction, false);
         }
 
-        public static Surface CreateExtrusionToPoint(Curve profile, Point3d apexPoint) => null;
-
         public override GeometryBase Duplicate() => this;
     }
 
@@ -272,7 +270,7 @@ namespace Rhino.Geometry
             return ns;
         }
 
-        public override GeometryBase Duplicate() => CopyUserStringsTo(new PlaneSurface(_plane, _x, _y));
+        public override GeometryBase Duplicate() => new PlaneSurface(_plane, _x, _y);
     }
 
     // A clipping plane: a plane surface that remembers the viewports it clips.
@@ -286,12 +284,6 @@ namespace Rhino.Geometry
 
         public Guid[] ViewportIds() => _viewportIds.ToArray();
 
-        public bool AddClipViewport(Guid viewportId)
-        {
-            if (_viewportIds.Contains(viewportId)) return false;
-            _viewportIds.Add(viewportId);
-            return true;
-        }
     }
 
     // A profile curve swept straight along a vector: u follows the profile, v the path.
@@ -316,16 +308,7 @@ namespace Rhino.Geometry
             return new Extrusion(planarCurve.DuplicateCurve(), plane.ZAxis * height, cap);
         }
 
-        public bool IsCapped => _capped;
         public bool IsSolid => _capped && _profile.IsClosed;
-        public int CapCount => _capped ? 2 : 0;
-        public Point3d PathStart => _profile.PointAtStart;
-        public Point3d PathEnd => _profile.PointAtStart + _path;
-        public Vector3d PathTangent
-        {
-            get { Vector3d t = _path; t.Unitize(); return t; }
-        }
-
         internal Curve Profile => _profile;
         internal Vector3d Path => _path;
 
@@ -374,11 +357,11 @@ namespace Rhino.Geometry
         public Brep ToBrep(bool splitKinkyFaces)
         {
             var brep = Brep.ExtrudeCurve(_profile, _path, _capped);
-            return brep == null ? null : CopyUserStringsTo(brep);
+            return brep == null ? null : brep;
         }
 
         internal override bool MorphControlPoints(SpaceMorph morph) => false;
 
-        public override GeometryBase Duplicate() => CopyUserStringsTo(new Extrusion(_profile.DuplicateCurve(), _path, _capped));
+        public override GeometryBase Duplicate() => new Extrusion(_profile.DuplicateCurve(), _path, _capped);
     }
 }
