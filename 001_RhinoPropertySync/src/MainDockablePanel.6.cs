@@ -115,9 +115,22 @@ namespace RhinoPropertySync
                 // Reordering the items would invert the mapping.
                 dropLocation.SelectedIndex = zoneComponent.FromBottom ? 1 : 0;
 
-                // SetFromBottom records the undo step and expires the component, so the choice is
-                // kept and re-solved; an unchanged choice (a refresh) does nothing.
-                dropLocation.SelectedIndexChanged += (s, e) => zoneComponent.SetFromBottom(dropLocation.SelectedIndex == 1);
+                // The handler writes FromBottom, then schedules a new solution. The new solution is
+                // skipped while the document is already in the Process step.
+                dropLocation.SelectedIndexChanged += (s, e) =>
+                {
+                    zoneComponent.SetFromBottom(dropLocation.SelectedIndex == 1);
+                    GH_Document doc = zoneComponent.OnPingDocument();
+                    if (doc != null && doc.SolutionState != GH_ProcessStep.Process)
+                    {
+                        // NewSolution is marshalled onto Rhino's UI thread rather than called
+                        // inside the Eto event.
+                        RhinoApp.InvokeOnUiThread((Action)(() =>
+                        {
+                            doc.NewSolution(true, GH_SolutionMode.CommandLine);
+                        }));
+                    }
+                };
 
                 _controlMap[zoneComponent.InstanceGuid] = dropLocation;
                 AddControlRow(body, name, dropLocation);

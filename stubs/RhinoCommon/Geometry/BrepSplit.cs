@@ -9,44 +9,106 @@ namespace Rhino.Geometry
     {
         public Brep[] Split(Brep cutter, double intersectionTolerance) => Split(new[] { cutter }, intersectionTolerance);
 
-        // The cutters' sections in the face's plane become the cutting curves.
+        // Each planar face is cut by the cutters' sections in its plane.
         public Brep[] Split(IEnumerable<Brep> cutters, double intersectionTolerance)
         {
-            if (_faces.Count != 1 || cutters == null || !_faces[0].TryGetPlane(out Plane plane, Math.Max(intersectionTolerance, RhinoMath.SqrtEpsilon)))
-                return new Brep[0];
-            var curves = new List<Curve>();
-            foreach (Brep c in cutters)
+            var list = cutters?.Where(c => c != null).ToList();
+            if (list == null || list.Count == 0) return new Brep[0];
+            return SplitFaces(intersectionTolerance, plane =>
             {
-                if (c == null) continue;
-                if (Intersect.Intersection.BrepPlane(c, plane, intersectionTolerance, out Curve[] section, out _) && section != null)
-                    curves.AddRange(section);
-            }
-            return curves.Count == 0 ? new Brep[0] : Split(curves, intersectionTolerance);
+                var curves = new List<Curve>();
+                foreach (Brep c in list)
+                    if (Intersect.Intersection.BrepPlane(c, plane, intersectionTolerance, out Curve[] section, out _) && section != null)
+                        curves.AddRange(section);
+                return curves;
+            });
         }
 
-        // One planar face with straight edges, cut by straight-edged curves in its plane; anything else is not split.
+        // Planar faces with straight edges, cut by the straight runs of the curves lying in their planes; other faces
+        // stay whole. Nothing cut gives an empty array, as the host gives.
         public Brep[] Split(IEnumerable<Curve> cutters, double intersectionTolerance)
         {
+            var list = cutters?.Where(c => c != null).ToList();
+            if (list == null || list.Count == 0) return new Brep[0];
+            return SplitFaces(intersectionTolerance, plane => list);
+        }
+
+        // Splits face by face, then joins the pieces again everywhere except across the cuts.
+        private Brep[] SplitFaces(double intersectionTolerance, Func<Plane, List<Curve>> cuttersFor)
+        {
             double tol = Math.Max(intersectionTolerance, RhinoMath.SqrtEpsilon);
-            if (_faces.Count != 1 || cutters == null) return new Brep[0];
-            BrepFace face = _faces[0];
-            if (!face.TryGetPlane(out Plane plane, tol)) return new Brep[0];
+            var pieces = new List<Brep>();
+            var cuts = new List<Curve>();
+            bool any = false;
+            foreach (BrepFace face in _faces)
+            {
+                Brep[] split = null;
+                if (face.TryGetPlane(out Plane plane, tol))
+                {
+                    var paths = new List<Polyline>();
+                    foreach (Curve c in cuttersFor(plane))
+                        paths.AddRange(RunsInPlane(c, plane, tol));
+                    split = SplitFace(face, plane, paths, tol);
+                    if (split != null && split.Length > 1) cuts.AddRange(paths.Select(p => (Curve)new PolylineCurve(p)));
+                }
+                if (split != null && split.Length > 1) { pieces.AddRange(split); any = true; }
+                else pieces.Add(face.DuplicateFace(false));
+            }
+            if (!any) return new Brep[0];
+            if (_faces.Count == 1) return pieces.ToArray();
+            var all = new Brep { _joinTolerance = Math.Max(tol, _joinTolerance) };
+            foreach (Brep p in pieces)
+                foreach (BrepFace f in p._faces) all.CopyFace(f);
+            var group = Enumerable.Range(0, all._faces.Count).ToArray();
+            int Find(int x) { while (group[x] != x) x = group[x] = group[group[x]]; return x; }
+            foreach (BrepEdge e in all._edges)
+            {
+                if (e._faces.Count != 2) continue;
+                Point3d m = e.PointAt(e.Domain.Mid);
+                if (cuts.Any(c => { c.ClosestPoint(m, out double t); return c.PointAt(t).DistanceTo(m) <= tol; })) continue;
+                group[Find(e._faces[0])] = Find(e._faces[1]);
+            }
+            return all._faces.GroupBy(f => Find(f.FaceIndex)).Select(g =>
+            {
+                var b = new Brep { _joinTolerance = all._joinTolerance };
+                foreach (BrepFace f in g) b.CopyFace(f);
+                return b;
+            }).ToArray();
+        }
+
+        // The stretches of a straight-edged curve that lie in the plane.
+        private static IEnumerable<Polyline> RunsInPlane(Curve c, Plane plane, double tol)
+        {
+            if (!c.TryGetPolyline(out Polyline pl)) yield break;
+            var run = new Polyline();
+            for (int i = 0; i < pl.Count; i++)
+            {
+                bool on = Math.Abs(plane.DistanceTo(pl[i])) <= tol * 10;
+                if (on) { run.Add(pl[i]); continue; }
+                if (run.Count >= 2) yield return run;
+                run = new Polyline();
+            }
+            if (run.Count >= 2) yield return run;
+        }
+
+        // One planar straight-edged face cut by paths in its plane; null when it cannot be cut.
+        private static Brep[] SplitFace(BrepFace face, Plane plane, List<Polyline> paths, double tol)
+        {
             var rings = new List<List<Point3d>>();
             foreach (BrepLoop loop in face._loops)
             {
                 Curve c = loop.To3dCurve();
-                if (c == null || !c.TryGetPolyline(out Polyline pl)) return new Brep[0];
+                if (c == null || !c.TryGetPolyline(out Polyline pl)) return null;
                 var ring = Flatten(pl, plane);
-                if (ring.Count < 3) return new Brep[0];
+                if (ring.Count < 3) return null;
                 double a = RegionMath.Area(ring);
                 if ((rings.Count == 0 && a < 0) || (rings.Count > 0 && a > 0)) ring.Reverse();
                 rings.Add(ring);
             }
-            if (rings.Count == 0) return new Brep[0];
+            if (rings.Count == 0) return null;
             var pieces = new List<List<List<Point3d>>> { rings };
-            foreach (Curve cutter in cutters)
+            foreach (Polyline cp in paths)
             {
-                if (cutter == null || !cutter.IsInPlane(plane, tol * 10) || !cutter.TryGetPolyline(out Polyline cp)) continue;
                 var path = cp.Select(p => { plane.RemapToPlaneSpace(p, out Point3d q); return new Point3d(q.X, q.Y, 0); }).ToList();
                 var next = new List<List<List<Point3d>>>();
                 foreach (var piece in pieces)
@@ -56,13 +118,13 @@ namespace Rhino.Geometry
                 }
                 pieces = next;
             }
-            if (pieces.Count < 2) return new Brep[0];
+            if (pieces.Count < 2) return null;
             var result = new List<Brep>();
             foreach (var piece in pieces)
             {
                 var loops = piece.Select(r => (Curve)new PolylineCurve(r.Concat(new[] { r[0] }).Select(q => plane.PointAt(q.X, q.Y)))).ToList();
-                var b = new Brep { _joinTolerance = _joinTolerance };
-                if (!AddPlanarRegion(b, loops, tol)) return new Brep[0];
+                var b = new Brep { _joinTolerance = face.Brep._joinTolerance };
+                if (!AddPlanarRegion(b, loops, tol)) return null;
                 result.Add(b);
             }
             return result.ToArray();

@@ -1280,6 +1280,37 @@ namespace Rhino.Geometry
 
         internal override int SamplesPerSpan => 4;
 
+        // Straight sides give the exact bilinear patch; otherwise a cubic surface through a grid of the patch's points.
+        public override NurbsSurface ToNurbsSurface()
+        {
+            var sides = new[] { _bottom, _right, _top, _left }.Where(c => c != null);
+            if (sides.All(c => c.IsLinear(RhinoMath.ZeroTolerance)))
+            {
+                NurbsSurface flat = NurbsSurface.CreateFromCorners(_p00, _p10, _p11, _p01);
+                flat.SetDomain(0, new Interval(0, 1));
+                flat.SetDomain(1, new Interval(0, 1));
+                return flat;
+            }
+            int nu = Math.Max(4, 3 * (SpanBreaks(0).Length - 1) + 1), nv = Math.Max(4, 3 * (SpanBreaks(1).Length - 1) + 1);
+            var us = Enumerable.Range(0, nu).Select(i => i / (nu - 1.0)).ToArray();
+            var vs = Enumerable.Range(0, nv).Select(j => j / (nv - 1.0)).ToArray();
+            var rows = new Point4d[nu, nv];
+            double[] knotsU = null, knotsV = null;
+            for (int j = 0; j < nv; j++)
+            {
+                if (!NurbsCurve.InterpolateAt(us.Select(u => PointAt(u, vs[j])).ToList(), us, 3, out knotsU, out Point4d[] row)) return null;
+                for (int i = 0; i < nu; i++) rows[i, j] = row[i];
+            }
+            var cps = new Point4d[nu, nv];
+            for (int i = 0; i < nu; i++)
+            {
+                var column = Enumerable.Range(0, nv).Select(j => rows[i, j].Euclidean).ToList();
+                if (!NurbsCurve.InterpolateAt(column, vs, 3, out knotsV, out Point4d[] col)) return null;
+                for (int j = 0; j < nv; j++) cps[i, j] = col[j];
+            }
+            return new NurbsSurface(3, 3, knotsU, knotsV, cps);
+        }
+
         public override bool Transform(Transform xform)
         {
             var sides = new[] { _bottom, _right, _top, _left };

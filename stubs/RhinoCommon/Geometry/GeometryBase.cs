@@ -11,7 +11,6 @@ namespace Rhino.Geometry
     {
         public virtual ObjectType ObjectType => (ObjectType)0;
         public virtual bool IsValid => true;
-        public bool Disposed { get; private set; }
         public virtual bool HasBrepForm => false;
 
         public abstract bool Transform(Transform xform);
@@ -48,11 +47,7 @@ namespace Rhino.Geometry
 
         public abstract GeometryBase Duplicate();
 
-        public void Dispose()
-        {
-            Disposed = true;
-            GC.SuppressFinalize(this);
-        }
+        public void Dispose() { }
     }
 
     public enum ComponentIndexType

@@ -443,10 +443,55 @@ namespace Rhino.Geometry
                 outer = Bridge(m, outer, hole, plane, rings);
             var tris = EarClip(m, outer, plane);
             if (tris == null) return null;
+            if (mp.MaximumEdgeLength > 0) tris = Refine(m, tris, mp.MaximumEdgeLength);
             foreach (var t in tris) m._faces.Add(new MeshFace(t.Item1, t.Item2, t.Item3));
             Vector3f n = (Vector3f)plane.ZAxis;
             foreach (Point3d _ in m._vertices) m._normals.Add(n);
             return m;
+        }
+
+        // Longest-edge bisection until no edge is longer than the limit; both triangles on a split edge are split.
+        private static List<(int, int, int)> Refine(Mesh m, List<(int, int, int)> tris, double maxEdge)
+        {
+            var list = tris.ToList();
+            var mids = new Dictionary<(int, int), int>();
+            for (int guard = 0; guard < 200000; guard++)
+            {
+                int worst = -1;
+                double worstLen = maxEdge;
+                (int, int) edge = (0, 0);
+                for (int k = 0; k < list.Count && worst < 0; k++)
+                {
+                    var (a, b, c) = list[k];
+                    foreach (var (p, q) in new[] { (a, b), (b, c), (c, a) })
+                    {
+                        double len = m._vertices[p].DistanceTo(m._vertices[q]);
+                        if (len > worstLen) { worstLen = len; worst = k; edge = (p, q); }
+                    }
+                }
+                if (worst < 0 || list.Count > 100000) break;
+                var key = edge.Item1 < edge.Item2 ? edge : (edge.Item2, edge.Item1);
+                if (!mids.TryGetValue(key, out int mid))
+                {
+                    mid = m._vertices.Count;
+                    m._vertices.Add(0.5 * (m._vertices[key.Item1] + m._vertices[key.Item2]));
+                    mids[key] = mid;
+                }
+                for (int k = list.Count - 1; k >= 0; k--)
+                {
+                    var (a, b, c) = list[k];
+                    int[] v = { a, b, c };
+                    for (int e = 0; e < 3; e++)
+                    {
+                        int p = v[e], q = v[(e + 1) % 3], r = v[(e + 2) % 3];
+                        if (!((p == key.Item1 && q == key.Item2) || (p == key.Item2 && q == key.Item1))) continue;
+                        list[k] = (p, mid, r);
+                        list.Add((mid, q, r));
+                        break;
+                    }
+                }
+            }
+            return list;
         }
 
         private static Point3d Uv(Mesh m, int i, Plane plane)

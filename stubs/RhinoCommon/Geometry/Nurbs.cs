@@ -390,9 +390,17 @@ namespace Rhino.Geometry
             int deg = Math.Max(1, Math.Min(degree, n - 1));
             var u = new double[n];
             for (int i = 1; i < n; i++) u[i] = u[i - 1] + pts[i].DistanceTo(pts[i - 1]);
+            return InterpolateAt(pts, u, deg, out double[] knots, out Point4d[] cps) ? new NurbsCurve(deg, knots, cps) : null;
+        }
+
+        // Control points through the points at the given parameters, with knots averaged from them.
+        internal static bool InterpolateAt(IList<Point3d> pts, double[] u, int deg, out double[] knots, out Point4d[] cps)
+        {
+            int n = pts.Count;
             double total = u[n - 1];
-            var knots = new double[n + deg + 1];
-            for (int i = 0; i <= deg; i++) { knots[i] = 0; knots[n + i] = total; }
+            knots = new double[n + deg + 1];
+            cps = null;
+            for (int i = 0; i <= deg; i++) { knots[i] = u[0]; knots[n + i] = total; }
             for (int j = 1; j < n - deg; j++)
             {
                 double s = 0;
@@ -408,10 +416,10 @@ namespace Rhino.Geometry
             }
             var rhs = new double[n, 3];
             for (int i = 0; i < n; i++) { rhs[i, 0] = pts[i].X; rhs[i, 1] = pts[i].Y; rhs[i, 2] = pts[i].Z; }
-            if (!Solve(a, rhs, n)) return null;
-            var cps = new Point4d[n];
+            if (!Solve(a, rhs, n)) return false;
+            cps = new Point4d[n];
             for (int i = 0; i < n; i++) cps[i] = new Point4d(rhs[i, 0], rhs[i, 1], rhs[i, 2], 1);
-            return new NurbsCurve(deg, knots, cps);
+            return true;
         }
 
         // Gaussian elimination with partial pivoting, three right-hand sides, in place.
@@ -753,10 +761,16 @@ namespace Rhino.Geometry.Collections
 
         public int Count => _curve._knots.Length - 2;
 
+        // The repeated end knots beyond the degree follow the first and last listed knots.
         public double this[int index]
         {
             get { return _curve._knots[index + 1]; }
-            set { _curve._knots[index + 1] = value; }
+            set
+            {
+                _curve._knots[index + 1] = value;
+                if (index == 0) _curve._knots[0] = value;
+                if (index == Count - 1) _curve._knots[_curve._knots.Length - 1] = value;
+            }
         }
 
         public bool InsertKnot(double value) => InsertKnot(value, 1);
@@ -832,7 +846,13 @@ namespace Rhino.Geometry.Collections
         public double this[int index]
         {
             get { return Full[index + 1]; }
-            set { Full[index + 1] = value; }
+            set
+            {
+                double[] full = Full;
+                full[index + 1] = value;
+                if (index == 0) full[0] = value;
+                if (index == Count - 1) full[full.Length - 1] = value;
+            }
         }
 
         public bool InsertKnot(double value) => InsertKnot(value, 1);

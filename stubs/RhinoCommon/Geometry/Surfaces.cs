@@ -354,11 +354,7 @@ namespace Rhino.Geometry
         // Side faces (one per straight segment, one per curved piece) plus planar caps when capped.
         public override Brep ToBrep() => ToBrep(true);
 
-        public Brep ToBrep(bool splitKinkyFaces)
-        {
-            var brep = Brep.ExtrudeCurve(_profile, _path, _capped);
-            return brep == null ? null : brep;
-        }
+        public Brep ToBrep(bool splitKinkyFaces) => Brep.ExtrudeCurve(_profile, _path, _capped);
 
         internal override bool MorphControlPoints(SpaceMorph morph) => false;
 
