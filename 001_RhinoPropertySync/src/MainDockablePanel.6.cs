@@ -207,7 +207,7 @@ namespace RhinoPropertySync
                 // makes the parse throw rather than being ignored. Escape restores the slider's
                 // current value.
                 WireCommitOnBlurRevertOnEscape(sliderBox,
-                    () => slider.CurrentValue = (decimal)double.Parse(sliderBox.Text),
+                    () => ComputeGuard(slider, () => slider.CurrentValue = (decimal)double.Parse(sliderBox.Text)),
                     () => slider.CurrentValue.ToString());
                 control = sliderBox;
                 shownControl = AppendUnitSuffix(sliderBox, unit);

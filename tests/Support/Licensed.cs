@@ -11,11 +11,13 @@ namespace Facet.Tests.Support
         private static readonly Type ManagerType = typeof(Facet.FacetPlugin).Assembly.GetType("RhinoPropertySync.Licensing.LicenseManager", true);
         private static readonly FieldInfo StateField = ManagerType.GetField("_state", BindingFlags.NonPublic | BindingFlags.Instance);
 
-        private readonly object _manager = ManagerType.GetField("Instance", BindingFlags.Public | BindingFlags.Static).GetValue(null);
+        private readonly object _manager;
         private readonly object _previous;
 
         public Licensed()
         {
+            _ = TestHost.Core; // the licence client reads its server setting once, when the host starts
+            _manager = ManagerType.GetField("Instance", BindingFlags.Public | BindingFlags.Static).GetValue(null);
             _previous = StateField.GetValue(_manager);
             StateField.SetValue(_manager, Enum.Parse(StateField.FieldType, "Licensed"));
         }

@@ -90,7 +90,7 @@ namespace RhinoPropertySync.Licensing
             if (valJson == null) { result.Result = ActivationResult.ConnectionError; return result; }
 
             var code    = valJson["meta"]?["code"]?.ToString() ?? "";
-            var licenseId = valJson["data"]?["id"]?.ToString();
+            var licenseId = (valJson["data"] as JObject)?["id"]?.ToString();
             // The accepted codes cover keys that are valid but not yet bound or over a limit on
             // this machine; binding below is what settles those.
             if (!IsAcceptableValidationCode(code) || string.IsNullOrEmpty(licenseId))

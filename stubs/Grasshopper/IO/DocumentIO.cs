@@ -43,10 +43,14 @@ namespace Grasshopper.Kernel
             return string.IsNullOrEmpty(Document.FilePath) ? SaveAs() : SaveQuiet(Document.FilePath);
         }
 
-        // Save As asks for a path with a modal dialog, and the stand-in's dialogs are cancelled.
+        // Save As asks for a path with a modal dialog (the host's Eto file dialog; unanswered, it is cancelled).
         public bool SaveAs()
         {
-            return false;
+            if (Document == null || Eto.Forms.Application.Instance == null) return false;
+            var dialog = new Eto.Forms.SaveFileDialog { Title = "Save Grasshopper File" };
+            dialog.Filters.Add(new Eto.Forms.FileFilter("Grasshopper files", ".gh"));
+            if (dialog.ShowDialog((Eto.Forms.Control)null) != Eto.Forms.DialogResult.Ok || string.IsNullOrEmpty(dialog.FileName)) return false;
+            return SaveQuiet(dialog.FileName);
         }
 
         public bool SaveQuiet()

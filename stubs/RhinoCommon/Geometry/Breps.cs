@@ -1280,6 +1280,17 @@ namespace Rhino.Geometry
 
         internal override int SamplesPerSpan => 4;
 
+        // The boundary iso-curves are the sides themselves.
+        public override Curve IsoCurve(int direction, double constantParameter)
+        {
+            Curve side = null;
+            if (direction == 0 && constantParameter <= 0) side = _bottom;
+            else if (direction == 0 && constantParameter >= 1) side = _top;
+            else if (direction == 1 && constantParameter >= 1) side = _right;
+            else if (direction == 1 && constantParameter <= 0) side = _left ?? new LineCurve(new Line(_p00, _p00), 0, 1);
+            return side != null ? side.DuplicateCurve() : base.IsoCurve(direction, constantParameter);
+        }
+
         // Straight sides give the exact bilinear patch; otherwise a cubic surface through a grid of the patch's points.
         public override NurbsSurface ToNurbsSurface()
         {

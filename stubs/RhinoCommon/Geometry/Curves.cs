@@ -128,7 +128,16 @@ namespace Rhino.Geometry
             return r;
         }
 
-        public Vector3d[] DerivativeAt(double t, int derivativeCount, CurveEvaluationSide side) => DerivativeAt(t, derivativeCount);
+        // One-sided: Below takes the derivatives just before t, Above just after it, so the two differ at a kink.
+        public Vector3d[] DerivativeAt(double t, int derivativeCount, CurveEvaluationSide side)
+        {
+            Interval d = Domain;
+            double h = Math.Max(1e-9, Math.Abs(d.Length) * 1e-7);
+            double ts = side == CurveEvaluationSide.Below ? Math.Max(d.Min, t - h) : side == CurveEvaluationSide.Above ? Math.Min(d.Max, t + h) : t;
+            Vector3d[] r = DerivativeAt(ts, derivativeCount);
+            r[0] = (Vector3d)PointAt(t);
+            return r;
+        }
 
         public Vector3d CurvatureAt(double t)
         {
@@ -458,18 +467,31 @@ namespace Rhino.Geometry
                 double span = SpanLength(a, b);
                 if (acc + span >= length)
                 {
-                    double lo = a, hi = b;
-                    for (int k = 0; k < 60; k++)
-                    {
-                        double m = 0.5 * (lo + hi);
-                        if (acc + SpanLength(a, m) < length) lo = m; else hi = m;
-                    }
-                    t = 0.5 * (lo + hi);
+                    t = SolveInSpan(a, b, length - acc, span);
                     return true;
                 }
                 acc += span;
             }
             return true;
+        }
+
+        // Newton steps on the arc length inside one span, kept inside a shrinking bracket.
+        private double SolveInSpan(double a, double b, double target, double spanLength)
+        {
+            double lo = a, hi = b;
+            double t = a + (b - a) * (spanLength > 0 ? target / spanLength : 0.5);
+            for (int k = 0; k < 50; k++)
+            {
+                double f = SpanLength(a, t) - target;
+                if (Math.Abs(f) <= 1e-12 * Math.Max(1.0, spanLength)) break;
+                if (f < 0) lo = t; else hi = t;
+                double speed = FirstDerivative(t).Length;
+                double next = speed > 0 ? t - f / speed : 0.5 * (lo + hi);
+                if (next <= lo || next >= hi) next = 0.5 * (lo + hi);
+                if (Math.Abs(next - t) <= 1e-15 * Math.Max(1.0, Math.Abs(t))) { t = next; break; }
+                t = next;
+            }
+            return t;
         }
 
         public Point3d PointAtLength(double length)
@@ -752,6 +774,9 @@ namespace Rhino.Geometry
                     pts[i] = next.From;
             }
             if (closed) pts[n] = pts[0];
+            // A closed outline offset past its own width folds over (a segment runs backwards): nothing is left, as
+            // the host gives no curve.
+            if (closed && Enumerable.Range(0, n).Any(i => (pts[i + 1] - pts[i]) * pl.SegmentAt(i).Direction < 0)) return null;
             return new Curve[] { new PolylineCurve(pts) };
         }
 

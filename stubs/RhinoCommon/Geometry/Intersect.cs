@@ -158,7 +158,7 @@ namespace Rhino.Geometry.Intersect
                 double uu = u * u, uv = u * v, vv = v * v, ru = r * u, rv = r * v;
                 double den = uu * vv - uv * uv;
                 if (Math.Abs(den) < 1e-20) break;
-                double stepA = (-ru * vv + rv * uv) / den, stepB = (ru * uv - rv * uu) / den;
+                double stepA = (-ru * vv + rv * uv) / den, stepB = (rv * uu - ru * uv) / den;
                 double na = Math.Max(da.Min, Math.Min(da.Max, a + stepA)), nb = Math.Max(db.Min, Math.Min(db.Max, b + stepB));
                 if (ca.PointAt(na).DistanceTo(cb.PointAt(nb)) > r.Length) break;
                 a = na; b = nb;

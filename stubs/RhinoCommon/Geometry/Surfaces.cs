@@ -185,8 +185,6 @@ namespace Rhino.Geometry
             if (profile == null || direction.IsTiny()) return null;
             return new Extrusion(profile.DuplicateCurve(), direction, false);
         }
-
-        public override GeometryBase Duplicate() => this;
     }
 
     public class PlaneSurface : Surface

@@ -11,7 +11,7 @@ namespace Rhino.UI
     public class EtoPlatform : Eto.Platform
     {
         // Answers modal dialogs (Dialog.ShowModal, CommonDialog.ShowDialog, MessageBox.Show). It receives the dialog widget
-        // and returns the result; unset, every modal dialog returns its default (cancel). Only a test's own call sets it.
+        // (a message box, which has none, passes its handler with its Text and Caption) and returns the result; unset, every modal dialog returns its default (cancel). Only a test's own call sets it.
         public static Func<object, Eto.Forms.DialogResult> DialogAnswer { get; set; }
 
         public override string ID => "RhinoStandIn";
@@ -45,6 +45,13 @@ namespace Rhino.UI
 
         static void Register<T>(Eto.Platform platform) where T : class
         {
+            // The system clipboard is one per process: every Clipboard widget shares one handler.
+            if (typeof(T) == typeof(Eto.Forms.Clipboard.IHandler))
+            {
+                var clipboard = EtoHandler.Create<T>();
+                platform.Add<T>(() => clipboard);
+                return;
+            }
             platform.Add<T>(() => EtoHandler.Create<T>());
         }
     }
@@ -112,7 +119,7 @@ namespace Rhino.UI
         {
             _values.TryGetValue("Widget", out var widget);
             var answer = EtoPlatform.DialogAnswer;
-            var result = answer != null ? answer(widget) : Eto.Forms.DialogResult.Cancel;
+            var result = answer != null ? answer(widget ?? this) : Eto.Forms.DialogResult.Cancel;
             if (widget != null && answer != null)
             {
                 var prop = widget.GetType().GetProperty("Result");
