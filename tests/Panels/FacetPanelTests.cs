@@ -275,10 +275,11 @@ namespace Facet.Tests.Panels
                 Ui.Click(Ui.Tip(panel, "Add context"));
                 Assert.Equal("1", TestHost.Doc.Objects.FindId(context).Attributes.GetUserString("facet:context"));
 
-                // The status line is the one of the panel built last (another test may have built one in
-                // the floating window).
+                // The status line is the one of the panel built last; another test may have built one in
+                // the floating window since, so this panel is made the live one again.
+                typeof(MainDockablePanel).GetField("_statusInstance", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, panel);
                 Ui.Call(typeof(MainDockablePanel), "SetPreviewStatus", "3 panels edited");
-                Assert.NotNull(Ui.Find<Label>((MainDockablePanel)Ui.Get(typeof(MainDockablePanel), "_statusInstance"), "3 panels edited"));
+                Assert.NotNull(Ui.Find<Label>(panel, "3 panels edited"));
             }
             finally
             {

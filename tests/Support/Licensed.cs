@@ -20,6 +20,10 @@ namespace Facet.Tests.Support
             _manager = ManagerType.GetField("Instance", BindingFlags.Public | BindingFlags.Static).GetValue(null);
             _previous = StateField.GetValue(_manager);
             StateField.SetValue(_manager, Enum.Parse(StateField.FieldType, "Licensed"));
+            // A release still pending from a closed document would put the state back mid-test.
+            var release = ManagerType.GetField("_releaseTimer", BindingFlags.NonPublic | BindingFlags.Instance);
+            (release.GetValue(_manager) as IDisposable)?.Dispose();
+            release.SetValue(_manager, null);
         }
 
         public void Dispose() => StateField.SetValue(_manager, _previous);
