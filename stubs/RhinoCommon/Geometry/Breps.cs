@@ -1387,78 +1387,54 @@ namespace Rhino.Geometry.Collections
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
-    public class BrepEdgeList : IEnumerable<BrepEdge>
+    // The read-only views a brep hands out over its own edge, vertex, surface, loop and trim lists.
+    public abstract class BrepComponentList<T> : IEnumerable<T>
     {
-        private readonly Brep _brep;
+        private readonly List<T> _items;
 
-        internal BrepEdgeList(Brep brep)
+        private protected BrepComponentList(List<T> items)
         {
-            _brep = brep;
+            _items = items;
         }
 
-        public int Count => _brep._edges.Count;
-        public BrepEdge this[int index] => _brep._edges[index];
-        public IEnumerator<BrepEdge> GetEnumerator() => _brep._edges.GetEnumerator();
+        public int Count => _items.Count;
+        public T this[int index] => _items[index];
+        public IEnumerator<T> GetEnumerator() => _items.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
-    public class BrepVertexList : IEnumerable<BrepVertex>
+    public class BrepEdgeList : BrepComponentList<BrepEdge>
     {
-        private readonly Brep _brep;
-
-        internal BrepVertexList(Brep brep)
+        internal BrepEdgeList(Brep brep) : base(brep._edges)
         {
-            _brep = brep;
         }
-
-        public int Count => _brep._vertices.Count;
-        public BrepVertex this[int index] => _brep._vertices[index];
-        public IEnumerator<BrepVertex> GetEnumerator() => _brep._vertices.GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
-    public class BrepSurfaceList : IEnumerable<Surface>
+    public class BrepVertexList : BrepComponentList<BrepVertex>
     {
-        private readonly Brep _brep;
-
-        internal BrepSurfaceList(Brep brep)
+        internal BrepVertexList(Brep brep) : base(brep._vertices)
         {
-            _brep = brep;
         }
-
-        public int Count => _brep._surfaces.Count;
-        public Surface this[int index] => _brep._surfaces[index];
-        public IEnumerator<Surface> GetEnumerator() => _brep._surfaces.GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
-    public class BrepLoopList : IEnumerable<BrepLoop>
+    public class BrepSurfaceList : BrepComponentList<Surface>
     {
-        private readonly List<BrepLoop> _loops;
-
-        internal BrepLoopList(List<BrepLoop> loops)
+        internal BrepSurfaceList(Brep brep) : base(brep._surfaces)
         {
-            _loops = loops;
         }
-
-        public int Count => _loops.Count;
-        public BrepLoop this[int index] => _loops[index];
-        public IEnumerator<BrepLoop> GetEnumerator() => _loops.GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
-    public class BrepTrimList : IEnumerable<BrepTrim>
+    public class BrepLoopList : BrepComponentList<BrepLoop>
     {
-        private readonly List<BrepTrim> _trims;
-
-        internal BrepTrimList(List<BrepTrim> trims)
+        internal BrepLoopList(List<BrepLoop> loops) : base(loops)
         {
-            _trims = trims;
         }
+    }
 
-        public int Count => _trims.Count;
-        public BrepTrim this[int index] => _trims[index];
-        public IEnumerator<BrepTrim> GetEnumerator() => _trims.GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+    public class BrepTrimList : BrepComponentList<BrepTrim>
+    {
+        internal BrepTrimList(List<BrepTrim> trims) : base(trims)
+        {
+        }
     }
 }
