@@ -267,7 +267,7 @@ namespace RhinoPropertySync
             return rows;
         }
 
-        private static string UnitOf(string basis)
+        internal static string UnitOf(string basis)
         {
             switch (basis)
             {

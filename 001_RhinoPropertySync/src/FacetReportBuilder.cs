@@ -92,7 +92,7 @@ namespace RhinoPropertySync
                 DrawRow(new[]
                 {
                     e.Element.Name, e.Element.Material ?? "",
-                    e.Quantity?.ToString("#,0.#") ?? "—", e.Quantity.HasValue ? UnitOf(e.Basis) : "",
+                    e.Quantity?.ToString("#,0.#") ?? "—", e.Quantity.HasValue ? FacadeQuantitiesWindow.UnitOf(e.Basis) : "",
                     e.UValue?.ToString("0.00") ?? "—", ua?.ToString("#,0.#") ?? "—",
                 }, regular);
             }
@@ -115,16 +115,6 @@ namespace RhinoPropertySync
 
             g.Dispose();
             document.Save(pdfPath);
-        }
-
-        private static string UnitOf(string basis)
-        {
-            switch (basis)
-            {
-                case "m": return "m";
-                case "m3": return "m³";
-                default: return "m²";
-            }
         }
     }
 }

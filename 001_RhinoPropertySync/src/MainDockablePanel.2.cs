@@ -297,6 +297,7 @@ namespace RhinoPropertySync
                 });
 
             var activePaths = sectionGroups.Where(IsActiveStatusGroup).Select(PrimaryPathOf).ToList();
+            scope.activePaths = activePaths;
 
             var panelsByKey = new Dictionary<string, PanelSection>(StringComparer.OrdinalIgnoreCase);
             var groupsByPanel = new Dictionary<PanelSection, List<GH_Group>>();
@@ -313,7 +314,7 @@ namespace RhinoPropertySync
 
                 var path = nameSegments;
                 var companionPath = false;
-                if (!path[path.Length - 1].Equals("Main", StringComparison.OrdinalIgnoreCase) && activePaths.Any(p => IsCompanionPath(p, path)))
+                if (!path[path.Length - 1].Equals("Main", StringComparison.OrdinalIgnoreCase) && scope.HasActiveChild(path))
                 {
                     path = path.Concat(new[] { "Main" }).ToArray();
                     companionPath = true;
@@ -469,19 +470,6 @@ namespace RhinoPropertySync
 
             foreach (var group in sectionGroups) Resolve(group, 0);
             return resolved;
-        }
-
-        /// <summary>
-        /// True when the active path is a strictly longer child of the path; the prefix compare
-        /// ignores case. A group with an active child puts its own controls under "Main".
-        /// </summary>
-        private static bool IsCompanionPath(string[] activePath, string[] path)
-        {
-            if (activePath.Length <= path.Length) return false;
-            for (int i = 0; i < path.Length; i++)
-                if (!string.Equals(activePath[i], path[i], StringComparison.OrdinalIgnoreCase))
-                    return false;
-            return true;
         }
 
         /// <summary>

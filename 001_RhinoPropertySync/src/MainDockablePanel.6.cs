@@ -202,13 +202,9 @@ namespace RhinoPropertySync
                     bodyControl = new Panel { Width = 120, Content = inner };
                 }
 
-                var sliderBox = new TextBox { Text = slider.CurrentValue.ToString(), Width = 40 };
-                // The text is parsed with double.Parse on commit, so text that isn't a number
-                // makes the parse throw rather than being ignored. Escape restores the slider's
-                // current value.
-                WireCommitOnBlurRevertOnEscape(sliderBox,
-                    () => ComputeGuard(slider, () => slider.CurrentValue = (decimal)double.Parse(sliderBox.Text)),
-                    () => slider.CurrentValue.ToString());
+                // Text that isn't a number is refused and the slider's value restored; Escape
+                // restores it too.
+                var sliderBox = SliderField(slider);
                 control = sliderBox;
                 shownControl = AppendUnitSuffix(sliderBox, unit);
             }
@@ -324,19 +320,17 @@ namespace RhinoPropertySync
         }
 
         /// <summary>
-        /// Commits a values panel. The text box path reads the typed text from the panel's control
-        /// in _controlMap; the number-list editor has already written UserText, so only the
-        /// recompute is left for it.
+        /// Commits a values panel. The text box path commits the typed text from the panel's
+        /// control in _controlMap through the values closures; the number-list editor has already
+        /// written UserText, so only the recompute is left for it.
         /// </summary>
         private void CommitPanel(GH_Panel panel)
         {
             if (_controlMap.TryGetValue(panel.InstanceGuid, out var control) && control is TextBox box)
             {
-                // Unchanged text returns early so that no empty undo step or recompute is recorded
-                // on each focus loss.
-                if (box.Text == panel.UserText) return;
-                panel.RecordUndoEvent("Facet Values Change");
-                panel.UserText = box.Text;
+                var scope = new ValueListClosure { toggleClosure = new ToggleClosure { scope = new hz { beb = this } } };
+                new ValuesTextBoxClosure { box = box, valuesPanelClosure = new ValuesPanelClosure { valuesPanel = panel, valueListClosure = scope } }.Commit();
+                return;
             }
             _isUpdatingValues = true;
             panel.ExpireSolution(true);

@@ -185,8 +185,8 @@ namespace RhinoPropertySync
         /// <summary>
         /// Selects one item of a material list and gives its siblings the same name. Siblings
         /// receive the chosen name rather than the index, since their item order may differ; a
-        /// sibling without that name keeps its selection, or is cleared when it is not preserved.
-        /// The list itself is expired without solving: the caller recomputes once at the end.
+        /// sibling without that name keeps its selection. The list itself is expired without
+        /// solving: the caller recomputes once at the end.
         /// </summary>
         private void SetValueListSelection(GH_ValueList valueList, int index, IReadOnlyList<GH_ValueList> siblings, bool preserveSelectionOnMismatch)
         {
@@ -197,14 +197,7 @@ namespace RhinoPropertySync
             valueList.ListItems[index].Selected = true;
             valueList.ExpireSolution(false);
             foreach (var sync in siblings ?? Array.Empty<GH_ValueList>())
-            {
-                if (!preserveSelectionOnMismatch && sync.ListItems.FindIndex(it => string.Equals(it.Name, selectedName, StringComparison.OrdinalIgnoreCase)) < 0)
-                {
-                    sync.ListItems.ForEach(item => item.Selected = false);
-                    sync.ExpireSolution(false);
-                }
                 SetMaterialByName(sync, selectedName);
-            }
             _isUpdatingValues = false;
         }
 
@@ -240,41 +233,9 @@ namespace RhinoPropertySync
             return swatch;
         }
 
-        /// <summary>
-        /// Opens the colour dialog for a swatch control. The control's Tag follows the dialog live
-        /// as a preview; on cancel it is restored, so the canvas only changes on OK. The chosen
-        /// colour goes to the swatch and to every sibling that does not already hold it.
-        /// </summary>
-        private void ShowColorPicker(GH_ColourSwatch colorSwatch, Drawable swatch, IReadOnlyList<GH_ColourSwatch> siblings)
-        {
-            var origin = (Color)swatch.Tag;
-            var dialog = new ColorDialog { Color = origin };
-            dialog.ColorChanged += (s, e) => { swatch.Tag = dialog.Color; swatch.Invalidate(); };
-            if (dialog.ShowDialog(this) == DialogResult.Ok)
-            {
-                swatch.Tag = dialog.Color;
-                if (!_isUpdatingValues)
-                {
-                    _isUpdatingValues = true;
-                    // Eto and System.Drawing colours are converted through packed ARGB, so alpha
-                    // is carried across unchanged.
-                    var color = System.Drawing.Color.FromArgb(dialog.Color.ToArgb());
-                    colorSwatch.RecordUndoEvent("Panel Layer Color Change");
-                    colorSwatch.SwatchColour = color;
-                    colorSwatch.ExpireSolution(true);
-                    foreach (var sync in siblings ?? Array.Empty<GH_ColourSwatch>())
-                    {
-                        if (sync.SwatchColour.ToArgb() == color.ToArgb()) continue;
-                        sync.RecordUndoEvent("Panel Layer Color Change");
-                        sync.SwatchColour = color;
-                        sync.ExpireSolution(true);
-                    }
-                    _isUpdatingValues = false;
-                }
-            }
-            else { swatch.Tag = origin; }
-            swatch.Invalidate();
-        }
+        // The swatch closure previews the pick on the control and applies it to the swatch and its siblings.
+        private void ShowColorPicker(GH_ColourSwatch colorSwatch, Drawable swatch, IReadOnlyList<GH_ColourSwatch> siblings) =>
+            new SwatchClosure { panel = this, colorSwatch = colorSwatch, siblings = siblings, swatch = swatch }.PickColor();
 
         #endregion
 

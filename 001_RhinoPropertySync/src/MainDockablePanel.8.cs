@@ -215,17 +215,8 @@ namespace RhinoPropertySync
             return button;
         }
 
-        /// <summary>
-        /// The seed input's colour: the first colour in its volatile data, or gray when it holds
-        /// none.
-        /// </summary>
-        private static Color GetBaseColor(IGH_Param seedInput)
-        {
-            foreach (var item in seedInput.VolatileData.AllData(true))
-                if (item is Grasshopper.Kernel.Types.GH_Colour col)
-                    return Color.FromArgb(col.Value.ToArgb());
-            return Colors.Gray;
-        }
+        // The seed input's colour, read as the seed closure reads it.
+        private static Color GetBaseColor(IGH_Param seedInput) => new SeedColourClosure { seedInput = seedInput }.GetSeedColor();
 
         /// <summary>
         /// Picks a new seed colour and writes it as the input's only persistent value. A confirmed

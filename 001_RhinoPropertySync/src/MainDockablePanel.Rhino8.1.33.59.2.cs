@@ -198,6 +198,8 @@ namespace RhinoPropertySync
                 $"{p.InstanceGuid}_{(p.IsEditing ? 1 : 0)}{(p.HasProfile ? 1 : 0)}"));
             currentSig += "|PF:" + string.Join(",", activeDoc.Objects.OfType<ProfileFinComponent>().Select(p =>
                 $"{p.InstanceGuid}_{(p.IsEditing ? 1 : 0)}{(p.HasProfile ? 1 : 0)}"));
+            currentSig += "|FS:" + string.Join(",", activeDoc.Objects.OfType<FrameSweepComponent>().Select(f =>
+                $"{f.InstanceGuid}_{(f.IsEditing ? 1 : 0)}{(f.HasSection ? 1 : 0)}"));
             currentSig += "|GR:" + string.Join(",", activeDoc.Objects.OfType<ApplyGradientComponent>().Select(g =>
                 $"{g.InstanceGuid}_{(g.GradientEnabled ? 1 : 0)}{(int)g.Mode}{(int)g.Mapping}{(g.PreviewOn ? 1 : 0)}_{g.ImageName}"));
             currentSig += "|CS:" + string.Join(",", activeDoc.Objects.OfType<ColorPaletteComponentBase>().Select(c =>

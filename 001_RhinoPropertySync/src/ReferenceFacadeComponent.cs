@@ -112,6 +112,8 @@ public class ReferenceFacadeComponent : FacadeComponentBase
         {
             name = CustomUserTextPropertiesPage.LinkedObjectName;
         }
+        // Trimmed as the panel trims the link name it gives a surface.
+        name = name.Trim();
         NameFilter = name;
 
         List<Brep> surfaces = new();

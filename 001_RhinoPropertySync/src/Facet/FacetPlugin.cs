@@ -4,6 +4,9 @@ using Rhino.Geometry;
 using Rhino.PlugIns;
 using System.Runtime.Versioning;
 
+// Rhino identifies and loads the plug-in by this id.
+[assembly: System.Runtime.InteropServices.Guid("09cb0583-8df7-4cce-a9ab-af01a1ff79b6")]
+
 namespace Facet
 {
     public class FacetPlugin : Rhino.PlugIns.PlugIn

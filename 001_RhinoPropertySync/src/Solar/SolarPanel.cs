@@ -349,7 +349,15 @@ namespace RhinoPropertySync.Solar
             else RhinoDoc.ActiveDoc?.Views.Redraw();
         });
 
-        public void PanelShown(uint documentSerialNumber, ShowPanelReason reason) { }
+        /// <summary>
+        /// Shown again after a hide or close, the panel subscribes again; the removal first keeps
+        /// it subscribed once.
+        /// </summary>
+        public void PanelShown(uint documentSerialNumber, ShowPanelReason reason)
+        {
+            FacetSettings.SolarSettingsChanged -= OnSolarSettingsChanged;
+            FacetSettings.SolarSettingsChanged += OnSolarSettingsChanged;
+        }
         /// <summary>
         /// Hiding and closing share one teardown: the running analysis is cancelled and the
         /// viewport colouring removed.
