@@ -341,7 +341,7 @@ namespace Facet.Tests.Panels
             var panel = Ui.Open();
             var doc = NewDocument();
             var reference = Ui.Add(doc, new ReferenceFacadeComponent(), 0);
-            ((Param_String)reference.Params.Input[0]).PersistentData.Append(new GH_String("Tower Facade"));
+            ((Param_String)reference.Params.Input[0]).PersistentData.Append(new GH_String("  Tower Facade "));
             var wall = Brep.CreateFromCornerPoints(new Point3d(0, 0, 0), new Point3d(10, 0, 0), new Point3d(10, 0, 3), new Point3d(0, 0, 3), 0.001);
             var id = TestHost.Doc.Objects.Add(wall, null);
             try
@@ -377,6 +377,10 @@ namespace Facet.Tests.Panels
             var palette = Ui.Add(doc, new ColorSetComponent(), 100);
             var opening = Ui.Add(doc, new PanelOpeningComponent(), 200);
             var division = Ui.Add(doc, new HorizontalDivisionSetsComponent(), 300);
+            var frame = Ui.Add(doc, new FrameSweepComponent(), 400);
+            var rail = new PolylineCurve(new[] { new Point3d(0, 0, 0), new Point3d(2, 0, 0), new Point3d(2, 0, 1), new Point3d(0, 0, 1), new Point3d(0, 0, 0) });
+            ((Param_Curve)frame.Params.Input[0]).PersistentData.Append(new GH_Curve(rail));
+            using (new Licensed()) doc.NewSolution(false);
             Ui.Sync(panel);
             Ui.Call(panel, "SelectSection", "main");
 
@@ -385,6 +389,13 @@ namespace Facet.Tests.Panels
             Ui.Click(Ui.Tip(panel, "Discard the edit and close the editor"));
             Assert.False((bool)Ui.Get(profile, "IsEditing"));
             Assert.NotNull(Ui.Tip(panel, "Open the profile editor and draw this profile"));
+
+            // The frame row turns to Confirm / Cancel while its section edit runs.
+            Ui.Click(Ui.Tip(panel, "Open the section editor and draw this frame profile"));
+            Assert.True((bool)Ui.Get(frame, "IsEditing"));
+            Ui.Click(Ui.Tip(panel, "Discard the edit and close the editor"));
+            Assert.False((bool)Ui.Get(frame, "IsEditing"));
+            Assert.NotNull(Ui.Tip(panel, "Open the section editor and draw this frame profile"));
 
             Ui.Click(Ui.Tip(panel, "Apply Multiple Colors"));
             Assert.Equal(3, ((Param_Integer)palette.Params.Input[1]).PersistentData.AllData(true).Single().Value);
@@ -415,6 +426,8 @@ namespace Facet.Tests.Panels
             var gradient = Ui.Add(doc, new ApplyGradientComponent(), 100);
             var min = Ui.Slider(doc, ".Sill min", 0, 10, 1, 200);
             gradient.Params.Input[3].AddSource(min);
+            var height = Ui.Slider(doc, ".Height", 0, 6, 3, 300);
+            Ui.Sink(doc, height);
             Ui.Sync(panel);
             Ui.Call(panel, "SelectSection", "main");
             Assert.Null(Ui.Find<Label>(panel, "Unwired"));
@@ -427,6 +440,12 @@ namespace Facet.Tests.Panels
             Ui.Enter(field, "ten");
             Assert.Equal(10m, min.CurrentValue);
             Assert.Equal("10", field.Text);
+
+            // A plain slider row refuses text that isn't a number in the same way.
+            var row = Ui.Editor<TextBox>(panel, "Height");
+            Ui.Enter(row, "tall");
+            Assert.Equal(3m, height.CurrentValue);
+            Assert.Equal(height.CurrentValue.ToString(), row.Text);
         }
 
         internal static class Ui

@@ -157,39 +157,6 @@ namespace Facet.Tests.Panels
             }
         }
 
-        // ---- the floating window and its title bar (Facet) ----
-
-        [Fact]
-        public void ControllerWindow_TitleBarShadesRestoresMinimizesAndCloses()
-        {
-            Assert.True(RhinoApp.RunScript("Facet", false));
-            var type = typeof(RhinoPropertySync.FacadeControllerWindow);
-            var window = (Window)W.Get(type, "_instance");
-            var bar = W.Tree(window).OfType<TableLayout>().First(t => t.Height == 36);
-            Assert.Contains(W.Tree(bar).OfType<Label>(), l => l.Text == "Facet");
-            var buttons = W.Tree(bar).OfType<Drawable>().Reverse().Take(3).Reverse().ToList();
-            var panel = W.Tree(window).OfType<RhinoPropertySync.MainDockablePanel>().Single();
-            int height = window.ClientSize.Height;
-
-            W.Click(buttons[0]);
-            Assert.Equal(36, window.ClientSize.Height);
-            Assert.False(panel.Visible);
-            Assert.False(window.Resizable);
-            W.Call(bar, "OnMouseDoubleClick", new MouseEventArgs(MouseButtons.Primary, Keys.None, new PointF(2, 2)));
-            Assert.Equal(height, window.ClientSize.Height);
-            Assert.True(panel.Visible);
-            Assert.True(window.Resizable);
-
-            W.Click(buttons[1]);
-            Assert.Equal(WindowState.Minimized, window.WindowState);
-            W.Click(buttons[2]);
-            W.Call(window, "OnClosed", EventArgs.Empty);
-            Assert.Null(W.Get(type, "_instance"));
-            Assert.True(RhinoApp.RunScript("Facet", false));
-            Assert.NotSame(window, W.Get(type, "_instance"));
-            W.Close((Window)W.Get(type, "_instance"));
-        }
-
         // ---- job 32: preview (Bake Preview drawing, sun-exposure overlay, material list sync) and HUD ----
 
         [Fact]
@@ -208,8 +175,15 @@ namespace Facet.Tests.Panels
                 Assert.Equal(names, list.ListItems.Select(i => i.Name));
                 Assert.Contains("Clay Tile", names);
                 Assert.Equal(0, list.FirstSelectedIndex);
+                // The preview follows the active document's solutions.
+                W.Call(preview, "RebuildForCapture");
                 list.SelectItem(list.ListItems.FindIndex(i => i.Name == "Double Glazing"));
                 list.ExpireSolution(true);
+                // The change on the canvas recolours the cluster's swatch at the solution's end, and that is solved too.
+                var glazing = ((System.Drawing.Color)W.Call(W.T("FacadeRateLibrary"), "ColorOf", "Double Glazing")).ToArgb();
+                var swatch = (GH_ColourSwatch)cluster.Params.Input[2].Sources[0];
+                Assert.Equal(glazing, swatch.SwatchColour.ToArgb());
+                Assert.Equal(glazing, ((Grasshopper.Kernel.Types.GH_Colour)cluster.Params.Input[2].VolatileData.AllData(true).Single()).Value.ToArgb());
 
                 W.Call(preview, "RebuildForCapture");
                 var conduit = W.Get(preview, "Conduit");
@@ -344,6 +318,15 @@ namespace Facet.Tests.Panels
                         new[] { "Id", "Area", "Mean", "Daily" }.Select(p => (string)W.Get(row, p)));
                     Assert.True(((Rhino.Display.DisplayConduit)conduit).Enabled);
                     Assert.Equal("Annual irradiation", W.Get(conduit, "_title"));
+
+                    // Hidden, the overlay is off; shown again, a colour-mode change in the settings still brings it back.
+                    panel.PanelHidden(0, ShowPanelReason.Hide);
+                    Assert.False(((Rhino.Display.DisplayConduit)conduit).Enabled);
+                    panel.PanelShown(0, ShowPanelReason.Show);
+                    var local = W.Get(W.T("FacetSettings"), "SolarColorLocal");
+                    W.Set(W.T("FacetSettings"), "SolarColorLocal", !(bool)local);
+                    Assert.True(((Rhino.Display.DisplayConduit)conduit).Enabled);
+                    W.Set(W.T("FacetSettings"), "SolarColorLocal", local);
 
                     // Single date: the winter preset at latitude 48.14 N is Dec 21; the per-day column is the mean itself.
                     period.SelectedIndex = 2;

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.ComponentModel;
 using System.Globalization;
 using System.IO;
 using System.Linq;
@@ -417,22 +416,28 @@ namespace Facet.Tests.Panels
                 return capture.ToString();
             }
 
-            // A "Bake Preview" cluster whose Material input is fed by the list and whose Geometry input holds the geometry.
+            // A "Bake Preview" cluster whose Material input is fed by the list, whose Geometry input holds the geometry and whose
+            // ObjectColor input is fed by a swatch.
             public static GH_Cluster BakePreview(GH_Document doc, GH_ValueList list, GeometryBase geometry)
             {
                 var inner = new GH_Document();
                 var material = new GH_ClusterInputHook { NickName = "Material" };
                 var shape = new GH_ClusterInputHook { NickName = "Geometry" };
+                var colour = new GH_ClusterInputHook { NickName = "ObjectColor" };
                 shape.Attributes.Pivot = new System.Drawing.PointF(0, 50);
+                colour.Attributes.Pivot = new System.Drawing.PointF(0, 100);
                 inner.AddObject(material, false);
                 inner.AddObject(shape, false);
+                inner.AddObject(colour, false);
                 var cluster = new GH_Cluster { NickName = "Bake Preview" };
                 cluster.CreateFromDocument(inner);
                 var source = new Param_Geometry();
                 source.SetPersistentData(geometry);
-                foreach (var o in new IGH_DocumentObject[] { list, source, cluster }) doc.AddObject(o, false);
+                var swatch = new GH_ColourSwatch();
+                foreach (var o in new IGH_DocumentObject[] { list, source, swatch, cluster }) doc.AddObject(o, false);
                 cluster.Params.Input[0].AddSource(list);
                 cluster.Params.Input[1].AddSource(source);
+                cluster.Params.Input[2].AddSource(swatch);
                 doc.NewSolution(true);
                 return cluster;
             }
@@ -532,13 +537,8 @@ namespace Facet.Tests.Panels
                 Call(control, "OnMouseUp", args);
             }
 
-            // Closes a window as the platform does: Closing, the close, then Closed.
-            public static void Close(Window window)
-            {
-                Call(window, "OnClosing", new CancelEventArgs());
-                window.Close();
-                Call(window, "OnClosed", EventArgs.Empty);
-            }
+            // Closes a window as a user does; the platform raises Closing, then Closed.
+            public static void Close(Window window) => window.Close();
 
             public static IEnumerable<Control> Tree(Control root)
             {

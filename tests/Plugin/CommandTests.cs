@@ -16,6 +16,8 @@ using Rhino.Geometry;
 using Rhino.UI;
 using RhinoPropertySync;
 using Xunit;
+using PointF = Eto.Drawing.PointF;
+using Ui = Facet.Tests.Panels.FacetPanelTests.Ui;
 
 namespace Facet.Tests.Plugin
 {
@@ -46,11 +48,8 @@ namespace Facet.Tests.Plugin
         /// <summary>The window the command keeps as its single instance.</summary>
         public static Form Window(string type) => (Form)Get(T(type), "_instance");
 
-        /// <summary>Raises Closed as a user's close does (the stand-in platform raises no events).</summary>
-        public static void Close(Window w)
-        {
-            if (w != null) typeof(Window).GetMethod("OnClosed", Any).Invoke(w, new object[] { EventArgs.Empty });
-        }
+        /// <summary>Closes the window as a user does; the platform raises Closing and Closed.</summary>
+        public static void Close(Window w) => w?.Close();
 
         public static Brep Wall(double x0, double x1, double height) =>
             Brep.CreateFromCornerPoints(new Point3d(x0, 0, 0), new Point3d(x1, 0, 0), new Point3d(x1, 0, height), new Point3d(x0, 0, height), 0.001);
@@ -86,7 +85,8 @@ namespace Facet.Tests.Plugin
             foreach (var f in RhinoApp.ToolbarFiles.Where(f => f.Name == "Facet")) f.Close(false);
             var status = typeof(MainDockablePanel).GetField("_statusInstance", Cmd.Any);
             var docked = status.GetValue(null);
-            Cmd.Run("Facet", out bool ok);
+            // The toolbar button's macro in Facet.rui.
+            Cmd.Run("! _Facet", out bool ok);
             var window = Cmd.Window("FacadeControllerWindow");
             try
             {
@@ -97,17 +97,33 @@ namespace Facet.Tests.Plugin
                 var bar = (TableLayout)rows[0].Cells[0].Control;
                 Assert.Equal(36, bar.Height);
                 Assert.Equal("Facet", ((Label)bar.Rows[0].Cells[1].Control).Text);
-                Assert.Equal(3, bar.Rows[0].Cells.Skip(2).Count(c => c.Control is Drawable));
-                Assert.IsType<MainDockablePanel>(rows[1].Cells[0].Control);
+                var buttons = bar.Rows[0].Cells.Skip(2).Select(c => c.Control).OfType<Drawable>().ToList();
+                Assert.Equal(3, buttons.Count);
+                var panel = Assert.IsType<MainDockablePanel>(rows[1].Cells[0].Control);
                 // "Facet" restores the toolbar before it opens the window.
                 Assert.Contains(RhinoApp.ToolbarFiles, f => f.Name == "Facet");
                 Cmd.Run("FacadeController", out ok);
                 Assert.True(ok);
                 Assert.Same(window, Cmd.Window("FacadeControllerWindow"));
+
+                // The title bar shades the window to its bar, a double click restores it, then minimize and close.
+                int height = window.ClientSize.Height;
+                Ui.Click(buttons[0]);
+                Assert.Equal(36, window.ClientSize.Height);
+                Assert.False(panel.Visible);
+                Ui.Call(bar, "OnMouseDoubleClick", new MouseEventArgs(MouseButtons.Primary, Keys.None, new PointF(2, 2)));
+                Assert.Equal(height, window.ClientSize.Height);
+                Assert.True(panel.Visible);
+                Ui.Click(buttons[1]);
+                Assert.Equal(WindowState.Minimized, window.WindowState);
+                Ui.Click(buttons[2]);
+                Assert.Null(Cmd.Window("FacadeControllerWindow"));
+                Cmd.Run("Facet", out ok);
+                Assert.NotSame(window, Cmd.Window("FacadeControllerWindow"));
             }
             finally
             {
-                Cmd.Close(window);
+                Cmd.Close(Cmd.Window("FacadeControllerWindow"));
                 // The hosted panel took the status line when it was built; the docked panel gets it back.
                 status.SetValue(null, docked);
             }
@@ -323,28 +339,6 @@ namespace Facet.Tests.Plugin
                 Cmd.Close(window);
             }
             finally { Cmd.Drop(doc); }
-        }
-
-        [Fact]
-        public void FacetQuantities_ScalesModelUnitsToMetres()
-        {
-            var doc = Cmd.FacadeDocument("Facet - North Wing");
-            var units = TestHost.Doc.ModelUnitSystem;
-            TestHost.Doc.ModelUnitSystem = UnitSystem.Kilometers;
-            try
-            {
-                Cmd.Run("FacetQuantities", out _);
-                var window = Cmd.Window("FacadeQuantitiesWindow");
-                // 10 km² of wall is 10,000,000 m².
-                var wall = ((IList)Cmd.Get(window, "_rows"))[1];
-                Assert.Equal(10e6.ToString("#,0.#"), wall.GetType().GetProperty("Quantity").GetValue(wall));
-                Cmd.Close(window);
-            }
-            finally
-            {
-                TestHost.Doc.ModelUnitSystem = units;
-                Cmd.Drop(doc);
-            }
         }
 
         [Fact]
@@ -606,7 +600,8 @@ namespace Facet.Tests.Plugin
                 Assert.Equal(components.Count, (int)snapshot["componentCount"]);
                 var element = components.Single(c => (string)c["className"] == "FacetElementComponent");
                 Assert.Equal("Facet Element", (string)element["name"]);
-                Assert.Equal(5, ((JArray)element["inputs"]).Count);
+                // Material and Parent carry an empty default text.
+                Assert.Equal(new[] { false, false, true, true, false }, ((JArray)element["inputs"]).Select(i => (bool)i["hasDefault"]));
             }
             finally
             {

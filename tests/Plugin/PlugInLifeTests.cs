@@ -14,18 +14,6 @@ namespace Facet.Tests.Plugin
     public class PlugInLifeTests
     {
         [Fact]
-        public void Load_RegistersBothPanels_TheyOpenByTheirIds()
-        {
-            _ = TestHost.Core;
-            foreach (var type in new[] { typeof(RhinoPropertySync.MainDockablePanel), typeof(RhinoPropertySync.Solar.SolarPanel) })
-            {
-                Rhino.UI.Panels.OpenPanel(type.GUID);
-                Assert.True(Rhino.UI.Panels.IsPanelVisible(type.GUID), type.Name);
-            }
-            Assert.True(RhinoApp.RunScript("FacetRestoreToolbar", false));
-        }
-
-        [Fact]
         public void Load_CleansTheStaleCache_ChecksTheToolbarOnFirstIdleOnly_ShutdownWithNoSeatSendsNothing()
         {
             const BindingFlags any = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance;

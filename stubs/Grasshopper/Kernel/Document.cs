@@ -187,6 +187,7 @@ namespace Grasshopper.Kernel
                 if (!EnableSolutions || !Enabled) return;
                 m_solving = true;
             }
+            bool expiredAtEnd = false;
             try
             {
                 lock (m_solveLock)
@@ -203,7 +204,9 @@ namespace Grasshopper.Kernel
                     }
                     while (m_solveAgain && ++passes < 16);
                     SolutionState = GH_ProcessStep.PostProcess;
+                    m_solveAgain = false;
                     SolutionEnd?.Invoke(this, new GH_SolutionEventArgs(this, (DateTime.UtcNow - started).TotalMilliseconds));
+                    expiredAtEnd = m_solveAgain;
                 }
             }
             finally
@@ -214,7 +217,11 @@ namespace Grasshopper.Kernel
                     SolutionState = GH_ProcessStep.PostProcess;
                 }
             }
-            RunScheduled();
+            // What SolutionEnd expired is solved in a new solution after the one that ended.
+            if (expiredAtEnd)
+                NewSolution(false);
+            else
+                RunScheduled();
         }
 
         public void ScheduleSolution(int delay) => ScheduleSolution(delay, null);

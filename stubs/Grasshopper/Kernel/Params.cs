@@ -425,6 +425,8 @@ namespace Grasshopper.Kernel
 
         public GH_Structure<T> PersistentData => m_persistent;
 
+        public int PersistentDataCount => m_persistent.DataCount;
+
         public void SetPersistentData(params object[] values)
         {
             m_persistent.Clear();

@@ -69,16 +69,17 @@ namespace Rhino
         {
         }
 
-        // Runs the registered command the script names ("_Name", "-_Name", "!_Name ..."); false when no such command ran.
+        // Runs the registered command the script names ("_Name", "-_Name", "! _Name ..."): a lone '!' cancels and is passed
+        // over, '_' and '-' before a name are prefixes; false when no such command ran.
         public static bool RunScript(string script, bool echo)
         {
-            if (string.IsNullOrWhiteSpace(script))
+            string word = (script ?? "").Split(new[] { ' ', '\t', '\n', '\r' }, StringSplitOptions.RemoveEmptyEntries).FirstOrDefault(w => w != "!");
+            if (word == null)
                 return false;
-            string word = script.Trim().Split(new[] { ' ', '\t', '\n', '\r' }, StringSplitOptions.RemoveEmptyEntries)[0];
             bool scripted = word.TrimStart('!', '_').StartsWith("-") || word.Replace("_", "").Replace("!", "").StartsWith("-");
             string name = word.TrimStart('_', '-', '!');
             if (string.Equals(name, "ShowToolBar", StringComparison.OrdinalIgnoreCase))
-                return s_toolbarFiles.ShowToolbarGroup(script.Trim().Substring(word.Length).Trim().Trim('"'));
+                return s_toolbarFiles.ShowToolbarGroup(script.Substring(script.IndexOf(word, StringComparison.Ordinal) + word.Length).Trim().Trim('"'));
             var command = Command.Find(name);
             if (command == null)
             {

@@ -91,9 +91,23 @@ namespace Rhino.UI
             }
             if (name == "ShowModal" || name == "ShowModalAsync" || name == "ShowDialog")
                 return Answer(method.ReturnType);
+            if (name == "Close" && method.DeclaringType == typeof(Eto.Forms.Window.IHandler))
+                Closing();
             if (name == "Create")
                 Remember(method.GetParameters(), args);
             return Default(method.ReturnType, name);
+        }
+
+        // A window's close raises Closing, then, unless a handler cancels it, Closed.
+        void Closing()
+        {
+            if (!(_values.TryGetValue("Widget", out var widget) && widget is Eto.Forms.Window window))
+                return;
+            var callback = (Eto.Forms.Window.ICallback)((Eto.ICallbackSource)window).Callback;
+            var args = new System.ComponentModel.CancelEventArgs();
+            callback.OnClosing(window, args);
+            if (!args.Cancel)
+                callback.OnClosed(window, EventArgs.Empty);
         }
 
         static string Key(string name, IEnumerable<object> index)
