@@ -442,16 +442,7 @@ namespace RhinoPropertySync
         }
 
         // A script opened from the gallery ends the gallery session; Closed saves the bounds.
-        public void CloseAfterLaunch()
-        {
-            try
-            {
-                Close();
-            }
-            catch
-            {
-            }
-        }
+        public void CloseAfterLaunch() => Close();
 
         private void OnDocumentLoading(object sender, Eto.Forms.WebViewLoadingEventArgs e)
         {

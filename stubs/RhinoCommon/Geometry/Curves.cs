@@ -1544,13 +1544,16 @@ namespace Rhino.Geometry
             return true;
         }
 
-        public override bool Transform(Transform xform)
+        public override bool Transform(Transform xform) => ApplyToSegments(s => s.Transform(xform));
+
+        // A segment that can't take the change itself takes it as a NURBS curve.
+        private bool ApplyToSegments(Func<Curve, bool> change)
         {
             for (int i = 0; i < _segments.Count; i++)
             {
-                if (_segments[i].Transform(xform)) continue;
+                if (change(_segments[i])) continue;
                 NurbsCurve nc = _segments[i].ToNurbsCurve();
-                if (nc == null || !nc.Transform(xform)) return false;
+                if (nc == null || !change(nc)) return false;
                 _segments[i] = nc;
             }
             return true;
@@ -1629,17 +1632,7 @@ namespace Rhino.Geometry
             return joined;
         }
 
-        internal override bool MorphControlPoints(SpaceMorph morph)
-        {
-            for (int i = 0; i < _segments.Count; i++)
-            {
-                if (_segments[i].MorphControlPoints(morph)) continue;
-                NurbsCurve nc = _segments[i].ToNurbsCurve();
-                if (nc == null || !nc.MorphControlPoints(morph)) return false;
-                _segments[i] = nc;
-            }
-            return true;
-        }
+        internal override bool MorphControlPoints(SpaceMorph morph) => ApplyToSegments(s => s.MorphControlPoints(morph));
 
         public override GeometryBase Duplicate()
         {

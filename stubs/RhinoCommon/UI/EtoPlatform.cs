@@ -92,14 +92,14 @@ namespace Rhino.UI
             if (name == "ShowModal" || name == "ShowModalAsync" || name == "ShowDialog")
                 return Answer(method.ReturnType);
             if (name == "Close" && method.DeclaringType == typeof(Eto.Forms.Window.IHandler))
-                Closing();
+                RaiseClose();
             if (name == "Create")
                 Remember(method.GetParameters(), args);
             return Default(method.ReturnType, name);
         }
 
         // A window's close raises Closing, then, unless a handler cancels it, Closed.
-        void Closing()
+        void RaiseClose()
         {
             if (!(_values.TryGetValue("Widget", out var widget) && widget is Eto.Forms.Window window))
                 return;
