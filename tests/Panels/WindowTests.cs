@@ -191,6 +191,8 @@ namespace Facet.Tests.Panels
                 W.Write(rates, "{ \"thresholds\": { \"co2Green\": 100, \"co2Red\": 200 }, \"materials\": {} }");
                 Assert.True(RhinoApp.RunScript("FacetSettings", false));
                 var window = (Window)W.Get(W.T("FacetSettingsWindow"), "_instance");
+                // Centred in the stand-in's 1920x1040 working area.
+                Assert.Equal(new Eto.Drawing.Point(640, 310), window.Location);
 
                 W.Click(W.Tree(window).OfType<Drawable>().First(d => d.ToolTip == "Solar Analysis"));
                 var albedo = W.Tree(window).OfType<NumericStepper>().Single();
@@ -216,6 +218,38 @@ namespace Facet.Tests.Panels
                 Assert.Equal(200.0, (double)t["co2Red"]);
                 Assert.Equal(1.6, (double)t["uRed"]);
                 Assert.Null(W.Get(W.T("FacetSettingsWindow"), "_instance"));
+            }
+        }
+
+        // ---- window placement: a saved position is used only while it lands on a screen ----
+
+        [Fact]
+        public void ControllerWindow_ReopensWhereItWasLeft_PositionOffEveryScreenGivesDefaultPlace()
+        {
+            var type = W.T("FacadeControllerWindow");
+            // The hosted panel takes the status line when it is built; the docked panel gets it back.
+            var docked = W.Get(W.T("MainDockablePanel"), "_statusInstance");
+            try
+            {
+                if (W.Get(type, "_instance") is Window old) W.Close(old);
+                Assert.True(RhinoApp.RunScript("FacadeController", false));
+                var window = (Window)W.Get(type, "_instance");
+                window.Location = new Eto.Drawing.Point(321, 123);
+                W.Close(window);
+                Assert.True(RhinoApp.RunScript("FacadeController", false));
+                window = (Window)W.Get(type, "_instance");
+                Assert.Equal(new Eto.Drawing.Point(321, 123), window.Location);
+                W.Close(window);
+
+                Facet.FacetPlugin.Instance.Settings.SetInteger("FacadeControllerX", 99999);
+                Assert.True(RhinoApp.RunScript("FacadeController", false));
+                window = (Window)W.Get(type, "_instance");
+                Assert.Equal(W.Call(window, "DefaultLocation"), window.Location);
+            }
+            finally
+            {
+                if (W.Get(type, "_instance") is Window open) W.Close(open);
+                W.Set(W.T("MainDockablePanel"), "_statusInstance", docked);
             }
         }
 

@@ -1,4 +1,5 @@
 // Stand-in for Rhino (RhinoCommon): the plain Eto platform Rhino supplies to its plug-ins; every handler is a proxy that keeps what is set and draws nothing.
+// Its screens handler answers one plain display: 1920x1080 at 0,0, a 1920x1040 working area (40 px kept for a taskbar), scale 1.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -52,6 +53,26 @@ namespace Rhino.UI
                 platform.Add<T>(() => clipboard);
                 return;
             }
+            // One primary screen, made when first asked for, as Screen.Screens and Screen.PrimaryScreen.
+            if (typeof(T) == typeof(Eto.Forms.Screen.IScreensHandler))
+            {
+                var screens = new Lazy<T>(() =>
+                {
+                    var display = EtoHandler.Create<Eto.Forms.Screen.IHandler>();
+                    var values = (EtoHandler)(object)display;
+                    values.Keep("Bounds", new Eto.Drawing.RectangleF(0, 0, 1920, 1080));
+                    values.Keep("WorkingArea", new Eto.Drawing.RectangleF(0, 0, 1920, 1040));
+                    values.Keep("Scale", 1f);
+                    values.Keep("RealScale", 1f);
+                    var primary = new Eto.Forms.Screen(display);
+                    var handler = EtoHandler.Create<T>();
+                    ((EtoHandler)(object)handler).Keep("Screens", new[] { primary });
+                    ((EtoHandler)(object)handler).Keep("PrimaryScreen", primary);
+                    return handler;
+                });
+                platform.Add<T>(() => screens.Value);
+                return;
+            }
             platform.Add<T>(() => EtoHandler.Create<T>());
         }
     }
@@ -61,6 +82,9 @@ namespace Rhino.UI
         readonly Dictionary<string, object> _values = new Dictionary<string, object>();
 
         public static T Create<T>() where T : class => DispatchProxy.Create<T, EtoHandler>();
+
+        // A value the handler answers that has no setter.
+        internal void Keep(string name, object value) => _values[name] = value;
 
         protected override object Invoke(MethodInfo method, object[] args)
         {
