@@ -53,7 +53,8 @@ namespace Rhino.UI
                 platform.Add<T>(() => clipboard);
                 return;
             }
-            // One primary screen, made when first asked for, as Screen.Screens and Screen.PrimaryScreen.
+            // One primary screen, as Screen.Screens and Screen.PrimaryScreen. It is made when first asked for: a Screen
+            // widget needs the started platform.
             if (typeof(T) == typeof(Eto.Forms.Screen.IScreensHandler))
             {
                 var screens = new Lazy<T>(() =>
@@ -66,8 +67,9 @@ namespace Rhino.UI
                     values.Keep("RealScale", 1f);
                     var primary = new Eto.Forms.Screen(display);
                     var handler = EtoHandler.Create<T>();
-                    ((EtoHandler)(object)handler).Keep("Screens", new[] { primary });
-                    ((EtoHandler)(object)handler).Keep("PrimaryScreen", primary);
+                    values = (EtoHandler)(object)handler;
+                    values.Keep("Screens", new[] { primary });
+                    values.Keep("PrimaryScreen", primary);
                     return handler;
                 });
                 platform.Add<T>(() => screens.Value);
