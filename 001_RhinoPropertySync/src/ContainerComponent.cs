@@ -106,10 +106,10 @@ namespace RhinoPropertySync
         {
             foreach (IGH_Param param in Params.Input)
             {
-                // The first input with enough branches supplies the path; otherwise it is {0}.
-                if (param.VolatileData.PathCount > DA.Iteration)
+                // When an input holds data, the output's target branch supplies the path; otherwise it is {0}.
+                if (param.VolatileData.PathCount > 0)
                 {
-                    return param.VolatileData.Paths[DA.Iteration];
+                    return DA.ParameterTargetPath(0);
                 }
             }
             return new GH_Path(0);

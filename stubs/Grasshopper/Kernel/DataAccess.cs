@@ -18,6 +18,7 @@ namespace Grasshopper.Kernel
         bool SetDataList(int paramIndex, IEnumerable data);
         bool SetDataTree(int paramIndex, IGH_Structure tree);
         bool SetDataTree(int paramIndex, IGH_DataTree tree);
+        GH_Path ParameterTargetPath(int paramIndex);
     }
 
     /// <summary>One component's data access: Begin sets the branch and item of the iteration, the Get/Set calls use them.</summary>
@@ -151,6 +152,13 @@ namespace Grasshopper.Kernel
                 }
             }
             return true;
+        }
+
+        /// <summary>The branch this iteration's output goes to: the path of the input branch being solved.</summary>
+        public GH_Path ParameterTargetPath(int paramIndex)
+        {
+            Output(paramIndex);
+            return m_path;
         }
 
         public bool SetData(int paramIndex, object data)
