@@ -247,11 +247,10 @@ namespace RhinoPropertySync
                         {
                             if (element.VolumeCbm.HasValue)
                             {
-                                // Prefer the material's declared panel depth over the export's
-                                // measurement, so the designer's specification wins; fall back to the
-                                // measured depth, then to a sensible default.
-                                double depth = evaluation.Material?.ThicknessM
-                                               ?? element.ThicknessM ?? DefaultPanelThicknessM;
+                                // Prefer the export's measured depth over the material's declared panel
+                                // depth; fall back to the declared depth, then to a sensible default.
+                                double depth = element.ThicknessM
+                                               ?? evaluation.Material?.ThicknessM ?? DefaultPanelThicknessM;
                                 if (depth > 0) evaluation.Quantity = element.VolumeCbm.Value / depth;
                             }
                             else if (faceArea > 0)
