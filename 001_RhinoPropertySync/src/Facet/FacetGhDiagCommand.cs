@@ -109,13 +109,14 @@ namespace Facet
 
             // The write failing is ignored, so the console message below is printed even when no
             // file was written.
+            var reportPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "facet_gh_diag.txt");
             try
             {
-                File.WriteAllText(@"C:\Users\telvaza\facet_gh_diag.txt", sb.ToString());
+                File.WriteAllText(reportPath, sb.ToString());
             }
             catch {}
 
-            RhinoApp.WriteLine("FacetGhDiag: report written to C:\\Users\\telvaza\\facet_gh_diag.txt");
+            RhinoApp.WriteLine("FacetGhDiag: report written to " + reportPath);
             return Rhino.Commands.Result.Success;
         }
     }
