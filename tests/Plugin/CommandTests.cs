@@ -495,7 +495,7 @@ namespace Facet.Tests.Plugin
         public void Diagnostics_CanvasDiagGhDiagStockDefaults_ReportTheHostState()
         {
             var doc = TestHost.NewDocument();
-            const string report = @"C:\Users\telvaza\facet_gh_diag.txt";
+            string report = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "facet_gh_diag.txt");
             try
             {
                 string said = Cmd.Run("FacetCanvasDiag", out bool ok);
