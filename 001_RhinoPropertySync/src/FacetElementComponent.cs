@@ -88,7 +88,7 @@ namespace RhinoPropertySync
         }
 
         // Meshing settings for measurement meshes.
-        private static readonly MeshingParameters MeasureMeshingParameters = MeshingParameters.FastRenderMesh;
+        private static readonly MeshingParameters MeasureMeshingParameters = MeshingParameters.QualityRenderMesh;
 
         protected override void RegisterInputParams(GH_Component.GH_InputParamManager pManager)
         {
