@@ -875,6 +875,7 @@ namespace RhinoPropertySync
             _mode = doc?.PreviewMode ?? GH_PreviewMode.Shaded;
             _rebuildColorOnly = false;
             RebuildNow();
+            if (_sunMode) RebuildSunOverlay();
             Conduit.SuppressEntries = false;
             Conduit.Enabled = Conduit.HasGeometry;
         }
