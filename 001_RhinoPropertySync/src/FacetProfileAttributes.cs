@@ -56,9 +56,9 @@ namespace RhinoPropertySync
         protected override void Render(GH_Canvas canvas, Graphics graphics, GH_CanvasChannel channel)
         {
             base.Render(canvas, graphics, channel);
-            // Buttons are drawn only on the Wires channel, once per render pass, after the base
+            // Buttons are drawn only on the Objects channel, once per render pass, after the base
             // component has been drawn.
-            if (channel != GH_CanvasChannel.Wires) return;
+            if (channel != GH_CanvasChannel.Objects) return;
 
             var owner = (FacetProfileComponent)Owner;
             // The clear button looks enabled only when there is something to cancel or clear.
