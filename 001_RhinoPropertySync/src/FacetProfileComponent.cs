@@ -82,6 +82,8 @@ namespace RhinoPropertySync
         // queues them and the Idle tick (OnStageIdle) modifies the attributes.
         private readonly List<Guid> _pendingStyleIds = new List<Guid>();
         private double _cutOffset = 1.0; // depth of the stage's clipping strip
+        // viewport ids of every editor view opened in this session
+        private static readonly HashSet<Guid> _stageViewportIds = new HashSet<Guid>();
 
         public FacetProfileComponent()
           : base("Profile Linear", "Profile Linear",
@@ -929,6 +931,7 @@ namespace RhinoPropertySync
                 return;
             }
             _stageView = view;
+            _stageViewportIds.Add(view.ActiveViewport.Id);
 
             try
             {
@@ -977,8 +980,8 @@ namespace RhinoPropertySync
             // delete clipping planes left behind for viewports that no longer exist
             try
             {
-                // Only clipping planes tied to viewports are checked. One is deleted only when
-                // none of its viewports still exists.
+                // Only clipping planes tied solely to editor viewports are checked. One is deleted
+                // only when none of its viewports still exists.
                 var orphanClips = new List<Guid>();
                 foreach (RhinoObject obj in doc.Objects)
                 {
@@ -986,6 +989,8 @@ namespace RhinoPropertySync
                         continue;
                     Guid[] viewportIds = clip.ClippingPlaneGeometry?.ViewportIds();
                     if (viewportIds == null || viewportIds.Length == 0)
+                        continue;
+                    if (!viewportIds.All(_stageViewportIds.Contains))
                         continue;
                     bool orphan = true;
                     foreach (RhinoView existing in doc.Views)
