@@ -118,13 +118,14 @@ namespace RhinoPropertySync
 
         private void Apply()
         {
-            // Any invalid row, including a blank one, blocks the whole apply without feedback
-            // beyond the row color.
+            // Any invalid row, including a blank one beside other values, blocks the whole apply
+            // without feedback beyond the row color. Only blank rows apply as an empty list.
             if (_draft.Count == 0) return;
+            bool allBlank = _draft.All(string.IsNullOrWhiteSpace);
             foreach (string s in _draft)
-                if (!IsValidNumber(NormalizeDecimal(s))) return;
+                if (!allBlank && !IsValidNumber(NormalizeDecimal(s))) return;
             // Normalize "2,1" to "2.1" so European-locale decimal separators round-trip cleanly.
-            string combined = string.Join("\n", _draft.Select(NormalizeDecimal));
+            string combined = allBlank ? "" : string.Join("\n", _draft.Select(NormalizeDecimal));
             _applyText?.Invoke(combined);
             // After the apply, re-read the component's actual value rather than assuming
             // `combined` is what landed.
@@ -172,7 +173,7 @@ namespace RhinoPropertySync
                         e.Handled = true;
                         _focusSink.Focus();
                     }
-                    else if (e.Key == Keys.Delete)
+                    else if (e.Key == Keys.Delete && string.IsNullOrEmpty(tb.Text))
                     {
                         e.Handled = true;
                         _onBeforeInteract?.Invoke();
@@ -243,7 +244,7 @@ namespace RhinoPropertySync
         private void ApplyRowColor(TextBox tb)
         {
             string s = NormalizeDecimal(tb.Text);
-            // Blank rows are shown white even though Apply still treats them as invalid.
+            // Blank rows are shown white even though Apply refuses them beside other values.
             tb.BackgroundColor = string.IsNullOrWhiteSpace(s) || IsValidNumber(s)
                 ? Colors.White : InvalidFieldColor;
         }
