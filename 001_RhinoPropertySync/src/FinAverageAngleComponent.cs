@@ -189,7 +189,7 @@ public class FinAverageAngleComponent : FacadeComponentBase
                     else   // Mode 1: two corner planes, one per side - only on an
                     {      // outward-bending kink; on an inward bend the pair would
                            // self-intersect.
-                        bool outward = Vector3d.CrossProduct(entry, exit).Z > RhinoMath.ZeroTolerance;
+                        bool outward = (flip ? -1.0 : 1.0) * Vector3d.CrossProduct(entry, exit).Z > RhinoMath.ZeroTolerance;
                         if (!outward) { inwardKink++; continue; }
                         items.Add((kinkT, PlaneFrom(pt, entry), 1.0));
                         items.Add((kinkT, PlaneFrom(pt, exit), 1.0));
