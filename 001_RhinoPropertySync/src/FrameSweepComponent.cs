@@ -1242,7 +1242,7 @@ namespace RhinoPropertySync
             _seedIds.Clear();
             foreach (Guid id in _helperIds)
             {
-                try { doc?.Objects.Delete(id, true); } catch { }
+                try { doc?.Objects.Unlock(id, true); doc?.Objects.Delete(id, true); } catch { }
             }
             _helperIds.Clear();
             foreach (Guid id in _lockedByStage)
