@@ -166,7 +166,15 @@ namespace RhinoPropertySync
                 });
                 // After 10 seconds without a result, null is returned and the loader is left
                 // untouched.
-                if (!task.Wait(TimeSpan.FromSeconds(10)))
+                // The UI message loop keeps running while waiting, since completion is delivered
+                // through it.
+                var deadline = DateTime.UtcNow.AddSeconds(10);
+                while (!task.IsCompleted && DateTime.UtcNow < deadline)
+                {
+                    Application.Instance.RunIteration();
+                    task.Wait(10);
+                }
+                if (!task.IsCompleted)
                     return null;
                 // Result is read through reflection because the task type is Task<T> with T known
                 // only at run time.
