@@ -639,6 +639,17 @@ namespace RhinoPropertySync
             return foundAny ? best : curve.Domain.Max;
         }
 
+        // A string hash that stays the same in every process and runtime.
+        internal static int StableStringHash(string s)
+        {
+            unchecked
+            {
+                int h = 23;
+                foreach (char c in s) h = h * 31 + c;
+                return h;
+            }
+        }
+
         private static int DeterministicSeed(int baseSeed, string buildingId, int floorVal, int curveIdx, bool eachFloor)
         {
             // The arithmetic is unchecked, so overflow wraps instead of throwing. Here curveIdx is
@@ -647,7 +658,7 @@ namespace RhinoPropertySync
             {
                 int hash = 17;
                 hash = hash * 31 + baseSeed;
-                hash = hash * 31 + (buildingId == null ? 0 : buildingId.GetHashCode());
+                hash = hash * 31 + (buildingId == null ? 0 : StableStringHash(buildingId));
                 if (eachFloor) hash = hash * 31 + floorVal; // a different rhythm per floor; otherwise every floor shares one seed
                 hash = hash * 31 + curveIdx;
                 return hash;
