@@ -54,7 +54,7 @@ namespace RhinoPropertySync
             new LayerMaterial { Key = "wood-fibre",    Name = "Wood fibre insulation", Lambda = 0.04,  Co2PerCbm = 90,   Color = Color.FromArgb(201, 174, 124, 255), Hatch = LayerHatch.InsulationSoft, SupportsStructure = true },
             new LayerMaterial { Key = "eps",           Name = "EPS insulation",       Lambda = 0.035, Co2PerCbm = 90,   Color = Color.FromArgb(237, 237, 237, 255), Hatch = LayerHatch.InsulationRigid, SupportsStructure = true },
             new LayerMaterial { Key = "air",           Name = "Air cavity",           Lambda = 0.28,  Co2PerCbm = 0,    Color = Color.FromArgb(246, 248, 249, 255), Hatch = LayerHatch.None },
-            new LayerMaterial { Key = "cladding",      Name = "Cladding (generic)",   Lambda = 2.0,    Co2PerCbm = 2000,  Color = Color.FromArgb(181, 187, 191, 255), Hatch = LayerHatch.Diagonal },
+            new LayerMaterial { Key = "cladding",      Name = "Cladding (generic)",   Lambda = 0.2,   Co2PerCbm = 200,  Color = Color.FromArgb(181, 187, 191, 255), Hatch = LayerHatch.Diagonal },
             new LayerMaterial { Key = "timber-studs",  Name = "Timber studs",         Lambda = 0.13,  Co2PerCbm = 140,  Color = Color.FromArgb(176, 142,  95, 255), Hatch = LayerHatch.Grain },
             new LayerMaterial { Key = "steel-studs",   Name = "Steel studs",          Lambda = 0.26,  Co2PerCbm = 230,  Color = Color.FromArgb(155, 162, 168, 255), Hatch = LayerHatch.Diagonal },
         };
