@@ -213,11 +213,11 @@ namespace RhinoPropertySync
                     Plane plane; if (!crv.TryGetPlane(out plane, 0.001)) Plane.FitPlaneToPoints(new[] { crv.PointAtStart, crv.PointAtEnd, crv.PointAt(crv.Domain.Mid) }, out plane);
                     Point3d currPt = crv.PointAtStart; double currT = crv.Domain.Min;
                     outPoints.Add(currPt, currPath); outT.Add(currT, currPath);
-                    // This is the straight start-to-end distance, not arc length. An open curve
-                    // that bends back can be long yet still take this shortcut.
-                    bool isClosed = crv.IsClosed; double curveLength = crv.PointAtStart.DistanceTo(crv.PointAtEnd);
-                    // When an open curve's ends are no farther apart than the first step, only its
-                    // start and end are output.
+                    // This is the arc length, so an open curve that bends back is measured along
+                    // its whole run.
+                    bool isClosed = crv.IsClosed; double curveLength = crv.GetLength();
+                    // When an open curve is no longer than the first step, only its start and end
+                    // are output.
                     if (!isClosed && curveLength <= initialStep + 1e-6) { outPoints.Add(crv.PointAtEnd, currPath); outT.Add(crv.Domain.Max, currPath); continue; }
                     int safety = 0; int patIndex = 0; bool firstStep = true; bool randEachFloor = (SequenceMode == 2);
                     // The floor number joins the seed only in mode 2. In mode 1 every floor of a
@@ -362,7 +362,7 @@ namespace RhinoPropertySync
         static int GetDeterministicSeed(int baseSeed, string bldgId, int floorVal, int curveIdx, bool randEachFloor)
         {
             // Overflow wraps silently in this block, so any int inputs give a valid seed.
-            unchecked { int hash = 17; hash = hash * 31 + baseSeed.GetHashCode(); hash = hash * 31 + (bldgId != null ? bldgId.GetHashCode() : 0);
+            unchecked { int hash = 17; hash = hash * 31 + baseSeed.GetHashCode(); hash = hash * 31 + (bldgId != null ? HorizontalDivisionSetsComponent.StableStringHash(bldgId) : 0);
                 if (randEachFloor) hash = hash * 31 + floorVal.GetHashCode(); hash = hash * 31 + curveIdx.GetHashCode(); return hash; }
         }
     }
