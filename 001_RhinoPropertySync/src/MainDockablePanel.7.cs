@@ -460,9 +460,9 @@ namespace RhinoPropertySync
                             toggle.RecordUndoEvent("Facet Display Change");
                             // A null, indeterminate check state is written as false.
                             toggle.Value = wired.Checked ?? false;
-                            // The solution is expired with false here, unlike the name and
-                            // material edits, which pass true.
-                            toggle.ExpireSolution(false);
+                            // The solution is expired with true here, like the name and
+                            // material edits.
+                            toggle.ExpireSolution(true);
                         }
                     };
                     _controlMap[toggle.InstanceGuid] = wired;
