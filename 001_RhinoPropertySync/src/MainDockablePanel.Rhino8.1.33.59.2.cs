@@ -363,6 +363,8 @@ namespace RhinoPropertySync
             }
             catch
             {
+                // A failed pass forgets the cached raw text so the next pass parses again.
+                _facadeDataRaw = null;
             }
         }
     }
