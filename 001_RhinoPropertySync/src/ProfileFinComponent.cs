@@ -244,8 +244,15 @@ namespace RhinoPropertySync
                     else
                         foreach (var it in group)
                         {
-                            var piece = it == rep ? fin : (Brep)fin.DuplicateBrep();
-                            if (it != rep) piece.Transform(Transform.PlaneToPlane(rep.Plane, it.Plane));
+                            var piece = it == rep ? fin
+                                : it.Sign == rep.Sign ? (Brep)fin.DuplicateBrep()
+                                : BuildFin(profileCurves, it.Plane, it.Height, it.Sign, it.Factor, tol);
+                            if (piece == null)
+                            {
+                                notes.Add("A fin extrusion failed - check that the profile forms clean closed planar regions.");
+                                continue;
+                            }
+                            if (it != rep && it.Sign == rep.Sign) piece.Transform(Transform.PlaneToPlane(rep.Plane, it.Plane));
                             fins.get_Branch(it.Path)[it.Index] = new GH_Brep(piece);
                         }
                 }
