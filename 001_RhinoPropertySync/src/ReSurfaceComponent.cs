@@ -119,7 +119,11 @@ namespace RhinoPropertySync
             }
 
             // Non-planar boundary, or a planar one that failed above: edge surface.
-            return Brep.CreateEdgeSurface(new[] { boundary });
+            // An edge surface takes two to four curves, so the single boundary is split into four.
+            double[] ts = boundary.DivideByCount(4, true);
+            Curve[] pieces = ts == null ? null : boundary.Split(ts);
+            if (pieces == null || pieces.Length < 2 || pieces.Length > 4) return null;
+            return Brep.CreateEdgeSurface(pieces);
         }
 
         /// <summary>
