@@ -37,9 +37,12 @@ internal sealed class RhinoMeshRayEngine : IOcclusionEngine
         // Nothing to hit, so no ray is blocked; this also skips the intersection call on an empty
         // mesh.
         if (_mesh.Faces.Count == 0) return false;
-        var ray = new Rhino.Geometry.Ray3d(new Rhino.Geometry.Point3d(origin.X, origin.Y, origin.Z),
+        // The ray starts at tMin when tMin is positive, so hits before it cannot hide farther ones.
+        double start = tMin > 0 ? tMin : 0;
+        var ray = new Rhino.Geometry.Ray3d(new Rhino.Geometry.Point3d(origin.X + start * direction.X, origin.Y + start * direction.Y, origin.Z + start * direction.Z),
                                            new Rhino.Geometry.Vector3d(direction.X, direction.Y, direction.Z));
         double t = Intersection.MeshRay(_mesh, ray);
+        if (t >= 0) t += start;
         // MeshRay returns a negative value on a miss, which fails tMin when tMin is not negative.
         // The hit counts only inside [tMin, tMax), measured in direction lengths.
         return t >= tMin && t < tMax;
