@@ -39,7 +39,7 @@ internal static class SolarMeshUtil
                         // Trimmed faces skip the UV grid, because the grid covers the full
                         // untrimmed domain and would sample outside the trims.
                         var grid = f.IsSurface ? UvGrid(f.UnderlyingSurface(), gridSizeModel) : null;
-                        if (grid != null) { yield return grid; continue; }
+                        if (grid != null) { if (f.OrientationIsReversed) grid.Flip(true, true, true); yield return grid; continue; }
                         // Trimmed faces are meshed alone with edge lengths near the grid pitch,
                         // which gives a looser size than the grid.
                         var ms = Mesh.CreateFromBrep(f.DuplicateFace(false), GlassParams(gridSizeModel));
