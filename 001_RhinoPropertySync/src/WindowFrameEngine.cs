@@ -433,7 +433,23 @@ namespace RhinoPropertySync
             Point3d mean = Point3d.Origin;
             foreach (Point3d p in v) mean += p;
             mean /= v.Length;
-            return piece.ClosestPoint(mean);
+            // The vertex mean can fall outside a non-convex piece, so the centre of the piece's
+            // largest mesh face is used instead; it lies inside the piece, away from its edges.
+            Point3d seedPt = mean;
+            double bestArea = 0;
+            foreach (Mesh m in Mesh.CreateFromBrep(piece, MeshingParameters.Default) ?? new Mesh[0])
+            {
+                if (m == null) continue;
+                for (int i = 0; i < m.Faces.Count; i++)
+                {
+                    MeshFace f = m.Faces[i];
+                    Point3d a = m.Vertices[f.A], b = m.Vertices[f.B], c = m.Vertices[f.C];
+                    double area = Vector3d.CrossProduct(b - a, c - a).Length;
+                    if (f.IsQuad) { Point3d d = m.Vertices[f.D]; area += Vector3d.CrossProduct(c - a, d - a).Length; }
+                    if (area > bestArea) { bestArea = area; seedPt = m.Faces.GetFaceCenter(i); }
+                }
+            }
+            return piece.ClosestPoint(seedPt);
         }
 
         /// <summary>

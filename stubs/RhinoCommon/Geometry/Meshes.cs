@@ -668,6 +668,16 @@ namespace Rhino.Geometry.Collections
 
         public void Clear() => _mesh._faces.Clear();
 
+        /// <summary>The mean of the face's corners (three for a triangle, four for a quad).</summary>
+        public Point3d GetFaceCenter(int faceIndex)
+        {
+            MeshFace f = _mesh._faces[faceIndex];
+            int[] corners = f.IsQuad ? new[] { f.A, f.B, f.C, f.D } : new[] { f.A, f.B, f.C };
+            double x = 0, y = 0, z = 0;
+            foreach (int i in corners) { Point3f p = _mesh.Vertices[i]; x += p.X; y += p.Y; z += p.Z; }
+            return new Point3d(x / corners.Length, y / corners.Length, z / corners.Length);
+        }
+
         public IEnumerator<MeshFace> GetEnumerator() => _mesh._faces.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
