@@ -78,7 +78,7 @@ namespace Facet.Solar.Geometry
                     new Vec3(max.X, max.Y, max.Z), new Vec3(min.X, max.Y, max.Z)
                 };
                 // bottom 0123, top 4567
-                AddQuad(corners[0], corners[1], corners[2], corners[3]); // bottom
+                AddQuad(corners[0], corners[3], corners[2], corners[1]); // bottom
                 AddQuad(corners[4], corners[5], corners[6], corners[7]); // top
                 AddQuad(corners[0], corners[1], corners[5], corners[4]); // front
                 AddQuad(corners[1], corners[2], corners[6], corners[5]); // right
