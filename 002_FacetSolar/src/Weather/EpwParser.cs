@@ -20,7 +20,7 @@ namespace Facet.Solar.Weather
             byte[] bytes = File.ReadAllBytes(path);
             // Invalid UTF-8 bytes are replaced rather than throwing, so a mis-encoded header still
             // parses.
-            string text = new UTF8Encoding(false, false).GetString(bytes);
+            string text = new UTF8Encoding(false, false).GetString(bytes).TrimStart('\uFEFF');
             return Parse(text);
         }
 
