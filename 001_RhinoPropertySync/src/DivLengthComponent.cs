@@ -364,14 +364,13 @@ namespace RhinoPropertySync
 
         /// <summary>
         /// Mixes the inputs with the 17/31 hash pattern; integer overflow wraps, since the code
-        /// runs unchecked by default. String hash codes are randomized per process in .NET, so the
-        /// same inputs can give different seeds in another session.
+        /// runs unchecked by default.
         /// </summary>
         private static int GetDeterministicSeed(int baseSeed, string bldgId, int floorVal, int curveIdx, bool randEachFloor)
         {
             int h = 17;
             h = h * 31 + baseSeed.GetHashCode();
-            h = h * 31 + (bldgId != null ? bldgId.GetHashCode() : 0);
+            h = h * 31 + (bldgId != null ? HorizontalDivisionSetsComponent.StableStringHash(bldgId) : 0);
             if (randEachFloor) h = h * 31 + floorVal.GetHashCode();
             h = h * 31 + curveIdx.GetHashCode();
             return h;
