@@ -184,6 +184,11 @@ namespace Facet.Tests.Components
                 ComponentsA.Near(new Point3d(0, 0, -0.2), box.Min, 1e-6);
                 ComponentsA.Near(new Point3d(1, 1, 0.2), box.Max, 1e-6);
                 ComponentsA.Near(0.4, solid.GetVolume(), 1e-6);
+
+                ComponentsA.SetTree<GH_Brep>(c, 0, (ComponentsA.P(0, 1), new object[] { ComponentsA.Rect(0, 0, 1, 0, 0, 1), ComponentsA.Rect(2, 0, 1, 0, 0, 1) }));
+                ComponentsA.Solve(doc);
+                Assert.Equal(new[] { "{0;1}" }, ComponentsA.Out(c, 0).Paths.Select(p => p.ToString()));
+                Assert.Equal(2, ComponentsA.Items(c, 0, ComponentsA.P(0, 1)).Length);
             });
         }
 
@@ -341,6 +346,7 @@ namespace Facet.Tests.Components
             {
                 (new double[] { 0, 0, 4, 0, 4, 4 }, 1, null, 0, new[] { new Vector3d(1, 0, 0), new Vector3d(1, 0, 0), new Vector3d(0, 1, 0), new Vector3d(0, 1, 0) }),
                 (new double[] { 0, 0, 4, 0, 4, -4 }, 1, null, 0, new[] { new Vector3d(1, 0, 0), new Vector3d(0, -1, 0) }),
+                (new double[] { 0, 0, 4, 0, 4, 4 }, 1, true, 0, new[] { new Vector3d(-1, 0, 0), new Vector3d(0, -1, 0) }),
                 (new double[] { 0, 0, 4, 0, 4, 4 }, 5, true, 0, new[] { new Vector3d(-1, 0, 0), new Vector3d(-r, -r, 0), new Vector3d(0, -1, 0) }),
                 (new double[] { 0, 0, 4, 0, 4, 4 }, 0, false, 1, new[] { new Vector3d(r, r, 0), new Vector3d(r, r, 0) }),
             };

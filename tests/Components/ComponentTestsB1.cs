@@ -428,7 +428,8 @@ namespace Facet.Tests.Components
         {
             var comp = new DivDistanceComponent();
             var crv = Tree<GH_Curve>(P(0, 0), new GH_Curve(Ln(0, 0, 0, 5, 0, 0)), P(0, 1), new GH_Curve(Ln(0, 0, 3, 5, 0, 3)),
-                P(1, 0), new GH_Curve(Ln(0, 0, 0, 1, 0, 0)), P(2, 0), new GH_Curve(new PolylineCurve(new[] { Pt(0, 0), Pt(3, 0), Pt(3, 2.5) })));
+                P(1, 0), new GH_Curve(Ln(0, 0, 0, 1, 0, 0)), P(2, 0), new GH_Curve(new PolylineCurve(new[] { Pt(0, 0), Pt(3, 0), Pt(3, 2.5) })),
+                P(3, 0), new GH_Curve(new PolylineCurve(new[] { Pt(0, 0), Pt(5, 0), Pt(5, 1), Pt(0, 1) })));
             using (var s = Solve(comp, crv, Tree<GH_Number>(P(0), N(2.0)), null, Tree<GH_Number>(P(0), N(0.5))))
             {
                 Func<int[], string> xs = path => string.Join(" ", Out(comp, 0, path).Select(g => ((GH_Point)g).Value).Select(p => $"{Math.Round(p.X, 6)},{Math.Round(p.Y, 6)}"));
@@ -438,6 +439,8 @@ namespace Facet.Tests.Components
                 Assert.Equal("0,0 1,0", xs(new[] { 1, 0, 0 }));
                 // Round the 90 degree corner the step is measured along the curve: (3,1), not the chord's (3,1.732).
                 Assert.Equal("0,0 2,0 3,1 3,2.5", xs(new[] { 2, 0, 0 }));
+                // Its ends lie 1 apart, but it runs 11 along: the walk goes on past the first step.
+                Assert.StartsWith("0,0 2,0 4,0 ", xs(new[] { 3, 0, 0 }));
             }
         }
     }

@@ -101,6 +101,12 @@ namespace Facet.Tests.Components
                 Assert.Equal(new[] { 16.0, 16.0 }, fixedSrf.Select(b => Math.Round(((Brep)b).GetArea(), 9)));
                 Assert.Equal(1.0, NormalOf(fixedSrf[0]) * NormalOf(up), 9);
                 Assert.Equal(1.0, NormalOf(fixedSrf[1]) * NormalOf(down), 9);
+
+                // A boundary that is not planar gets an edge surface through it.
+                ComponentsC.Put(comp.Params.Input[0], ComponentsC.Quad(new Point3d(0, 0, 0), new Point3d(4, 0, 0), new Point3d(4, 4, 1), new Point3d(0, 4, 0)));
+                ComponentsC.Resolve(doc);
+                var twisted = Bounds((Brep)ComponentsC.Branch(comp, 0).Single());
+                Assert.True(twisted.Min.DistanceTo(new Point3d(0, 0, 0)) < 1e-6 && twisted.Max.DistanceTo(new Point3d(4, 4, 1)) < 1e-6);
             }
             finally { ComponentsC.Close(doc); }
         }
@@ -367,6 +373,12 @@ namespace Facet.Tests.Components
                 Assert.Equal(new[] { 0.0, 2.0 }, each.Select(b => Math.Round(ComponentsC.Center(b).X, 9)));
                 Assert.Equal(0.09, each[1].GetVolume(), 9);
                 Assert.True(ComponentsC.Out(comp, 1).IsEmpty);
+
+                ComponentsC.Put(comp.Params.Input[1], new GH_Path(0), Axis(0, 3), new LineCurve(new Point3d(2, 0, 3), new Point3d(2, 0, 0)), new GH_Path(1), Axis(4, 2.5));
+                ComponentsC.Resolve(doc);
+                var down = (Brep)ComponentsC.Branch(comp, 0, 0)[1];
+                Assert.Equal(-3.0, Bounds(down).Min.Z, 9);
+                Assert.Equal(0.0, Bounds(down).Max.Z, 9);
             }
             finally { ComponentsC.Close(doc); }
         }
@@ -454,6 +466,22 @@ namespace Facet.Tests.Components
                 Assert.Equal(expected.Warnings.Select(w => w.ToString()), info.Take(info.Count - 1));
                 Assert.Contains(info, l => l.Contains("Surface '{1}[1]'"));
                 Assert.StartsWith("3 surface(s), ", info.Last());
+
+                // A ray from a point on the roof still meets the roof's copy 5 above it.
+                var lifted = roof.Select(p => p + new Vector3d(0, 0, 5)).ToArray();
+                using (var rays = (IOcclusionEngine)Activator.CreateInstance(typeof(SolarRadiationComponent).Assembly.GetType("RhinoPropertySync.Solar.RhinoMeshRayEngine"), true))
+                {
+                    rays.Build(Soup(roof, lifted));
+                    Vec3 onRoof = new Vec3(0.5, 1.5, 0), up = Vec3.UnitZ;
+                    Assert.True(rays.IsOccluded(in onRoof, in up, 1e-4, 1e9));
+                }
+
+                // The roof flipped, as a face of a closed solid may be, faces the ground like the pane.
+                var under = B(roof);
+                under.Flip();
+                ComponentsC.Put(comp.Params.Input[0], under);
+                ComponentsC.Resolve(doc);
+                Assert.Equal(want[2].MeanIrradiation, (double)Values(0, 0)[0], 6);
             }
             finally { ComponentsC.Close(doc); }
         }

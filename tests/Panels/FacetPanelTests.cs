@@ -82,12 +82,13 @@ namespace Facet.Tests.Panels
             var list = Ui.Add(doc, new GH_ValueList { NickName = ".Style" }, 80);
             var swatch = Ui.Add(doc, new GH_ColourSwatch { NickName = ".Tint" }, 120);
             var label = Ui.Add(doc, new GH_Panel { NickName = ".Label", UserText = "North" }, 160);
+            var spacing = Ui.Add(doc, new GH_Panel { NickName = ".Spacing", UserText = "1\n2" }, 200);
             var depth = Ui.Slider(doc, "#Depth", 0, 5, 1, 400);
             Ui.Add(doc, new GH_Panel { NickName = ".Walls Description", UserText = " Walls of the facade " }, 600);
             Ui.Add(doc, new GH_Group { NickName = ".Walls Preview" }, 700);
             var group = Ui.Add(doc, new GH_Group { NickName = ".Facade.Walls" }, 0);
-            var sinks = new IGH_Param[] { width, toggle, list, swatch, label, depth }.Select(p => Ui.Sink(doc, p)).ToList();
-            foreach (var p in new IGH_Param[] { width, toggle, list, swatch, label }) group.AddObject(p.InstanceGuid);
+            var sinks = new IGH_Param[] { width, toggle, list, swatch, label, depth, spacing }.Select(p => Ui.Sink(doc, p)).ToList();
+            foreach (var p in new IGH_Param[] { width, toggle, list, swatch, label, spacing }) group.AddObject(p.InstanceGuid);
             doc.NewSolution(false);
 
             Ui.Sync(panel);
@@ -125,6 +126,15 @@ namespace Facet.Tests.Panels
             Ui.Enter(Ui.Editor<TextBox>(panel, "Label"), "South");
             Assert.Equal("South", label.UserText);
             Assert.Equal("South", Ui.Out(sinks[4]));
+
+            // A number list: Delete in a row holding a value edits the text and keeps the row; an emptied list applies.
+            var numbers = Ui.Editor<Panel>(panel, "Spacing");
+            Ui.Call(Ui.Self(numbers).OfType<TextBox>().First(), "OnKeyDown", new KeyEventArgs(Keys.Delete, KeyEventType.KeyDown));
+            Assert.Equal(2, Ui.Self(numbers).OfType<TextBox>().Count());
+            while (Ui.Self(numbers).OfType<TextBox>().Any(b => b.Text != ""))
+                Ui.Click(Ui.Self(numbers).OfType<Label>().First(l => l.Text == "×"));
+            Ui.Click(Ui.Self(numbers).OfType<Drawable>().First(d => d.GetType().Name == "RoundedButton" && (string)Ui.Get(d, "Text") == "Apply"));
+            Assert.Equal("", spacing.UserText);
         }
 
         [Fact]
@@ -383,19 +393,28 @@ namespace Facet.Tests.Panels
             using (new Licensed()) doc.NewSolution(false);
             Ui.Sync(panel);
             Ui.Call(panel, "SelectSection", "main");
+            // A user's clipping plane bound to a viewport that is no view, such as a layout detail's.
+            var clip = new ClippingPlaneSurface(Plane.WorldXY);
+            ((List<Guid>)typeof(ClippingPlaneSurface).GetField("_viewportIds", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(clip)).Add(Guid.NewGuid());
+            var clipId = TestHost.Doc.Objects.Add(clip, null);
+            int objectCount = TestHost.Doc.Objects.Count();
 
             Ui.Click(Ui.Tip(panel, "Open the profile editor and draw this profile"));
             Assert.True((bool)Ui.Get(profile, "IsEditing"));
             Ui.Click(Ui.Tip(panel, "Discard the edit and close the editor"));
             Assert.False((bool)Ui.Get(profile, "IsEditing"));
             Assert.NotNull(Ui.Tip(panel, "Open the profile editor and draw this profile"));
+            Assert.NotNull(TestHost.Doc.Objects.FindId(clipId));
 
-            // The frame row turns to Confirm / Cancel while its section edit runs.
+            // The frame row turns to Confirm / Cancel while its section edit runs; its helpers go with it.
             Ui.Click(Ui.Tip(panel, "Open the section editor and draw this frame profile"));
             Assert.True((bool)Ui.Get(frame, "IsEditing"));
+            Assert.True(TestHost.Doc.Objects.Count() > objectCount);
             Ui.Click(Ui.Tip(panel, "Discard the edit and close the editor"));
             Assert.False((bool)Ui.Get(frame, "IsEditing"));
             Assert.NotNull(Ui.Tip(panel, "Open the section editor and draw this frame profile"));
+            Assert.Equal(objectCount, TestHost.Doc.Objects.Count());
+            TestHost.Doc.Objects.Delete(clipId, true);
 
             Ui.Click(Ui.Tip(panel, "Apply Multiple Colors"));
             Assert.Equal(3, ((Param_Integer)palette.Params.Input[1]).PersistentData.AllData(true).Single().Value);

@@ -97,6 +97,8 @@ namespace Facet.Tests.Panels
             Assert.Equal(5.0, (double)W.Get(evals[2], "Quantity"), 9);
             Assert.Equal(2, W.Get(W.Get(evals[2], "Element"), "Count"));
             Assert.Contains("not in the rate library", (string)W.Get(evals[3], "Warning"));
+            var measured = W.Call(type, "Parse", W.Records[0] + "\n{\"type\":\"element\",\"name\":\"Wall\",\"material\":\"Brick\",\"volume\":8,\"thickness\":0.2}", 1.0);
+            Assert.Equal(40.0, (double)W.Get(((System.Collections.IEnumerable)W.Call(measured, "Evaluate")).Cast<object>().Single(), "Quantity"), 9);
 
             var args = new object[] { 0.0 };
             Assert.True((bool)type.GetMethod("TryGetUValue").Invoke(model, args));

@@ -27,6 +27,14 @@ namespace Facet.Tests.Solar
             Assert.Equal(846, noon.GlobalHorizontalWhm2, 6);
             Assert.Equal(12.5, noon.MidHourLocalStandard, 6);
             Assert.Equal(new[] { "epw.row-count" }, epw.Warnings.Select(w => w.Code));
+
+            string marked = Path.GetTempFileName();
+            try
+            {
+                File.WriteAllBytes(marked, new byte[] { 0xEF, 0xBB, 0xBF }.Concat(File.ReadAllBytes(EpwPath)).ToArray());
+                Assert.Equal("Testville", EpwParser.ParseFile(marked).Location.City);
+            }
+            finally { File.Delete(marked); }
         }
 
         [Fact]

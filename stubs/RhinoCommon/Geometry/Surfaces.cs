@@ -282,6 +282,13 @@ namespace Rhino.Geometry
 
         public Guid[] ViewportIds() => _viewportIds.ToArray();
 
+        // A copy stays a clipping plane on the same viewports.
+        public override GeometryBase Duplicate()
+        {
+            var copy = new ClippingPlaneSurface(Plane);
+            copy._viewportIds.AddRange(_viewportIds);
+            return copy;
+        }
     }
 
     // A profile curve swept straight along a vector: u follows the profile, v the path.
