@@ -31,14 +31,14 @@ namespace RhinoPropertySync
             SurfaceOutline
         }
 
-        private sealed class hz
+        private sealed class PanelScope
         {
-            public MainDockablePanel beb;
+            public MainDockablePanel panel;
         }
 
         private sealed class ToggleClosure
         {
-            public Grasshopper.Kernel.Special.GH_BooleanToggle toggle; public MainDockablePanel.hz scope;
+            public Grasshopper.Kernel.Special.GH_BooleanToggle toggle; public MainDockablePanel.PanelScope scope;
         }
 
         private sealed class ToggleCheckBoxClosure
@@ -49,7 +49,7 @@ namespace RhinoPropertySync
             /// while the panel refreshes controls from the canvas; it must be reset after
             /// ExpireSolution or every later edit is ignored.
             /// </summary>
-            internal void OnCheckedChanged(object s, System.EventArgs e) { if (toggleClosure.scope.beb._isUpdatingValues) return; toggleClosure.scope.beb._isUpdatingValues = true; toggleClosure.toggle.Value = cb.Checked.GetValueOrDefault(); toggleClosure.toggle.ExpireSolution(true); toggleClosure.scope.beb._isUpdatingValues = false; }
+            internal void OnCheckedChanged(object s, System.EventArgs e) { if (toggleClosure.scope.panel._isUpdatingValues) return; toggleClosure.scope.panel._isUpdatingValues = true; toggleClosure.toggle.Value = cb.Checked.GetValueOrDefault(); toggleClosure.toggle.ExpireSolution(true); toggleClosure.scope.panel._isUpdatingValues = false; }
         }
 
         private sealed class ValueListClosure
@@ -65,7 +65,7 @@ namespace RhinoPropertySync
             /// selection; SelectedIndex of -1 would throw here, so the drop-down must always have a
             /// selection when this fires.
             /// </summary>
-            internal void OnSelectedIndexChanged(object s, System.EventArgs e) { if (valueListClosure.toggleClosure.scope.beb._isUpdatingValues) return; valueListClosure.toggleClosure.scope.beb._isUpdatingValues = true; valueListClosure.valueList.ListItems.ForEach(item => item.Selected = false); valueListClosure.valueList.ListItems[dd.SelectedIndex].Selected = true; valueListClosure.valueList.ExpireSolution(true); valueListClosure.toggleClosure.scope.beb._isUpdatingValues = false; }
+            internal void OnSelectedIndexChanged(object s, System.EventArgs e) { if (valueListClosure.toggleClosure.scope.panel._isUpdatingValues) return; valueListClosure.toggleClosure.scope.panel._isUpdatingValues = true; valueListClosure.valueList.ListItems.ForEach(item => item.Selected = false); valueListClosure.valueList.ListItems[dd.SelectedIndex].Selected = true; valueListClosure.valueList.ExpireSolution(true); valueListClosure.toggleClosure.scope.panel._isUpdatingValues = false; }
         }
 
         private sealed class ValuesPanelClosure
@@ -75,7 +75,7 @@ namespace RhinoPropertySync
             /// Unchanged text returns early so that no empty undo step or recompute is recorded on
             /// each focus loss.
             /// </summary>
-            internal void SetValuesText(string text) { if (valueListClosure.toggleClosure.scope.beb._isUpdatingValues || text == valuesPanel.UserText) return; valueListClosure.toggleClosure.scope.beb._isUpdatingValues = true; valuesPanel.RecordUndoEvent("Facet Values Change"); valuesPanel.UserText = text; valuesPanel.ExpireSolution(true); valueListClosure.toggleClosure.scope.beb._isUpdatingValues = false; }
+            internal void SetValuesText(string text) { if (valueListClosure.toggleClosure.scope.panel._isUpdatingValues || text == valuesPanel.UserText) return; valueListClosure.toggleClosure.scope.panel._isUpdatingValues = true; valuesPanel.RecordUndoEvent("Facet Values Change"); valuesPanel.UserText = text; valuesPanel.ExpireSolution(true); valueListClosure.toggleClosure.scope.panel._isUpdatingValues = false; }
             internal string GetValuesText() => valuesPanel.UserText; internal string GetCurrentValuesText() => valuesPanel.UserText;
         }
 

@@ -328,7 +328,7 @@ namespace RhinoPropertySync
         {
             if (_controlMap.TryGetValue(panel.InstanceGuid, out var control) && control is TextBox box)
             {
-                var scope = new ValueListClosure { toggleClosure = new ToggleClosure { scope = new hz { beb = this } } };
+                var scope = new ValueListClosure { toggleClosure = new ToggleClosure { scope = new PanelScope { panel = this } } };
                 new ValuesTextBoxClosure { box = box, valuesPanelClosure = new ValuesPanelClosure { valuesPanel = panel, valueListClosure = scope } }.Commit();
                 return;
             }
