@@ -395,7 +395,7 @@ namespace Facet.Tests.Panels
             Ui.Call(panel, "SelectSection", "main");
             // A user's clipping plane bound to a viewport that is no view, such as a layout detail's.
             var clip = new ClippingPlaneSurface(Plane.WorldXY);
-            ((List<Guid>)typeof(ClippingPlaneSurface).GetField("_viewportIds", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(clip)).Add(Guid.NewGuid());
+            ((List<Guid>)Ui.Get(clip, "_viewportIds")).Add(Guid.NewGuid());
             var clipId = TestHost.Doc.Objects.Add(clip, null);
             int objectCount = TestHost.Doc.Objects.Count();
 

@@ -27,6 +27,9 @@ namespace Facet
 
         public override string EnglishName => "FacetGhDiag";
 
+        /// <summary>The report file in the user's profile folder; FacetStockDefaults writes the same file.</summary>
+        internal static string ReportPath => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "facet_gh_diag.txt");
+
         /// <summary>
         /// Every failure is caught and written into the report, so the command always returns
         /// Success and still writes a file.
@@ -109,14 +112,13 @@ namespace Facet
 
             // The write failing is ignored, so the console message below is printed even when no
             // file was written.
-            var reportPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "facet_gh_diag.txt");
             try
             {
-                File.WriteAllText(reportPath, sb.ToString());
+                File.WriteAllText(ReportPath, sb.ToString());
             }
             catch {}
 
-            RhinoApp.WriteLine("FacetGhDiag: report written to " + reportPath);
+            RhinoApp.WriteLine("FacetGhDiag: report written to " + ReportPath);
             return Rhino.Commands.Result.Success;
         }
     }

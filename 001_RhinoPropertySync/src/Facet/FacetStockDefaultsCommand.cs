@@ -103,11 +103,10 @@ namespace Facet
                 sb.AppendLine("TOP-LEVEL EXCEPTION: " + ex);
             }
 
-            // Writes to the same file name as FacetGhDiag in the user's profile folder, so running
-            // either command may overwrite the other's report.
-            string reportPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "facet_gh_diag.txt");
-            try { File.WriteAllText(reportPath, sb.ToString()); } catch {}
-            RhinoApp.WriteLine("FacetStockDefaults: report written to " + reportPath);
+            // Writes to the same file as FacetGhDiag, so running either command overwrites the
+            // other's report.
+            try { File.WriteAllText(FacetGhDiagCommand.ReportPath, sb.ToString()); } catch {}
+            RhinoApp.WriteLine("FacetStockDefaults: report written to " + FacetGhDiagCommand.ReportPath);
             return Rhino.Commands.Result.Success;
         }
     }
